@@ -219,7 +219,7 @@ internal sealed class TapiSession : IDisposable
             if (call != 0 && device != uint.MaxValue) callToDevice[call] = device;
             var info = ReadCall(call, device);
             Emit(device, "LINE_APPNEWCALL", "NEUER RUF", info,
-                $"hLine=0x{lineHandle:X} · hCall=0x{call:X} · AddressId={(uint)m.Param1} · Privilege=0x{m.Param3:X}");
+                $"hLine=0x{lineHandle:X} · hCall=0x{call:X} · AddressId={(uint)m.Param1} · Privilege=0x{(ulong)m.Param3:X}");
             return;
         }
         if (m.Message == LINE_CALLSTATE)
@@ -232,7 +232,7 @@ internal sealed class TapiSession : IDisposable
             var state = (uint)m.Param1;
             var info = ReadCall(call, device);
             Emit(device, "LINE_CALLSTATE", StateName(state), info,
-                $"hCall=0x{call:X} · Param2=0x{m.Param2:X} · Privilege=0x{m.Param3:X}");
+                $"hCall=0x{call:X} · Param2=0x{(ulong)m.Param2:X} · Privilege=0x{(ulong)m.Param3:X}");
             // The call is read and emitted before it is deallocated, because ReadCall still needs
             // a valid handle. Removing the map entry keeps a reused handle value from inheriting
             // the old device.
@@ -249,7 +249,7 @@ internal sealed class TapiSession : IDisposable
             var device = callToDevice.GetValueOrDefault(call, instanceDevice);
             if (device == uint.MaxValue) device = 0;
             var info = ReadCall(call, device);
-            Emit(device, "LINE_CALLINFO", "Info geändert", info, $"hCall=0x{call:X} · InfoMask=0x{m.Param1:X}");
+            Emit(device, "LINE_CALLINFO", "Info geändert", info, $"hCall=0x{call:X} · InfoMask=0x{(ulong)m.Param1:X}");
             return;
         }
         if (m.Message == LINE_LINEDEVSTATE)
@@ -261,20 +261,20 @@ internal sealed class TapiSession : IDisposable
                 : lineHandleToDevice.GetValueOrDefault(lineHandle, uint.MaxValue);
             if (device == uint.MaxValue) device = 0;
             Emit(device, "LINE_LINEDEVSTATE", LineStateName((uint)m.Param1), default,
-                $"hLine=0x{lineHandle:X} · Param1=0x{m.Param1:X} · Param2=0x{m.Param2:X} · Param3=0x{m.Param3:X}");
+                $"hLine=0x{lineHandle:X} · Param1=0x{(ulong)m.Param1:X} · Param2=0x{(ulong)m.Param2:X} · Param3=0x{(ulong)m.Param3:X}");
             return;
         }
         if (m.Message == LINE_CLOSE || m.Message == LINE_REPLY || m.Message == LINE_CREATE || m.Message == LINE_REMOVE)
         {
             // This is instanceDevice when set, otherwise 0.
             var device = (uint)(instanceDevice != uint.MaxValue ? (int)instanceDevice : 0);
-            Emit(device, MessageName(m.Message), "", default, $"hDevice=0x{m.Device:X} · P1=0x{m.Param1:X} · P2=0x{m.Param2:X} · P3=0x{m.Param3:X}");
+            Emit(device, MessageName(m.Message), "", default, $"hDevice=0x{m.Device:X} · P1=0x{(ulong)m.Param1:X} · P2=0x{(ulong)m.Param2:X} · P3=0x{(ulong)m.Param3:X}");
             return;
         }
         {
             var device = (uint)(instanceDevice != uint.MaxValue ? (int)instanceDevice : 0);
             Emit(device, MessageName(m.Message), "", default,
-                $"hDevice=0x{m.Device:X} · P1=0x{m.Param1:X} · P2=0x{m.Param2:X} · P3=0x{m.Param3:X}");
+                $"hDevice=0x{m.Device:X} · P1=0x{(ulong)m.Param1:X} · P2=0x{(ulong)m.Param2:X} · P3=0x{(ulong)m.Param3:X}");
         }
     }
 
@@ -429,7 +429,7 @@ internal sealed class TapiSession : IDisposable
     const uint LINEINITIALIZEEXOPTION_USEEVENT = 0x00000002;
 
     [DllImport("tapi32.dll", EntryPoint = "lineInitializeExW", CharSet = CharSet.Unicode)]
-    static extern int lineInitializeExW(out uint app, IntPtr instance, IntPtr callback, string name,
+    static extern int lineInitializeExW(out uint app, nint instance, nint callback, string name,
         out uint devices, ref uint version, ref Init p);
     [DllImport("tapi32.dll", EntryPoint = "lineNegotiateAPIVersion")]
     static extern int lineNegotiateAPIVersion(uint app, uint device, uint low, uint high, out uint version, IntPtr ext);
@@ -437,7 +437,7 @@ internal sealed class TapiSession : IDisposable
     static extern int lineGetDevCapsW(uint app, uint device, uint version, uint ext, IntPtr caps);
     [DllImport("tapi32.dll", EntryPoint = "lineOpenW")]
     static extern int lineOpenW(uint app, uint device, out uint line, uint version, uint ext, nuint callback,
-        uint privileges, uint media, IntPtr parameters);
+        uint privileges, uint media, nint parameters);
     [DllImport("tapi32.dll", EntryPoint = "lineGetMessage")]
     static extern int lineGetMessage(uint app, out NativeMessage message, uint timeout);
     [DllImport("tapi32.dll", EntryPoint = "lineGetCallInfoW")]
