@@ -60,7 +60,7 @@ internal static class Program
     static void Emit(object value){ lock(output){ Console.WriteLine(JsonSerializer.Serialize(value)); } }
     static int Main()
     {
-        if(!OperatingSystem.IsWindows()){Emit(new{type="error",message="TAPI benötigt Windows."});return 1;}
+        if(!OperatingSystem.IsWindows()&&!File.Exists(Path.Combine(AppContext.BaseDirectory,"libtapi32.so"))){Emit(new{type="error",message="TAPI benötigt Windows."});return 1;}
         try
         {
             // Options 2 selects event delivery through lineGetMessage, which ReadEvents polls;
@@ -77,7 +77,7 @@ internal static class Program
                     switch(cmd)
                     {
                         case "list":ListDevices();break;
-                        case "monitor":{uint d=r.GetProperty("device").GetUInt32();OpenMany(new[]{(d,r.TryGetProperty("redirect",out var x)&&x.GetBoolean())});Emit(new{type="monitoring",devices=new[]{d}});break;}
+                        case "monitor":{uint d=r.GetProperty("device").GetUInt32();OpenMany(new[]{(d,r.TryGetProperty("redirect",out var x)&&x.GetBoolean())});Emit(new{type="monitoring",devices=new[]{d},device=d,redirect=false});break;}
                         case "monitor_many":{var ds=r.GetProperty("devices").EnumerateArray().Select(x=>(device:x.GetProperty("device").GetUInt32(),owner:x.TryGetProperty("owner",out var o)&&o.GetBoolean())).ToList();OpenMany(ds);Emit(new{type="monitoring",devices=ds.Select(x=>x.device).ToArray()});break;}
                         case "redirect":{uint c=ParseCall(r);string d=r.GetProperty("destination").GetString()??"";ValidateNumber(d);EnsureOwner(c);Request("redirect",c,lineRedirectW(c,d,0));break;}
                         case "dial":{uint dev=r.GetProperty("device").GetUInt32();string d=r.GetProperty("destination").GetString()??"";ValidateNumber(d);uint handle;lock(gate){if(!lines.TryGetValue(dev,out handle))throw new InvalidOperationException("TAPI-Leitung wird nicht überwacht.");}
@@ -213,12 +213,12 @@ internal static class Program
                 int size=Marshal.ReadInt32(caps,32),offset=Marshal.ReadInt32(caps,36),format=Marshal.ReadInt32(caps,40);
                 string name=ReadString(caps,offset,size,format==3);if(string.IsNullOrWhiteSpace(name))name="TAPI-Leitung "+i;
                 names[i]=name;
-                list.Add(new{device=i,name=name,apiVersion=v});
-            }catch(Exception ex){list.Add(new{device=i,name="Nicht verfügbar",error=ex.Message});}
+                list.Add(new{id=i,name=name,apiVersion=v});
+            }catch(Exception ex){list.Add(new{id=i,name="Nicht verfügbar",error=ex.Message});}
             finally{Marshal.FreeHGlobal(ver);Marshal.FreeHGlobal(caps);}
         }
         lock(gate)foreach(var entry in names)lineNames[entry.Key]=entry.Value;
-        Emit(new{type="devices",devices=list});
+        Emit(new{type="devices",items=list});
     }
     static string ReadString(nint mem,int offset,int size,bool unicode)
     {
@@ -301,7 +301,7 @@ internal static class Program
                 // the entry is pending.
                 if(op.Buffer!=0){try{call=(uint)Marshal.ReadInt32(op.Buffer);}finally{Marshal.FreeHGlobal(op.Buffer);}
                     if(result==0&&call!=0)lock(gate){var now=DateTimeOffset.UtcNow;callDevices[call]=op.Device;callDirections[call]="Ausgehend";callLastEventUtc[call]=now;if(callStates.TryAdd(call,UNKNOWN))callStateSinceUtc[call]=now;else callStateSinceUtc.TryAdd(call,now);}}
-                Emit(new{type=op.Type+(result==0?"_success":"_error"),call=call.ToString(),device=op.Device,requestId=result});continue;
+                Emit(new{type=op.Type+(result==0?"_success":"_error"),call=call.ToString(),device=op.Device,requestId=id,result});continue;
             }
             // Reverses the +1 encoding from lineOpenW, so device 0 arrives as instance 1 and maps
             // back to 0; instance 0 also yields 0.
@@ -321,7 +321,7 @@ internal static class Program
                 // This emit reports the last stored state, because LINE_CALLINFO carries no state
                 // of its own.
                 if(fallback==0 && instanceDevice!=0)fallback=instanceDevice;var x=Call(m.Device,fallback);var name=lineNames.GetValueOrDefault(x.Device,"TAPI "+x.Device);
-                Emit(new{type="call",instanceId=m.Device.ToString(),device=x.Device,line=instanceDevice,lineName=name,state,stateName=StateName(state),direction,caller=x.Caller,callerName=x.CallerName,called=x.Called,calledName=x.CalledName,connected=x.Connected,connectedName=x.ConnectedName,ownerPrivilege=true});
+                Emit(new{type="call",call=m.Device.ToString(),device=x.Device,line=instanceDevice,lineName=name,state,stateName=StateName(state),direction,caller=x.Caller,callerName=x.CallerName,called=x.Called,calledName=x.CalledName,connected=x.Connected,connectedName=x.ConnectedName,ownerPrivilege=true});
             }
             else if(m.Message==LINE_CALLSTATE)
             {
@@ -363,7 +363,7 @@ internal static class Program
                     // Calls never seen offering or dialing stay "Unbekannt".
                     direction=callDirections.GetValueOrDefault(m.Device,s==OFFERING?"Eingehend":"Unbekannt");
                 }
-                Emit(new{type="call",instanceId=m.Device.ToString(),device=x.Device,line=instanceDevice,lineName=name,state=s,stateName=StateName(s),direction=direction,caller=x.Caller,callerName=x.CallerName,called=x.Called,calledName=x.CalledName,connected=x.Connected,connectedName=x.ConnectedName,privilege=(ulong)m.Param3});
+                Emit(new{type="call",call=m.Device.ToString(),device=x.Device,line=instanceDevice,lineName=name,state=s,stateName=StateName(s),direction=direction,caller=x.Caller,callerName=x.CallerName,called=x.Called,calledName=x.CalledName,connected=x.Connected,connectedName=x.ConnectedName,privilege=(ulong)m.Param3});
                 // On IDLE the handle is deallocated after the emit, so Call() above could still
                 // read its details.
                 if(s==IDLE)
@@ -476,6 +476,6 @@ internal static class Program
         Emit(new{type="trace",message=$"TAPI-Watchdog: Call-Handle zwangsweise freigegeben · Call {instanceId} · {reason}",call=instanceId.ToString(),device});
         // A synthetic IDLE event is emitted, so the app sees the call end even though TAPI never
         // reported it.
-        Emit(new{type="call",instanceId=instanceId.ToString(),device=ci.Device,line=device,lineName=lineNames.GetValueOrDefault(ci.Device,"TAPI "+ci.Device),state=IDLE,stateName=StateName(IDLE),direction,caller=ci.Caller,callerName=ci.CallerName,called=ci.Called,calledName=ci.CalledName,connected=ci.Connected,connectedName=ci.ConnectedName,ownerPrivilege=true});
+        Emit(new{type="call",call=instanceId.ToString(),device=ci.Device,line=device,lineName=lineNames.GetValueOrDefault(ci.Device,"TAPI "+ci.Device),state=IDLE,stateName=StateName(IDLE),direction,caller=ci.Caller,callerName=ci.CallerName,called=ci.Called,calledName=ci.CalledName,connected=ci.Connected,connectedName=ci.ConnectedName,ownerPrivilege=true});
     }
 }
