@@ -13,7 +13,8 @@ internal sealed class MonitorForm : Form
     readonly Button start = new() { Text = "MONITOR starten", AutoSize = true };
     readonly Button stop = new() { Text = "Stop", AutoSize = true, Enabled = false };
     readonly Label status = new() { Dock = DockStyle.Fill, AutoSize = true, Padding = new Padding(0, 6, 0, 0), Text = "TAPI-Leitungen werden gelesen …" };
-    TapiSession? session;
+    // One session for the table and the monitor: the line names read by EnumerateLines name the events.
+    readonly TapiSession session = new();
 
     public MonitorForm()
     {
@@ -33,16 +34,18 @@ internal sealed class MonitorForm : Form
         Controls.Add(layout);
         start.Click += (_, _) => StartMonitor();
         stop.Click += (_, _) => StopMonitor("MONITOR gestoppt.");
+        session.Event += e => Post(() => AddEvent(e));
+        session.LineOpened += (d, text) => Post(() => lines.Rows.Cast<DataGridViewRow>().Where(r => (int)r.Cells[1].Value == d).ToList().ForEach(r => r.Cells[5].Value = text));
+        session.Diagnostic += text => Post(() => status.Text = text);
         Shown += (_, _) => LoadLines();
-        FormClosed += (_, _) => session?.Dispose();
+        FormClosed += (_, _) => session.Dispose();
     }
 
     void LoadLines()
     {
         try
         {
-            using var s = new TapiSession();
-            var rows = s.EnumerateLines();
+            var rows = session.EnumerateLines();
             foreach (var r in rows) lines.Rows.Add(false, r.DeviceId, r.Name, r.Provider, r.Api, "");
             status.Text = $"{rows.Count} TAPI-Leitung(en) gefunden. Leitungen auswählen und MONITOR starten.";
         }
@@ -55,10 +58,6 @@ internal sealed class MonitorForm : Form
         var rows = lines.Rows.Cast<DataGridViewRow>().ToList();
         var devices = rows.Where(r => r.Cells[0].Value is true).Select(r => (uint)(int)r.Cells[1].Value).ToArray();
         rows.ForEach(r => r.Cells[5].Value = "");
-        session = new TapiSession();
-        session.Event += e => Post(() => AddEvent(e));
-        session.LineOpened += (d, text) => Post(() => rows.Where(r => (int)r.Cells[1].Value == d).ToList().ForEach(r => r.Cells[5].Value = text));
-        session.Diagnostic += text => Post(() => status.Text = text);
         try { session.Start(devices, owner.Checked); }
         catch (Exception ex) { StopMonitor(ex.Message); return; }
         start.Enabled = owner.Enabled = false; stop.Enabled = true;
@@ -66,7 +65,7 @@ internal sealed class MonitorForm : Form
 
     void StopMonitor(string text)
     {
-        session?.Dispose(); session = null;
+        session.Dispose();
         start.Enabled = owner.Enabled = true; stop.Enabled = false;
         status.Text = text;
     }
