@@ -35,7 +35,6 @@ internal static class Program
 
         try
         {
-            Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             using var activationStop = new CancellationTokenSource();

@@ -121,8 +121,9 @@ internal sealed class LocalTapiBridge : IDisposable
             // reported as disconnected.
             if (writer is not null)
             {
-                lock (gate) peers.Remove(writer);
-                Status?.Invoke("Lokaler TAPI-Provider getrennt · warte auf Windows-TAPI/Drittsoftware");
+                bool registered;
+                lock (gate) registered = peers.Remove(writer);
+                if (registered) Status?.Invoke("Lokaler TAPI-Provider getrennt · warte auf Windows-TAPI/Drittsoftware");
             }
             try { tcp.Dispose(); } catch { }
         }
