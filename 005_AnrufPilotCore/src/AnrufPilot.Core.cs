@@ -35,7 +35,7 @@ public interface ICall
 public interface ICallAudio
 {
     event Action<byte[]> InputPcmu; event Action<char> Digit;
-    void QueuePcmu(byte[] data, string itemId = ""); void FlushAudio(); Task DrainAsync(CancellationToken ct); (string, int) InterruptPlayback();
+    void QueuePcmu(byte[] data, string itemId = ""); void FlushAudio(); Task DrainAsync(CancellationToken ct); (string ItemId, int PlayedMs) InterruptPlayback();
 }
 public interface IDispatch { bool Enabled { get; } bool Automatic { get; } Task<Order> SubmitAsync(Order order, CancellationToken ct); }
 

@@ -44,14 +44,18 @@ public sealed class DispatchSettings
 public interface ILicenseAccess
 {
     bool Allows(string module);
+}
 
+public static class LicenseAccessExtensions
+{
     /// <summary>
-    /// Default interface method: every implementation gets it and only has to provide Allows; an
-    /// unlicensed module throws InvalidOperationException, with the module name in the message.
+    /// Extension method (net48 has no default interface methods): every implementation gets it and
+    /// only has to provide Allows; an unlicensed module throws InvalidOperationException, with the
+    /// module name in the message.
     /// </summary>
-    void Require(string module)
+    public static void Require(this ILicenseAccess access, string module)
     {
-        if (!Allows(module)) throw new InvalidOperationException(
+        if (!access.Allows(module)) throw new InvalidOperationException(
             "Modul nicht freigeschaltet: " + module + ". Unter Lizenz & Module die Lizenz abrufen.");
     }
 }

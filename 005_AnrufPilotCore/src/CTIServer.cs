@@ -54,7 +54,7 @@ public sealed class CtiLineRule
 	/// </summary>
 	public bool Allows(string clientName)
 	{
-		var names = AllowedClients.Split([',', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+		var names = AllowedClients.Split([',', ';']).Select(x => x.Trim()).Where(x => x.Length > 0).ToArray();
 		return names.Length == 0 || names.Any(x => x == "*" || x.Equals(clientName, StringComparison.OrdinalIgnoreCase));
 	}
 }

@@ -40,4 +40,12 @@ public sealed class CallDiagnostics
         Interlocked.Read(ref incoming), Interlocked.Read(ref incomingSignal),
         Interlocked.Read(ref outgoing), Interlocked.Read(ref outgoingSignal),
         Interlocked.Read(ref digits), transfer, status);
+    /// <summary>
+    /// Shortens text for status rows and reports: single line, at most max characters with "…".
+    /// </summary>
+    public static string Clip(string text, int max = 160)
+    {
+        text = (text ?? "").Replace("\r", " ").Replace("\n", " ").Trim();
+        return text.Length <= max ? text : text[..(max - 1)] + "…";
+    }
 }

@@ -66,35 +66,35 @@ public sealed class ConnectionDiagnostics
 		void Add(string step, CheckState result, string detail) { var r = new ConnectionCheck(step, result, detail); rows.Add(r); progress?.Report(r); }
 		// A user field that is an IP address or contains '@' means the server was typed into the
 		// user field, so nothing further is attempted.
-		if (IPAddress.TryParse(settings.SipUser, out _) || settings.SipUser.Contains('@', StringComparison.Ordinal))
+		if (IPAddress.TryParse(settings.User, out _) || settings.User.Contains('@', StringComparison.Ordinal))
 		{
-			Add("SIP-Benutzer", CheckState.Fail, "Nur den SIP-Benutzer/Nummernblock eintragen; IP und Server gehören in die Serveradresse.");
+			Add("SIP-Benutzer", CheckState.Fehler, "Nur den SIP-Benutzer/Nummernblock eintragen; IP und Server gehören in die Serveradresse.");
 			return rows;
 		}
 		IPAddress? remote = null;
 		SipServerAddress server;
 		try
 		{
-			server = SipServerAddress.Parse(settings.SipServer);
+			server = SipServerAddress.Parse(settings.Server);
 			if (IPAddress.TryParse(server.Host, out var literal)) remote = literal;
 			else
 			{
-				Add("Adresse im Telefonweg", CheckState.Info, "Der Telefonweg wird während der Diagnose unverändert aufgelöst.");
-				var addresses = await Dns.GetHostAddressesAsync(server.Host, ct);
+				Add("Adresse im Telefonweg", CheckState.Hinweis, "Der Telefonweg wird während der Diagnose unverändert aufgelöst.");
+				var addresses = await Dns.GetHostAddressesAsync(server.Host).WaitAsync(ct);
 				// Prefers an IPv4 result; if only IPv6 comes back, the check below fails because
 				// the socket is IPv4-only.
 				remote = addresses.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork) ?? addresses.FirstOrDefault();
 			}
 			if (remote is null || remote.AddressFamily != AddressFamily.InterNetwork)
 				throw new InvalidOperationException("Für den Telefonweg wird eine IPv4-Adresse benötigt.");
-			Add("Telefonweg", CheckState.Pass, $"{server.Authority} → {remote} (nur SIP/UDP)");
+			Add("Telefonweg", CheckState.OK, $"{server.Authority} → {remote} (nur SIP/UDP)");
 		}
-		catch (Exception ex) { Add("Telefonweg", CheckState.Fail, CallDiagnostics.Clip(ex.Message)); return rows; }
+		catch (Exception ex) { Add("Telefonweg", CheckState.Fehler, CallDiagnostics.Clip(ex.Message)); return rows; }
 		// Skips the network query only when the same settings registered with 200 within the last
 		// five minutes.
 		var sameRegistrar = sameAsRunning && state.Registered && state.CheckedAt is not null &&
 			DateTimeOffset.UtcNow - state.CheckedAt <= TimeSpan.FromMinutes(5) && state.ResponseCode is 200;
-		Add("IP-Netzwerk", CheckState.Pass, Dns.GetHostName());
+		Add("IP-Netzwerk", CheckState.OK, Dns.GetHostName());
 		int udpPort;
 		using (var udp = new UdpClient(AddressFamily.InterNetwork))
 		{
@@ -102,25 +102,25 @@ public sealed class ConnectionDiagnostics
 			// names the port that replies will reach.
 			udpPort = ((IPEndPoint)udp.Client.LocalEndPoint!).Port;
 			var local = NetServices.GetSipCallLocalEndpoint(settings, udpPort);
-			Add("Sendefähigkeit", CheckState.Pass, $"SIP-Schnittstelle {local}; UDP {udpPort}");
+			Add("Sendefähigkeit", CheckState.OK, $"SIP-Schnittstelle {local}; UDP {udpPort}");
 			try
 			{
 				if (sameRegistrar)
 				{
-					Add("SIP-Abfrage OPTIONS", CheckState.Pass, $"Gilt noch: letzte Anmeldung „{CallDiagnostics.Clip(settings.SipUser, 40)}“ bei „{CallDiagnostics.Clip(settings.SipServer, 40)}“ vor kurzem akzeptiert; HTTP {state.ResponseCode}.");
+					Add("SIP-Abfrage OPTIONS", CheckState.OK, $"Gilt noch: letzte Anmeldung „{CallDiagnostics.Clip(settings.User, 40)}“ bei „{CallDiagnostics.Clip(settings.Server, 40)}“ vor kurzem akzeptiert; HTTP {state.ResponseCode}.");
 				}
 				else
 				{
 					// CreateRequest allows only OPTIONS or REGISTER, so this diagnostic cannot
 					// place a call.
-					var req = CreateRequest(SIPMethodsEnum.OPTIONS, server, settings.SipUser, local);
+					var req = CreateRequest(SIPMethodsEnum.OPTIONS, server, settings.User, local);
 					var response = await ExchangeAsync(udp, req, ct)
 						?? throw new TimeoutException("Der SIP-Dienst hat in drei UDP-Versuchen nicht geantwortet.");
 					var code = (int)response.Status;
-					Add("SIP-Abfrage OPTIONS", CheckState.Pass, $"HTTP-Code {code}: {ResponseHint(code)}");
+					Add("SIP-Abfrage OPTIONS", CheckState.OK, $"HTTP-Code {code}: {ResponseHint(code)}");
 				}
 			}
-			catch (Exception ex) { Add("SIP-Abfrage OPTIONS", CheckState.Fail, $"{CallDiagnostics.Clip(ex.Message)} SIP-Signalisierung UDP 5060 prüfen."); }
+			catch (Exception ex) { Add("SIP-Abfrage OPTIONS", CheckState.Fehler, $"{CallDiagnostics.Clip(ex.Message)} SIP-Signalisierung UDP 5060 prüfen."); }
 		}
 		return rows;
 	}

@@ -65,11 +65,13 @@ public sealed class MailService
         {
             // The parsed address must equal the trimmed input, so display names, lists and
             // embedded control characters are rejected.
-            if (raw.Any(char.IsControl) || !MailAddress.TryCreate(raw, out var parsed) || parsed.Address != raw.Trim())
+            if (raw.Any(char.IsControl) || !TryAddress(raw, out var parsed) || parsed.Address != raw.Trim())
                 throw new InvalidOperationException("Eine einzelne gültige Absender- und Empfängeradresse eintragen.");
         }
         if (s.User.Length > 0 && String.IsNullOrEmpty(s.Password)) throw new InvalidOperationException("SMTP-Passwort bzw. App-Passwort fehlt.");
     }
+    // MailAddress.TryCreate of newer frameworks.
+    private static bool TryAddress(string raw, out MailAddress parsed) { try { parsed = new MailAddress(raw); return true; } catch (Exception ex) when (ex is FormatException or ArgumentException) { parsed = null!; return false; } }
     public async Task SendAsync(MailSettings settings, string subject, string body, byte[]? wave, CancellationToken ct)
     {
         // Works on a copy so validation and sending use the same values even if the caller edits
@@ -90,7 +92,7 @@ public sealed class MailService
         timeout.CancelAfter(TimeSpan.FromSeconds(45));
         // Any failure, including the 45 second timeout, is marked unclear and never retried,
         // because the server may already have accepted the message.
-        try { await smtp.SendMailAsync(msg, timeout.Token); repo.UpdateData(d => { var x = d.MailLog.Find(q => q.Id == row.Id)!; x.State = "Server hat angenommen"; x.Detail = "SMTP-Annahme bestätigt. Zustellung im Empfängerpostfach nicht nachgewiesen."; }); }
+        try { using (timeout.Token.Register(smtp.SendAsyncCancel)) await smtp.SendMailAsync(msg); repo.UpdateData(d => { var x = d.MailLog.Find(q => q.Id == row.Id)!; x.State = "Server hat angenommen"; x.Detail = "SMTP-Annahme bestätigt. Zustellung im Empfängerpostfach nicht nachgewiesen."; }); }
         catch { repo.UpdateData(d => { var x = d.MailLog.Find(q => q.Id == row.Id)!; x.State = "Unklar"; x.Detail = "Versand nicht bestätigt. SMTP-Zugang und Empfängerpostfach prüfen. Kein automatischer Wiederholungsversuch."; }); throw new InvalidOperationException("E-Mail-Versand nicht bestätigt. SMTP-Zugang, STARTTLS, App-Passwort und Empfänger prüfen. Vor erneutem Versand im Postfach nachsehen, um Doppelversand zu vermeiden."); }
     }
     /// <summary>
@@ -111,7 +113,7 @@ public sealed class MailService
         await CommandAsync(plain, "STARTTLS", ct);
         if (!(await ReadAsync(plain, ct)).StartsWith("220")) throw new InvalidOperationException("STARTTLS abgelehnt.");
         using var tls = new SslStream(plain, false);
-        await tls.AuthenticateAsClientAsync(new SslClientAuthenticationOptions { TargetHost = s.Host }, ct);
+        await tls.AuthenticateAsClientAsync(s.Host).WaitAsync(ct);
         // EHLO must be repeated after the handshake because the server's capabilities reset once
         // TLS starts.
         await CommandAsync(tls, "EHLO anrufpilot.local", ct);

@@ -179,7 +179,7 @@ public sealed class SipHost(
         List<string> problems = Rules.Validate(s);
         if (problems.Count > 0) throw new InvalidOperationException(string.Join("\n", problems));
         if (string.IsNullOrWhiteSpace(s.Sip.Server)) throw new InvalidOperationException("Router-IP oder SIP-Server fehlt. Unter Einrichtung den Zugang eintragen und Verbindung prüfen.");
-        var addresses = await Dns.GetHostAddressesAsync(ServerHost(s.Sip.Server), ct);
+        var addresses = await Dns.GetHostAddressesAsync(ServerHost(s.Sip.Server)).WaitAsync(ct);
         allowed = [.. addresses];
         if (!IPAddress.TryParse(s.Sip.BindAddress, out IPAddress? local)) throw new InvalidOperationException("Lokale IP ist ungültig.");
         // These values are reset so that a restart after Dispose begins without the previous

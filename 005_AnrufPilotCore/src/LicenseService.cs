@@ -158,11 +158,13 @@ public sealed class LicenseService : ILicenseAccess
                 throw new CryptographicException();
             var message = Decode(parts[1]);
             using var ecdsa = ECDsa.Create();
-            ecdsa.ImportFromPem(publicKey);
+            // net48 has no ImportFromPem: the P-256 key's point is the last 64 bytes of its DER form.
+            var der = Convert.FromBase64String(string.Concat(publicKey.Split('\n').Where(l => !l.StartsWith("-----"))));
+            ecdsa.ImportParameters(new ECParameters { Curve = ECCurve.NamedCurves.nistP256, Q = new ECPoint { X = der.Skip(der.Length - 64).Take(32).ToArray(), Y = der.Skip(der.Length - 32).ToArray() } });
             // The signature is the raw 64-byte r||s form (IEEE P1363), not DER, and it covers the
             // decoded payload bytes rather than the base64 text.
             if (!ecdsa.VerifyData(message, Decode(parts[2]),
-                HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation))
+                HashAlgorithmName.SHA256))
                 throw new CryptographicException();
             var raw = JsonSerializer.Deserialize<LicensePayload>(message)
                       ?? throw new CryptographicException();

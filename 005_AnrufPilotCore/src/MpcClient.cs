@@ -94,9 +94,12 @@ public sealed class MpcClient : IDispatch {
             var receipt = Receipt(body);
             // The stored copy is preferred so that changes made while the request was in flight
             // are kept; if the order is not stored, a copy of the passed order is used.
-            var live = ri.Orders().FirstOrDefault(x => x.Id == order.Id) ?? order with{};
-            return live with { DispatchStatus="An Zentrale gesendet"+(receipt==null?"":$" · Auftrag {receipt}")+(c.AutomaticBooking?" · automatische Zuweisung":""),
-                ExternalTaskId=receipt ?? live.ExternalTaskId, DispatchedAt=DateTime.UtcNow };
+            var live = ri.GetOrders().FirstOrDefault(x => x.Id == order.Id) ?? Json.Clone(order);
+            // Only a recognisable receipt counts as acceptance; a 2xx answer without one is left
+            // unclear for a check in the dispatch, never resent automatically.
+            live.Result="An Zentrale gesendet"+(receipt==null?" · keine Auftragsnummer erkannt, im Dispatch prüfen":$" · Auftrag {receipt}")+(c.AutomaticBooking?" · automatische Zuweisung":"");
+            live.RemoteId=receipt ?? live.RemoteId; live.State=receipt==null?OrderState.Unklar:OrderState.Angenommen;
+            ri.SaveOrder(live); return live;
         } finally { gate.Release(); }
     }
 

@@ -142,7 +142,7 @@ public static class PhoneDiscovery
     private static string Host(string raw)
     {
         if (string.IsNullOrWhiteSpace(raw)) return "";
-        var value = raw.Trim().Replace("sip:", "", StringComparison.OrdinalIgnoreCase).Replace("sips:", "", StringComparison.OrdinalIgnoreCase);
+        var value = System.Text.RegularExpressions.Regex.Replace(raw.Trim(), "sips?:", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
         var i = value.IndexOf(';'); if (i >= 0) value = value[..i];
         return Uri.TryCreate("http://" + value, UriKind.Absolute, out var uri) ? uri.Host : value;
     }
@@ -152,7 +152,7 @@ public static class PhoneDiscovery
         // Only IPv4 is used. An IPv6 literal falls through to DNS and yields null unless an IPv4
         // record exists.
         if (IPAddress.TryParse(host, out var address) && address.AddressFamily == AddressFamily.InterNetwork) return address.ToString();
-        try { return (await Dns.GetHostAddressesAsync(host, ct)).FirstOrDefault(x => x.AddressFamily == AddressFamily.InterNetwork)?.ToString(); }
+        try { return (await Dns.GetHostAddressesAsync(host).WaitAsync(ct)).FirstOrDefault(x => x.AddressFamily == AddressFamily.InterNetwork)?.ToString(); }
         catch { return null; }
     }
 

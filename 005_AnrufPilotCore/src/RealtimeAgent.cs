@@ -71,7 +71,7 @@ public sealed class RealtimeAgent(Settings settings, Repository repo, IDispatch 
     private async Task InputAsync(CancellationToken ct)
     {
         var buffer = new List<byte>(1024);
-        await foreach (var chunk in input.Reader.ReadAllAsync(ct))
+        while (await input.Reader.WaitToReadAsync(ct)) while (input.Reader.TryRead(out var chunk))
         {
             // Audio that arrives while muted is discarded along with any partial batch, so half a
             // batch is never joined to later speech.
@@ -92,7 +92,7 @@ public sealed class RealtimeAgent(Settings settings, Repository repo, IDispatch 
             if (repo.SpendToday(settings.TimeZone) >= settings.Ai.DailyBudgetUsd) throw new InvalidOperationException("KI-Tagesbudget erreicht.");
         }
     }
-    private async Task SendAsync(object data, CancellationToken ct) { var bytes = JsonSerializer.SerializeToUtf8Bytes(data); await sendGate.WaitAsync(ct); try { await socket.SendAsync(bytes, WebSocketMessageType.Text, true, ct); } finally { sendGate.Release(); } }
+    private async Task SendAsync(object data, CancellationToken ct) { var bytes = JsonSerializer.SerializeToUtf8Bytes(data); await sendGate.WaitAsync(ct); try { await socket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, ct); } finally { sendGate.Release(); } }
     private async Task ReadAsync(CancellationToken ct)
     {
         var buffer = new byte[32768];
@@ -101,7 +101,7 @@ public sealed class RealtimeAgent(Settings settings, Repository repo, IDispatch 
             using var ms = new MemoryStream();
             while (true)
             {
-                var result = await socket.ReceiveAsync(buffer, ct);
+                var result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), ct);
                 if (result.MessageType == WebSocketMessageType.Close) throw new IOException("KI-Verbindung beendet.");
                 ms.Write(buffer, 0, result.Count);
                 // Messages are limited to 4 MiB, so a stream that never ends a message cannot grow
@@ -247,7 +247,7 @@ public sealed class RealtimeAgent(Settings settings, Repository repo, IDispatch 
         // Once an order is ready, sent or accepted, a repeated tool call only reports its state,
         // so one call can never submit two rides. A draft in any other state is overwritten below
         // under the same Id.
-        if (draft?.State is OrderState.Bereit or OrderState.Gesendet or OrderState.Angenommen)
+        if (draft?.State is OrderState.Bereit or OrderState.Senden or OrderState.Angenommen)
             return new { accepted = draft.State == OrderState.Angenommen, state = draft.State.ToString(), message = "Für dieses Gespräch existiert bereits eine Übertragung. Keine zweite Fahrt anlegen." };
         // Reusing the draft's Id makes a corrected retry overwrite the earlier saved order instead
         // of creating a second one.

@@ -45,7 +45,7 @@ public static class Rules
         // Days is a comma list of German two-letter names indexed by DayOfWeek (Sunday = 0). The
         // match ignores case here, but Validate compares case-sensitively, so "mo" matches yet is
         // reported.
-        return r.Days.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)
+        return r.Days.Split(',').Select(x => x.Trim()).Where(x => x.Length > 0)
             .Contains(Days[(int)day.DayOfWeek], StringComparer.OrdinalIgnoreCase);
     }
 
@@ -126,7 +126,7 @@ public static class Rules
             if (!ids.Contains(r.Node)) errors.Add($"{r.Name}: Zeitplan-Ziel fehlt.");
             if (!TimeOnly.TryParseExact(r.Start, "HH:mm", out _) || !TimeOnly.TryParseExact(r.End, "HH:mm", out _))
                 errors.Add($"{r.Name}: Uhrzeit als HH:mm eingeben.");
-            if (r.Days.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)
+            if (r.Days.Split(',').Select(x => x.Trim()).Where(x => x.Length > 0)
                 .Any(d => !Days.Contains(d))) errors.Add($"{r.Name}: Wochentage Mo,Di,Mi,Do,Fr,Sa,So verwenden.");
             if (r.FromDate is { } from && r.ToDate is { } until && from > until) errors.Add($"{r.Name}: Datumsbereich ist vertauscht.");
         }
@@ -231,7 +231,7 @@ public static class Rules
         {
             if (!TimeOnly.TryParseExact(s.CtiMaintenance.ScheduledRestartTime, "HH:mm", out _))
                 errors.Add("CTI-Wartung: Neustartzeit muss HH:mm sein.");
-            if (s.CtiMaintenance.ScheduledRestartDays.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)
+            if (s.CtiMaintenance.ScheduledRestartDays.Split(',').Select(x => x.Trim()).Where(x => x.Length > 0)
                 .Any(d => !Days.Contains(d)))
                 errors.Add("CTI-Wartung: Wochentage Mo,Di,Mi,Do,Fr,Sa,So verwenden.");
             if (s.CtiMaintenance.ScheduledRestartMode is not ("CTI/TAPI" or "Gesamtprogramm"))
@@ -272,7 +272,7 @@ public static class Rules
                 if (!TimeOnly.TryParseExact(rule.Start, "HH:mm", out _) ||
                     !TimeOnly.TryParseExact(rule.End, "HH:mm", out _))
                     errors.Add($"CTI-Zentrale · {line.Name} · {rule.Name}: Start/Ende müssen HH:mm sein.");
-                if (rule.Days.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)
+                if (rule.Days.Split(',').Select(x => x.Trim()).Where(x => x.Length > 0)
                     .Any(d => !Days.Contains(d)))
                     errors.Add($"CTI-Zentrale · {line.Name} · {rule.Name}: Wochentage Mo,Di,Mi,Do,Fr,Sa,So verwenden.");
                 var action = CtiIncomingRouting.Normalize(rule.Mode);

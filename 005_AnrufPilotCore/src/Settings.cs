@@ -23,7 +23,7 @@ public sealed class Settings
     public int Schema { get; set; } = 20;
 
     public string Company { get; set; } = "";
-    public string BusinessMode { get; set; } = "taxi";
+    public string BusinessMode { get; set; } = "Taxi";
     public LicenseSettings License { get; set; } = new();
     public LegalSettings Legal { get; set; } = new();
     public LocalSettings Local { get; set; } = new();
@@ -70,15 +70,15 @@ public sealed class Settings
     public AssistantAutomationSettings Assistant { get; set; } = new();
     public MpcSettings Mpc { get; set; } = new();
 
-    public List<Announcement> Announcements { get; set; } = [];
+    public List<Announcement> Announcements { get; set; } = SettingsDefaults.Announcements();
 
-    public List<FlowNode> Nodes { get; set; } = [];
+    public List<FlowNode> Nodes { get; set; } = SettingsDefaults.Nodes();
 
     public List<ScheduleRule> Schedules { get; set; } = [];
 
     public List<KnowledgeEntry> Knowledge { get; set; } = [];
 
-    public List<NavigationItem> Navigation { get; set; } = [];
+    public List<NavigationItem> Navigation { get; set; } = SettingsDefaults.Navigation();
 }
 
 public sealed class PhoneConnectionSettings
@@ -178,6 +178,11 @@ public sealed class MpcSettings
     public bool AutomaticBooking { get; set; }
     public string BaseUrl { get; set; } = "https://api.mpc-software.de/taris/passenger";
     public string TokenUrl { get; set; } = "https://api.mpc-software.de/taris/passenger/token";
+    /// <summary>
+    /// Derived from BaseUrl like TokenUrl's default; ImportProfile strips this "/jobs" from a
+    /// profile URL.
+    /// </summary>
+    public string OrderUrl => BaseUrl.TrimEnd('/') + "/jobs";
     public string ClientId { get; set; } = "";
     public string ClientSecret { get; set; } = "";
     public string ApiKey { get; set; } = "";

@@ -101,7 +101,7 @@ public sealed class SipCall : ICall, ICallAudio, IDisposable
                 var audio = p.Header.PayloadType == 8
                     ? G711.Convert(p.Payload, true) : p.Payload;
                 Diagnostics.Incoming(audio);
-                lock (recordGate) recorder?.Add(audio, inbound: true);
+                lock (recordGate) recorder?.Add(audio, fromCaller: true);
                 InputPcmu?.Invoke(audio);
                 var typed = inbandDtmf.Process(audio);
                 if (typed is not null) EmitDigit(typed.Value);
@@ -199,7 +199,7 @@ public sealed class SipCall : ICall, ICallAudio, IDisposable
                     // 160 is the RTP timestamp step, 160 samples at 8 kHz per 20 ms frame.
                     Media.SendAudio(160u, send);
                     Diagnostics.Outgoing(pcmu);
-                    lock (recordGate) recorder?.Add(pcmu, inbound: false);
+                    lock (recordGate) recorder?.Add(pcmu, fromCaller: false);
                 }
             }
             catch (OperationCanceledException) { }
