@@ -233,20 +233,18 @@ internal sealed class ClientForm : Form
         var type = Str(message, "type");
         if (type == "call")
         {
+            // CtiConnection has already acked the call with the hub's own values.
             var evt = message.GetProperty("call").Deserialize<CtiCallEvent>(Wire)!;
-            // The hub drops desks that leave a call unacknowledged; the ack echoes the hub's own
-            // CallId, LineKey and State, not the stabilized ones.
-            try { c.Send(new { type = "event_ack", callId = evt.CallId, lineKey = evt.LineKey, state = evt.State }); } catch { }
             // SIP calls end in states the CTI side does not count as terminal.
             if (evt.State is "Nicht erreicht" or "Übergeben") evt = evt with { State = "Beendet" };
             var other = Str(message, "notificationLine1");
             if (other.Length > 0) stabilizer?.ForceTerminate(evt); else stabilizer?.Handle(evt);
             Ui(() => ShowCall(evt, other));
         }
-        else Ui(() => { if (connection == c) Handle(type, message); });
+        else Ui(() => { if (connection == c) HandleMessage(type, message); });
     }
 
-    private void Handle(string type, JsonElement m)
+    private void HandleMessage(string type, JsonElement m)
     {
         switch (type)
         {
@@ -354,20 +352,26 @@ internal sealed class ClientForm : Form
 
     private void LocalCommand(LocalTapiCommand command)
     {
-        // Windows-TAPI asks for DIAL, ANSWER and DROP; the hub knows dial, take and drop. Answering
-        // at this desk is a takeover to its extension, and the stabilized call id is mapped back to
-        // the hub's.
-        var lineKey = command.LineKey.Length > 0 ? command.LineKey : settings.PreferredOutgoingLineKey;
-        if (lineKey.Length == 0) lineKey = lines.FirstOrDefault(x => x.AllowDial)?.LineKey ?? "";
         try
         {
-            if (command.Command == "DIAL")
-                Send(new { type = "command", command = "dial", lineKey, number = CtiNumberFormat.Apply(command.Value, settings.Connector.OutgoingRemoveLeading, settings.Connector.OutgoingAddPrefix) });
-            else
-                Send(new { type = "command", command = command.Command == "ANSWER" ? "take" : "drop", lineKey, call = stabilizer!.ResolveServerCallId(command.CallId) });
-            Log($"TAPI-Provider: {command.Command} {command.CallId}{command.Value} über {lineKey} an die CTI-Zentrale");
+            Send(HubCommand(command, settings, lines, stabilizer!));
+            Log($"TAPI-Provider: {command.Command} {command.CallId}{command.Value} an die CTI-Zentrale");
         }
         catch (Exception ex) { Log("TAPI-Befehl nicht gesendet: " + ex.Message); }
+    }
+
+    /// <summary>
+    /// Windows-TAPI asks for DIAL, ANSWER and DROP; the hub knows dial, take and drop. Answering at
+    /// this desk is a takeover to its extension, the stabilized call id is mapped back to the hub's,
+    /// and a dial without a line goes out on the standard line or else the first dialable one.
+    /// </summary>
+    internal static object HubCommand(LocalTapiCommand command, ClientSettings settings, IReadOnlyList<CtiLineInfo> lines, ConnectorEventStabilizer stabilizer)
+    {
+        var lineKey = command.LineKey.Length > 0 ? command.LineKey : settings.PreferredOutgoingLineKey;
+        if (lineKey.Length == 0) lineKey = lines.FirstOrDefault(x => x.AllowDial)?.LineKey ?? "";
+        if (command.Command == "DIAL")
+            return new { type = "command", command = "dial", lineKey, number = CtiNumberFormat.Apply(command.Value, settings.Connector.OutgoingRemoveLeading, settings.Connector.OutgoingAddPrefix) };
+        return new { type = "command", command = command.Command == "ANSWER" ? "take" : "drop", lineKey, call = stabilizer.ResolveServerCallId(command.CallId) };
     }
 
     private void PublishLines()

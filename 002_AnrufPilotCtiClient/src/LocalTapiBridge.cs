@@ -106,6 +106,9 @@ internal sealed class CtiConnection : IDisposable
                     var nonce = msg.Value.TryGetProperty("nonce", out var n) ? n.GetString() ?? "" : "";
                     if (nonce.Length > 0) Send(new { type = "transport_ack", nonce });
                 }
+                // The hub drops desks that leave a call unacknowledged, so every call is acked at once
+                // with the hub's own CallId, LineKey and State, before anything rewrites them.
+                else if (type == "call") { Acknowledge(msg.Value.GetProperty("call")); Message?.Invoke(msg.Value); }
                 else Message?.Invoke(msg.Value);
             }
         }
@@ -135,6 +138,12 @@ internal sealed class CtiConnection : IDisposable
             }
         }
         catch (OperationCanceledException) { }
+    }
+
+    private void Acknowledge(JsonElement call)
+    {
+        string Field(string name) => call.TryGetProperty(name, out var v) ? v.GetString() ?? "" : "";
+        try { Send(new { type = "event_ack", callId = Field("callId"), lineKey = Field("lineKey"), state = Field("state") }); } catch { }
     }
 
     public void Send(object value)
