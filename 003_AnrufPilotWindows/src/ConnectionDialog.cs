@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.Text;
 using AnrufPilot.Core;
+using CheckState = AnrufPilot.Core.CheckState;
 
 namespace AnrufPilot.Windows;
 
@@ -145,7 +146,7 @@ internal sealed class ConnectionDialog : Form
             // Column 1 is State. Only its cell is colored by outcome, and the enum name is written
             // as text.
             if (e.ColumnIndex != 1 || e.Value is not CheckState value) return;
-            e.CellStyle!.ForeColor = value == CheckState.Success ? Color.FromArgb(20, 135, 85) : value == CheckState.Failure ? Color.FromArgb(205, 70, 55) : value == CheckState.Warning ? Color.FromArgb(174, 121, 22) : muted;
+            e.CellStyle!.ForeColor = value == CheckState.OK ? Color.FromArgb(20, 135, 85) : value == CheckState.Fehler ? Color.FromArgb(205, 70, 55) : value == CheckState.Hinweis ? Color.FromArgb(174, 121, 22) : muted;
             e.Value = value.ToString();
             e.FormattingApplied = true;
         };
@@ -198,7 +199,7 @@ internal sealed class ConnectionDialog : Form
             // State and the same-settings flag are read once at the start, so the whole check
             // works from one snapshot.
             var done = await new ConnectionDiagnostics().RunAsync(settings, state(), sameSettings(), progress, checking.Token);
-            if (!IsDisposed) headline.Text = done.Any(r => r.State == CheckState.Failure) ? "Einstellungen oder Zugang prüfen – siehe Ergebnis." : "Verbindungsprüfung beendet. Offene Punkte am Testanruf prüfen.";
+            if (!IsDisposed) headline.Text = done.Any(r => r.State == CheckState.Fehler) ? "Einstellungen oder Zugang prüfen – siehe Ergebnis." : "Verbindungsprüfung beendet. Offene Punkte am Testanruf prüfen.";
         }
         catch (OperationCanceledException) { if (!IsDisposed) headline.Text = "Prüfung abgebrochen. Bisherige Ergebnisse bleiben sichtbar."; }
         catch { if (!IsDisposed) headline.Text = "Prüfung konnte nicht abgeschlossen werden. Netzwerk und SIP-Einstellungen prüfen."; }
@@ -370,16 +371,16 @@ internal sealed class ConnectionDialog : Form
         var current = selected;
         return
         [
-            new("Anrufannahme", current?.Accepted == true ? CheckState.Success : CheckState.Pending,
+            new("Anrufannahme", current?.Accepted == true ? CheckState.OK : CheckState.Offen,
                 current is null ? "Warte auf Testanruf" : current.Accepted ? (current.Ended ? "Anruf wurde angenommen und ist beendet." : "Anruf wurde angenommen.") : "Anruf signalisiert, aber noch nicht angenommen."),
-            new("Sprachformat", current?.Accepted == true ? CheckState.Success : CheckState.Pending, current?.Codec ?? "Noch nicht ausgehandelt"),
-            new("Telefon → App", current?.IncomingPackets > 0 ? CheckState.Success : CheckState.Pending,
+            new("Sprachformat", current?.Accepted == true ? CheckState.OK : CheckState.Offen, current?.Codec ?? "Noch nicht ausgehandelt"),
+            new("Telefon → App", current?.IncomingPackets > 0 ? CheckState.OK : CheckState.Offen,
                 current is null ? "Noch keine Messwerte" : $"{current.IncomingPackets} Audiopakete empfangen; {current.IncomingSignalPackets} mit messbarem Signal. Bei 0 sprechen; bleibt es 0, RTP/Firewall prüfen."),
-            new("App → Telefon", current?.OutgoingPackets > 0 ? CheckState.Success : CheckState.Pending,
+            new("App → Telefon", current?.OutgoingPackets > 0 ? CheckState.OK : CheckState.Offen,
                 current is null ? "Noch keine Messwerte" : $"{current.OutgoingPackets} Audiopakete abgesendet; {current.OutgoingSignalPackets} mit messbarem Signal. Das beweist noch keine Hörbarkeit am Telefon."),
-            new("Tastentöne", current?.Digits > 0 ? CheckState.Success : CheckState.Pending,
+            new("Tastentöne", current?.Digits > 0 ? CheckState.OK : CheckState.Offen,
                 current is null ? "Während des Menüs eine Taste drücken." : $"{current.Digits} RTP-Tastentöne erkannt. Bei 0 RFC2833/4733 in der Anlage prüfen; die Taste kann den normalen Ablauf auslösen."),
-            new("Weiterleitung", current?.Transfer.Contains("fehlgeschlagen") == true || current?.Transfer.Contains("gescheitert") == true ? CheckState.Failure : CheckState.Pending,
+            new("Weiterleitung", current?.Transfer.Contains("fehlgeschlagen") == true || current?.Transfer.Contains("gescheitert") == true ? CheckState.Fehler : CheckState.Offen,
                 current?.Transfer ?? "Noch nicht ausgeführt. Ziel und Weiterleitungsart im Ablauf festlegen.")
         ];
     }

@@ -12,7 +12,7 @@ internal sealed partial class MainForm : Form
         Title("KI & Wissen", "Natürliche Gespräche mit kurzen Antworten. Neue Informationen werden vorgeschlagen und erst nach Ihrer Freigabe verwendet; das Grundmodell wird nicht selbstständig umtrainiert.");
         var ai = Group("Sprachassistent · einfache Steuerung");
         ai.Controls.Add(Choice("Sprache", LanguageLabel(edit.Ai.Language), SimpleLanguages, v => edit.Ai.Language = LanguageCode(v)));
-        ai.Controls.Add(Choice("Intelligenz", AiPreset(), ["Kostenlos lokal · beste Qualität", "Kostenlos lokal · ausgewogen", "Kostenlos lokal · schnell", "Kostenlos lokal · leicht", "Cloud · Realtime"], ApplyAiPreset));
+        ai.Controls.Add(Choice("Intelligenz", AiPreset(), ["Kostenlos lokal · maximale Qualität", "Kostenlos lokal · empfohlen", "Kostenlos lokal · schnell", "Kostenlos lokal · leicht", "Cloud · Realtime"], ApplyAiPreset));
         ai.Controls.Add(Field("So soll sich mein AnrufPilot verhalten", edit.Ai.Instructions, v => edit.Ai.Instructions = v, multi: true));
         ai.Controls.Add(Check("Aus Gesprächen Verbesserungsvorschläge sammeln", edit.Ai.EnableLearningSuggestions, v => edit.Ai.EnableLearningSuggestions = v));
         ai.Controls.Add(Actions(Button("Stimme auswählen / Hörprobe", () => Navigate("Stimmen & Lokal"), true), Button("Fragen & Befehle", () => Navigate("Fragen & Befehle"))));
@@ -65,13 +65,13 @@ internal sealed partial class MainForm : Form
             {
                 // Only orders in the unclear state can be resolved this way. All other rows are
                 // ignored.
-                if (ordersGrid.CurrentRow?.DataBoundItem is not Order order || order.State != OrderState.UnknownPendingManualCheck) return;
+                if (ordersGrid.CurrentRow?.DataBoundItem is not Order order || order.State != OrderState.Unklar) return;
                 var choice = MessageBox.Show(this, "Prüfen Sie zuerst im Dispatch die Referenz:\n" + order.Id + "\n\nIst dieser Auftrag dort vorhanden?\nJa = als angenommen markieren.\nNein = nach Ihrer Prüfung wieder freigeben.\nAbbrechen = unverändert lassen.", "Abgleich mit Dispatch", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
                 if (choice == DialogResult.Cancel) return;
-                // Answering "No" returns the order to Preview, which allows it to be sent again.
+                // Answering "No" returns the order to Entwurf, which allows it to be sent again.
                 // The dialog tells the operator to check the dispatch system first for that
                 // reason.
-                order.State = choice == DialogResult.Yes ? OrderState.Accepted : OrderState.Preview;
+                order.State = choice == DialogResult.Yes ? OrderState.Angenommen : OrderState.Entwurf;
                 order.Result = choice == DialogResult.Yes ? "Vom Betreiber im Dispatch bestätigt." : "Vom Betreiber als nicht vorhanden geprüft; erneutes Senden freigegeben.";
                 // The order is saved right away, because this change is made outside the settings
                 // being edited.
@@ -84,7 +84,7 @@ internal sealed partial class MainForm : Form
     {
         // Orders that were sent, accepted or are still unclear must not be edited here, because
         // saving could lead to a second transfer to dispatch.
-        if (original?.State is OrderState.Submitted or OrderState.Accepted or OrderState.UnknownPendingManualCheck)
+        if (original?.State is OrderState.Senden or OrderState.Angenommen or OrderState.Unklar)
             throw new InvalidOperationException("Gesendete oder ungeklärte Aufträge können nicht als neue Übertragung bearbeitet werden. Änderungen bitte im Dispatch durchführen.");
         // Existing orders are edited on a clone, so cancelling the dialog leaves the order shown
         // in the grid unchanged. New orders get a pickup time of the current local time plus the
@@ -111,7 +111,7 @@ private bool InTelephonySchedule(DateTime local)
     var days = new[] { "So", "Mo", "Di", "Mi", "Do", "Fr", "Sa" }[(int)local.DayOfWeek];
     // Entries are trimmed and empty ones dropped, so "Mo, Di,,Fr" matches Mo, Di and Fr. If the
     // day list is empty or has no match, the time is outside the schedule.
-    if (!edit.TelephonyScheduleDays.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Contains(days, StringComparer.OrdinalIgnoreCase)) return false;
+    if (!edit.TelephonyScheduleDays.Split(',').Select(x => x.Trim()).Where(x => x.Length > 0).Contains(days, StringComparer.OrdinalIgnoreCase)) return false;
     // An unparsable start or end counts as outside the schedule. In schedule mode this means
     // telephony is stopped rather than left running.
     if (!TimeOnly.TryParseExact(edit.TelephonyScheduleStart, "HH:mm", out var start) || !TimeOnly.TryParseExact(edit.TelephonyScheduleEnd, "HH:mm", out var end)) return false;
@@ -197,7 +197,7 @@ app.Controls.Add(new Label { AutoSize = true, MaximumSize = new Size(850, 0), Fo
     {
         using var run = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run");
         // The path is quoted so the Run entry still works when the install path contains spaces.
-        if (enabled) run.SetValue("FL AnrufPilot", "\"" + Environment.ProcessPath + "\"");
+        if (enabled) run.SetValue("FL AnrufPilot", "\"" + Application.ExecutablePath + "\"");
         else run.DeleteValue("FL AnrufPilot", false);
         status.Text = enabled ? "Windows-Autostart aktiviert" : "Windows-Autostart entfernt";
     }

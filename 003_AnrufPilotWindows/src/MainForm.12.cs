@@ -98,7 +98,7 @@ sealed partial class MainForm : Form
         // The rebuild is posted with BeginInvoke so it runs after the choice control's change
         // handler returns, not while that control is being removed and disposed.
         editor.Controls.Add(Choice("Aktion", n.Action.ToString(), Enum.GetNames<NodeAction>(), v => { n.Action = Enum.Parse<NodeAction>(v); BeginInvoke(new Action(() => RefreshNodeEditor(grid, editor))); }));
-        if (n.Action is NodeAction.Announce or NodeAction.Menu)
+        if (n.Action is NodeAction.Ansage or NodeAction.Menü)
         {
             string[] names = edit.Announcements.Select(AnnouncementName).ToArray();
             // Announcements are picked by display name and resolved back to the first one with
@@ -107,11 +107,11 @@ sealed partial class MainForm : Form
         }
         // Spaces are stripped from the target number as it is typed, so "030 123" is stored as
         // "030123".
-        if (n.Action == NodeAction.Forward) editor.Controls.Add(Field("Zielnummer", n.Phone, v => n.Phone = v.Replace(" ", ""), false, false));
-        if (n.Action is NodeAction.Wait or NodeAction.Menu) editor.Controls.Add(Number("Sekunden", n.Seconds, 1, 120, v => n.Seconds = (int)v, 0));
-        if (n.Action is NodeAction.Announce or NodeAction.Wait) editor.Controls.Add(Target("Danach", n.Next, v => n.Next = v));
-        if (n.Action is NodeAction.Menu or NodeAction.Forward or NodeAction.Assistant) editor.Controls.Add(Target("Bei Fehler / keiner Eingabe", n.Failure, v => n.Failure = v));
-        if (n.Action == NodeAction.Menu)
+        if (n.Action == NodeAction.Weiterleiten) editor.Controls.Add(Field("Zielnummer", n.Phone, v => n.Phone = v.Replace(" ", ""), false, false));
+        if (n.Action is NodeAction.Warten or NodeAction.Menü) editor.Controls.Add(Number("Sekunden", n.Seconds, 1, 120, v => n.Seconds = (int)v, 0));
+        if (n.Action is NodeAction.Ansage or NodeAction.Warten) editor.Controls.Add(Target("Danach", n.Next, v => n.Next = v));
+        if (n.Action is NodeAction.Menü or NodeAction.Weiterleiten or NodeAction.KI) editor.Controls.Add(Target("Bei Fehler / keiner Eingabe", n.Failure, v => n.Failure = v));
+        if (n.Action == NodeAction.Menü)
             foreach (char key in "0123456789*#")
             {
                 // Maps a key to its FlowNode property by name: '*' and '#' use DigitStar and

@@ -316,7 +316,7 @@ internal sealed partial class MainForm : Form
         public BindingList<CtiTimeActionRule> rows;
     }
 
-    private async Task RestartIntegratedTapiAsync(string reason)
+    private async Task RestartCtiTapiAsync(string reason)
     {
         if (this.integratedCtiServer == null)
         {

@@ -83,7 +83,7 @@ sealed partial class MainForm : Form
         catch { Icon = SystemIcons.Application; }
         Colors();
         BuildShell();
-        DpiChanged += (_, _) => { Fit(); FitNavigation(); };
+        WhenDpiChanges(() => { Fit(); FitNavigation(); });
         phones.Status += s => Ui(() => status.Text = s);
         phones.Changed += () => Ui(() =>
         {
@@ -93,7 +93,7 @@ sealed partial class MainForm : Form
             // (0x1) keeps the machine from sleeping while telephony is ready; ES_CONTINUOUS alone
             // clears that request again. Both flags persist until the next call, so every Changed
             // event must restate the state.
-            SetThreadExecutionState(phones.Ready ? 0x80000001u : 0x80000000u);
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT) SetThreadExecutionState(phones.Ready ? 0x80000001u : 0x80000000u);
             liveRefreshPending = true;
         });
         phones.CallObserved += PublishSipCti;

@@ -173,12 +173,12 @@ sealed partial class MainForm : Form
         group.SizeChanged += (_, _) => { int available = Math.Max(200, group.ClientSize.Width - group.Padding.Horizontal); foreach (Control c in group.Controls) { int max = Math.Max(100, available - c.Margin.Horizontal); if (c.AutoSize) { c.MinimumSize = new(max, 0); c.MaximumSize = new(max, 0); } c.Width = max; } };
         Add(group); return group;
     }
-    private Control Field(string label, string value, Action<string> update, bool secret = false, bool multiline = false)
+    private Control Field(string label, string value, Action<string> update, bool secret = false, bool multi = false)
     {
         var row = new TableLayoutPanel { ColumnCount = 2, AutoSize = true, Margin = new(0, 4, 0, 6) };
         row.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 220)); row.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         row.Controls.Add(new Label { Text = label, AutoSize = true, Padding = new(0, 6, 12, 0), Dock = DockStyle.Fill }, 0, 0);
-        var box = new TextBox { Text = value, Dock = DockStyle.Fill, UseSystemPasswordChar = secret, Multiline = multiline, Height = multiline ? 100 : 31, ScrollBars = multiline ? ScrollBars.Vertical : ScrollBars.None, BorderStyle = BorderStyle.FixedSingle, BackColor = background, ForeColor = ink, Margin = new(0, 3, 0, 3) };
+        var box = new TextBox { Text = value, Dock = DockStyle.Fill, UseSystemPasswordChar = secret, Multiline = multi, Height = multi ? 100 : 31, ScrollBars = multi ? ScrollBars.Vertical : ScrollBars.None, BorderStyle = BorderStyle.FixedSingle, BackColor = background, ForeColor = ink, Margin = new(0, 3, 0, 3) };
         box.TextChanged += (_, _) => update(box.Text); row.Controls.Add(box, 1, 0); return row;
     }
     private Control Number(string label, decimal value, decimal min, decimal max, Action<decimal> update, int decimals = 0)

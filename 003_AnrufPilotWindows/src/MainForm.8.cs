@@ -93,8 +93,8 @@ internal sealed partial class MainForm : Form
             // Only nodes reachable in the call flow decide which engines start and which
             // announcements get prepared; unreachable nodes cost nothing.
             var active = Rules.Reachable(edit);
-            bool liveNeeded = edit.Nodes.Any(n => active.Contains(n.Id) && n.Action == NodeAction.ConnectAi);
-            var announcementIds = edit.Nodes.Where(n => active.Contains(n.Id) && (n.Action == NodeAction.Announce || n.Action == NodeAction.Record)).Select(n => n.AnnouncementId).ToHashSet();
+            bool liveNeeded = edit.Nodes.Any(n => active.Contains(n.Id) && n.Action == NodeAction.KI);
+            var announcementIds = edit.Nodes.Where(n => active.Contains(n.Id) && (n.Action == NodeAction.Ansage || n.Action == NodeAction.Menü)).Select(n => n.AnnouncementId).ToHashSet();
             // The local runtime starts when local speech synthesis is needed for recording, live
             // AI or announcements without a WAV file, or when the conversation itself runs
             // locally.
@@ -108,7 +108,7 @@ internal sealed partial class MainForm : Form
             // the start instead of failing during a live call.
             foreach (var ann in edit.Announcements.Where(a => announcementIds.Contains(a.Id)))
                 await speech.GetPcmuAsync(ann, edit, shutdown.Token);
-            if (edit.Nodes.Any(n => active.Contains(n.Id) && n.Action == NodeAction.ConnectAi))
+            if (edit.Nodes.Any(n => active.Contains(n.Id) && n.Action == NodeAction.KI))
             {
                 // Validate the realtime voice path before taking calls. This catches
                 // mismatched text/realtime voices while prompts are being prepared.
@@ -124,7 +124,7 @@ internal sealed partial class MainForm : Form
                 // client may receive ownership and the agents receive no call events.
                 tapiStatus.Text = "Anlagen-TAPI wird zentral über CTI-Zentrale verwaltet";
             }
-            else if (edit.Tapi.Enabled) try { tapi.Start(edit.Tapi, redirect: false); } catch (Exception) { tapiStatus.Text = "Legacy-TAPI nicht verfügbar – bitte CTI-Zentrale verwenden."; }
+            else if (edit.Tapi.Enabled) try { tapi.Start(edit.Tapi, ready: false); } catch (Exception) { tapiStatus.Text = "Legacy-TAPI nicht verfügbar – bitte CTI-Zentrale verwenden."; }
             else tapiStatus.Text = "SIP-Betrieb · zentrale TAPI bei Bedarf unter CTI-Zentrale aktivieren";
             await phones.StartAsync(shutdown.Token);
             if (edit.CtiServer.Enabled) await StartIntegratedCtiAsync();
@@ -151,7 +151,7 @@ internal sealed partial class MainForm : Form
         tapiStatus.Text = integratedCtiTapi != null ? "CTI-Anlagen-TAPI aktiv · Rufsignalisierung läuft unabhängig von KI/SIP" : "TAPI gestoppt";
         // Passing only the continuous flag clears earlier system or display requirements, so
         // Windows may sleep again.
-        SetThreadExecutionState(0x80000000);
+        if (Environment.OSVersion.Platform == PlatformID.Win32NT) SetThreadExecutionState(0x80000000);
     }
     private void Exit() {
         // A negative answer aborts the exit entirely; nothing has been stopped yet at that point.

@@ -195,38 +195,11 @@ sealed partial class MainForm : Form
                 { if (grid.CurrentRow?.DataBoundItem is FlowNode n && n.Id != "hinweis" && n.Id != "handy" && n.Id != "warteschlange" && n.Id != "auflegen") { edit.Nodes.Remove(n); Navigate(page); } }),
             Button("Start: Ansage → Handy", () => { edit.StartNode = "hinweis"; Navigate(page); })));
         var editor = Group("Schritt bearbeiten");
-        grid.SelectionChanged += (_, _) => RenderNodeEditor();
-        RenderNodeEditor();
+        grid.SelectionChanged += (_, _) => RefreshNodeEditor(grid, editor);
+        RefreshNodeEditor(grid, editor);
         var settings = Group("Einstieg und Zentrale");
         settings.Controls.Add(Target("Standard-Startschritt", edit.StartNode, v => edit.StartNode = v));
         settings.Controls.Add(Target("Zentrale bei KI-Übergabe", edit.FallbackNode, v => edit.FallbackNode = v));
 
-        // Rebuilt whenever the selection changes; with no row selected the editor stays empty.
-        void RenderNodeEditor()
-        {
-            editor.Controls.Clear();
-            if (grid.CurrentRow?.DataBoundItem is not FlowNode node) return;
-            editor.Controls.Add(Field("Bezeichnung", node.Name, v => node.Name = v.Trim()));
-            // Types and display names are matched by position, so both arrays must keep the same
-            // order and length.
-            string[] types = ["LocalAnnouncement", "GoogleTts", "ApologyNotice", "Wait", "Transfer", "StartAssistant", "ListenDigits", "Hangup"];
-            string[] names = ["Lokale / eigene Ansage", "Google-Vorlesen", "Entschuldigungshinweis", "Warten", "Weiterverbinden", "KI starten", "Taste abfragen", "Auflegen"];
-            editor.Controls.Add(Choice("Aktion", node.Type, types, v => node.Type = v, names));
-            editor.Controls.Add(Choice("Ansage", node.Announcement, edit.Announcements.Select(a => a.Name).ToArray(), v => node.Announcement = v));
-            editor.Controls.Add(Field("Text für Google-Vorlesen", node.SpeechText, v => node.SpeechText = v, false, true));
-            // Any input that does not parse as a number becomes 0 seconds.
-            editor.Controls.Add(Field("Wartezeit (Sekunden)", node.Seconds.ToString(), v => node.Seconds = int.TryParse(v, out var seconds) ? seconds : 0));
-            editor.Controls.Add(Field("Telefonnummer", node.Phone, v => node.Phone = v.Replace(" ", "")));
-            editor.Controls.Add(Field("Warteschlange", node.Queue, v => node.Queue = v.Trim()));
-            // Only single digits 0 through 9 are kept; anything else, including an empty field,
-            // clears the key to null.
-            editor.Controls.Add(Field("Taste (0-9 leer lassen)", node.Key?.ToString(CultureInfo.InvariantCulture) ?? "", v => node.Key = int.TryParse(v, out var key) && key is >= 0 and <= 9 ? key : null));
-            // Input that does not parse falls back to 1 attempt; numbers that parse are kept as
-            // entered, zero and negative values included.
-            editor.Controls.Add(Field("Versuche", node.Attempt.ToString(), v => node.Attempt = int.TryParse(v, out var attempts) ? attempts : 1));
-            editor.Controls.Add(Field("Wiederholungsziel", node.Retry, v => node.Retry = v.Trim()));
-            editor.Controls.Add(Target("Nach erfolgreichem Weiterverbinden", node.Next, v => node.Next = v));
-            editor.Controls.Add(Target("Wenn nichts geschieht oder aufgelegt wird", node.Missed, v => node.Missed = v));
-        }
     }
 }

@@ -70,10 +70,12 @@ internal sealed partial class MainForm : Form
         // primary action.
         info.Controls.Add(Actions(AsyncButton("Online-Lizenz abrufen", () => license.RefreshAsync(shutdown.Token), true),
             AsyncButton("Online-Status prüfen", () => license.RefreshAsync(shutdown.Token), false),
-            AsyncButton("CALNOREX Verbindung prüfen", async () => { var result = await license.ProbeTransportAsync(shutdown.Token); status.Text = result is null ? "Lizenzserver nicht konfiguriert." : $"{result.AbsoluteUri}: {(result.Ok ? "erreichbar" : result.Error)} · Bridge {license.BridgeStatus}"; MessageBox.Show(this, status.Text, "Lizenzserver"); }, false)));
+            AsyncButton("CALNOREX Verbindung prüfen", () => licenseScope.ShowServerStatusAsync(), false)));
         var manual = Group("Manuelle Freischaltung · Lizenzcode oder Lizenzdatei");
         TextBox tokenBox;
-        manual.Controls.Add(tokenBox = new TextBox { Width = 800, Height = 78, Multiline = true, ScrollBars = ScrollBars.Vertical, PlaceholderText = "Hier den im LizenzStudio kopierten Lizenzcode einfügen (z. B. DP1....)" });
+        manual.Controls.Add(new Label { Text = "Hier den im LizenzStudio kopierten Lizenzcode einfügen (z. B. DP1....)", AutoSize = true, ForeColor = muted });
+        manual.Controls.Add(tokenBox = new TextBox { Width = 800, Height = 78, Multiline = true, ScrollBars = ScrollBars.Vertical });
+        licenseScope.tokenBox = tokenBox;
         manual.Controls.Add(Actions(
             Button("Aus Zwischenablage einfügen", () => tokenBox.Text = Clipboard.GetText()),
             Button("Lizenzcode aktivieren", ActivateLicenseCode, true),

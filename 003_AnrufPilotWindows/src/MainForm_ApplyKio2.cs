@@ -99,7 +99,7 @@ internal sealed partial class MainForm
         dlg.Controls.Add(root);
         root.Controls.Add(new Label { AutoSize = true, MaximumSize = new System.Drawing.Size(820, 0), Text = "Nur angehakte Arbeitsplätze erhalten diese Leitung. Wenn alle ausgewählt sind, bleibt die Freigabe automatisch für alle aktiv. Die Zuordnung gilt sofort auch für bereits verbundene Clients." });
         var list = new CheckedListBox { Dock = DockStyle.Fill, CheckOnClick = true, IntegralHeight = false, Font = new System.Drawing.Font(Font.FontFamily, 10.5F) };
-        var allowed = line.AllowedClients.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var allowed = line.AllowedClients.Split(new[] { ',', ';' }).Select(x => x.Trim()).Where(x => x.Length > 0).ToHashSet(StringComparer.OrdinalIgnoreCase);
         bool fallbackMode = allowed.Count == 0;
         // Only enabled clients are listed, so names of disabled clients in AllowedClients are lost
         // when the dialog is confirmed.
@@ -152,7 +152,7 @@ internal sealed partial class MainForm
         var checkedLines = list.CheckedItems.Cast<ClientLineChoice>().Select(x => x.Line).ToHashSet();
         foreach (var line in lines)
         {
-            var set = line.AllowedClients.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            var set = line.AllowedClients.Split(new[] { ',', ';' }).Select(x => x.Trim()).Where(x => x.Length > 0).ToHashSet(StringComparer.OrdinalIgnoreCase);
             // An empty set means all clients, so it is expanded into the explicit list of enabled
             // clients before this client is added or removed.
             if (set.Count == 0) set = clients.ToHashSet(StringComparer.OrdinalIgnoreCase);

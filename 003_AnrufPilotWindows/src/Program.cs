@@ -14,7 +14,7 @@ internal static class Program{
   // A second instance wakes the running one's activation listener instead of opening another
   // window.
   if(!created){try{activateSignal.Set();}catch{}return;}
-  ApplicationConfiguration.Initialize();
+  Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);
   repo=null;
   // Marks a process started by Fatal, so a crash during that run does not restart again and cannot
   // loop.
@@ -45,7 +45,7 @@ internal static class Program{
   try{MessageBox.Show(ex.Message,"SelriRen – unerwarteter Fehler",MessageBoxButtons.OK,MessageBoxIcon.Error);}catch{}
   // Restarts at most once, only if settings loaded and allow it; Fatal may run before repo exists,
   // in which case nothing restarts.
-  if(repo?.Settings.RestartAfterCrash==true&&!restarted&&Environment.ProcessPath is {} exe){try{System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(exe,"--crash-restart"){UseShellExecute=true});}catch{}}
+  if(repo?.Settings.RestartAfterCrash==true&&!restarted&&Application.ExecutablePath is {} exe){try{System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(exe,"--crash-restart"){UseShellExecute=true});}catch{}}
   try{Application.Exit();}catch{}
  }
 }
