@@ -98,8 +98,9 @@ public sealed class ConnectionDiagnostics
 		int udpPort;
 		using (var udp = new UdpClient(AddressFamily.InterNetwork))
 		{
-			// Reads the OS-assigned local port after the IPv4 client is created, so the Via header
-			// names the port that replies will reach.
+			// Connecting binds the socket and fixes the server as peer; reading the OS-assigned
+			// local port afterwards lets the Via header name the port that replies will reach.
+			udp.Connect(remote, server.Port);
 			udpPort = ((IPEndPoint)udp.Client.LocalEndPoint!).Port;
 			var local = NetServices.GetSipCallLocalEndpoint(settings, udpPort);
 			Add("Sendefähigkeit", CheckState.OK, $"SIP-Schnittstelle {local}; UDP {udpPort}");

@@ -37,7 +37,7 @@ public static class G711
         int value = pcm >> 3, mask = 0xD5;
         if (value < 0) { mask = 0x55; value = -value - 1; }
         int segment = 0;
-        while (segment < 8 && value > (0x1F << segment)) segment++;
+        while (segment < 8 && value >= (0x20 << segment)) segment++;
         if (segment >= 8) return (byte)(0x7F ^ mask);
         return (byte)(((segment << 4) | ((value >> (segment < 2 ? 1 : segment)) & 0x0F)) ^ mask);
     }
