@@ -262,7 +262,7 @@ sealed partial class MainForm : Form
         var g = new DataGridView { AutoGenerateColumns = false, DataSource = new System.ComponentModel.BindingList<T>(list), AllowUserToAddRows = false, AllowUserToDeleteRows = false, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill, AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCells, Height = 320, BackgroundColor = card, BorderStyle = BorderStyle.None, RowHeadersVisible = false, SelectionMode = DataGridViewSelectionMode.FullRowSelect, MultiSelect = false, ClipboardCopyMode = DataGridViewClipboardCopyMode.EnableWithoutHeaderText, Margin = new(0, 8, 0, 12), EnableHeadersVisualStyles = false };
         g.ColumnHeadersDefaultCellStyle = new DataGridViewCellStyle { BackColor = accent, ForeColor = Color.White, Font = new Font("Segoe UI", 10, FontStyle.Bold), Padding = new(4, 7, 4, 7), WrapMode = DataGridViewTriState.True };
         g.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.AutoSize;
-        g.DefaultCellStyle = new DataGridViewCellStyle { BackColor = card, ForeColor = ink, SelectionBackColor = Color.FromArgb(209, 237, 237), SelectionForeColor = Color.FromArgb(20, 45, 55), Padding = new(5), WrapMode = DataGridViewTriState.True };
+        g.DefaultCellStyle = new DataGridViewCellStyle { Font = Font, BackColor = card, ForeColor = ink, SelectionBackColor = Color.FromArgb(209, 237, 237), SelectionForeColor = Color.FromArgb(20, 45, 55), Padding = new(5), WrapMode = DataGridViewTriState.True };
         foreach (var (name, label) in columns)
         {
             // bool properties get a check box column; the named property must exist on T,

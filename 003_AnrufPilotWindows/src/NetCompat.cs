@@ -1,10 +1,11 @@
 // net48 lacks the options-based, cancellable SslStream server handshake and the cancellable TcpListener accept
 // that CtiHubServer.cs calls; these map them onto the net48 overloads.
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 
-namespace System.Net.Security;
+namespace AnrufPilot.Windows;
 
 internal sealed class SslServerAuthenticationOptions
 {
