@@ -58,9 +58,9 @@ internal sealed class TapiBridge(bool bits32) : IDisposable
                 else if (type == "monitoring")
                     monitoring?.TrySetResult(true);
                 else if (type == "line_opened")
-                    Log?.Invoke($"TAPI-Leitung {root.GetProperty("device").GetInt32()} · {root.GetProperty("name").GetString()} geöffnet ({(root.TryGetProperty("control", out var control) && control.GetBoolean() ? "Monitor + Steuerung" : "Monitor")}). Eingehende Rufe werden auch bei parallel laufender CTI-Software überwacht.");
+                    Log?.Invoke($"TAPI-Leitung {root.GetProperty("device").GetInt32()} · {root.GetProperty("name").GetString()} geöffnet ({(root.TryGetProperty("redirect", out var control) && control.GetBoolean() ? "Monitor + Steuerung" : "Monitor")}). Eingehende Rufe werden auch bei parallel laufender CTI-Software überwacht.");
                 else if (type == "trace")
-                    Log?.Invoke("TAPI-Diagnose: " + (root.TryGetProperty("message", out var message) ? message.GetString() ?? "Ereignis" : "Ereignis") + (root.TryGetProperty("callbackDevice", out var callbackDevice) ? " · Device " + callbackDevice.GetUInt32() : ""));
+                    Log?.Invoke("TAPI-Diagnose: " + (root.TryGetProperty("message", out var message) ? message.GetString() ?? "Ereignis" : "Ereignis") + (root.TryGetProperty("device", out var callbackDevice) ? " · Device " + callbackDevice.GetUInt32() : ""));
                 else if (type == "error")
                 {
                     var message = root.GetProperty("message").GetString() ?? "TAPI-Fehler";
@@ -101,8 +101,8 @@ internal sealed class TapiBridge(bool bits32) : IDisposable
     {
         EnsureStarted();
         monitoring = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-        // Lines are opened for monitoring only, with control false.
-        Send(new { command = "monitor_many", devices = devices.Select(x => new { device = x, control = false }).ToArray() });
+        // Lines are opened for monitoring only, with owner false.
+        Send(new { command = "monitor_many", devices = devices.Select(x => new { device = x, owner = false }).ToArray() });
         using var cancellation = new CancellationTokenSource(TimeSpan.FromSeconds(8));
         try { await monitoring.Task.WaitAsync(cancellation.Token); }
         catch (OperationCanceledException) { throw new InvalidOperationException("TAPI-Leitungen konnten nicht innerhalb von 8 Sekunden geöffnet werden."); }
@@ -116,7 +116,7 @@ internal sealed class TapiBridge(bool bits32) : IDisposable
     /// Values are clamped to the ranges the helper accepts. For example, a ring value of 10 seconds
     /// is sent as 30. The watchdog is enabled only when both switches are set.
     /// </summary>
-    public void ConfigureWatchdog(CtiMaintenanceSettings cfg) => Send(new { command = "watchdog", enabled = cfg.WatchdogEnabled && cfg.AutoReleaseStaleTapiCalls, ring = Math.Clamp(cfg.StaleRingingSeconds, 30, 1800), setup = Math.Clamp(cfg.StaleSetupSeconds, 30, 1800), disconnected = Math.Clamp(cfg.StaleDisconnectedSeconds, 5, 300), connected = Math.Clamp(cfg.MaxConnectedMinutes, 0, 1440) });
+    public void ConfigureWatchdog(CtiMaintenanceSettings cfg) => Send(new { command = "watchdog", enabled = cfg.WatchdogEnabled && cfg.AutoReleaseStaleTapiCalls, ringingSeconds = Math.Clamp(cfg.StaleRingingSeconds, 30, 1800), setupSeconds = Math.Clamp(cfg.StaleSetupSeconds, 30, 1800), disconnectedSeconds = Math.Clamp(cfg.StaleDisconnectedSeconds, 5, 300), connectedMinutes = Math.Clamp(cfg.MaxConnectedMinutes, 0, 1440) });
     public void ReleaseAllTrackedCalls() => Send(new { command = "release_all" });
 
     private void Send(object value)
