@@ -65,8 +65,9 @@ public sealed class ConnectionDiagnostics
 		var rows = new List<ConnectionCheck>();
 		void Add(string step, CheckState result, string detail) { var r = new ConnectionCheck(step, result, detail); rows.Add(r); progress?.Report(r); }
 		// A user field that is an IP address or contains '@' means the server was typed into the
-		// user field, so nothing further is attempted.
-		if (IPAddress.TryParse(settings.User, out _) || settings.User.Contains('@', StringComparison.Ordinal))
+		// user field, so nothing further is attempted. Plain digits are an extension, although
+		// IPAddress also parses them ("621" as 0.0.2.109).
+		if (IPAddress.TryParse(settings.User, out _) && !settings.User.All(char.IsDigit) || settings.User.Contains('@', StringComparison.Ordinal))
 		{
 			Add("SIP-Benutzer", CheckState.Fehler, "Nur den SIP-Benutzer/Nummernblock eintragen; IP und Server gehören in die Serveradresse.");
 			return rows;

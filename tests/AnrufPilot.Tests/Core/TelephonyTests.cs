@@ -35,6 +35,29 @@ public class TelephonyTests
     }
 
     [Fact]
+    public async Task ConnectionCheckAsksTheServerWithOptions()
+    {
+        using var pbx = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        var answer = Task.Run(async () =>
+        {
+            var r = await pbx.ReceiveAsync();
+            var request = Encoding.UTF8.GetString(r.Buffer);
+            var headers = string.Join("\r\n", request.Split(["\r\n"], StringSplitOptions.None).Where(h => h.StartsWith("Via:") || h.StartsWith("From:") || h.StartsWith("To:") || h.StartsWith("Call-ID:") || h.StartsWith("CSeq:")));
+            var reply = Encoding.UTF8.GetBytes("SIP/2.0 404 Not Found\r\n" + headers + "\r\nContent-Length: 0\r\n\r\n");
+            await pbx.SendAsync(reply, reply.Length, r.RemoteEndPoint);
+            return request;
+        });
+        var sip = new SipSettings { Server = "127.0.0.1:" + ((IPEndPoint)pbx.Client.LocalEndPoint!).Port, User = "621" };
+        var rows = await new ConnectionDiagnostics().RunAsync(sip, new SipConnectionState(false, false, null, null), false, null, CancellationToken.None);
+        Assert.StartsWith("OPTIONS sip:127.0.0.1:", await answer.WaitAsync(TimeSpan.FromSeconds(5)));
+        Assert.Equal(("SIP-Abfrage OPTIONS", CheckState.OK), (rows.Last().Step, rows.Last().State));
+        Assert.Contains("HTTP-Code 404: SIP-Ziel oder Nebenstelle nicht gefunden.", rows.Last().Detail);
+        Assert.Contains("SIP-Schnittstelle 127.0.0.1:", rows.Single(x => x.Step == "Sendefähigkeit").Detail);
+        sip.User = "ich@fritz.box";
+        Assert.Equal(CheckState.Fehler, (await new ConnectionDiagnostics().RunAsync(sip, new(false, false, null, null), false, null, CancellationToken.None)).Single().State);
+    }
+
+    [Fact]
     public void G711DecodesAndConvertsBetweenLaws()
     {
         Assert.Equal((0, -32124, 32124), (G711.FromMu(0xFF), G711.FromMu(0x00), G711.FromMu(0x80)));
