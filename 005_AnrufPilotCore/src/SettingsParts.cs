@@ -74,8 +74,8 @@ public sealed class NavigationItem
 
 /// <summary>
 /// Defaults of a fresh settings file: the sidebar with every page of the main window, and a flow
-/// that contains the default start and fallback steps and every target of the default key
-/// shortcuts, so validation only asks for the forwarding numbers.
+/// that contains the default start and fallback steps, every target of the default key shortcuts
+/// and the fixed steps the flow editor offers, so validation only asks for the forwarding numbers.
 /// </summary>
 public static class SettingsDefaults
 {
@@ -92,6 +92,7 @@ public static class SettingsDefaults
         new() { Id = "begruessung", Name = "Begrüßung", Text = "Guten Tag und herzlich willkommen." },
         new() { Id = "menue", Name = "Hauptmenü", Text = "Für eine Fahrt oder Ihr Anliegen drücken Sie die Eins. Um mit der Zentrale verbunden zu werden, drücken Sie die Zwei." },
         new() { Id = "geschlossen", Name = "Geschlossen", Text = "Wir sind zurzeit nicht erreichbar. Bitte rufen Sie später wieder an." },
+        new() { Id = "verbinden", Name = "Verbinden", Text = "Einen Moment bitte, ich verbinde Sie." },
     ];
 
     public static List<FlowNode> Nodes() =>
@@ -100,7 +101,9 @@ public static class SettingsDefaults
         new() { Id = "menu", Name = "Hauptmenü", Action = NodeAction.Menü, AnnouncementId = "menue", Seconds = 8, Digit1 = "ki", Digit2 = "handy", Failure = "ki" },
         new() { Id = "ki", Name = "KI-Assistent", Action = NodeAction.KI, Failure = "patch" },
         new() { Id = "patch", Name = "Zur Zentrale", Action = NodeAction.Weiterleiten, Failure = "auflegen" },
-        new() { Id = "handy", Name = "Handy / Fahrer", Action = NodeAction.Weiterleiten, Failure = "patch" },
+        new() { Id = "hinweis", Name = "Hinweis", Action = NodeAction.Ansage, AnnouncementId = "verbinden", Next = "handy" },
+        new() { Id = "handy", Name = "Handy / Fahrer", Action = NodeAction.Weiterleiten, Failure = "warteschlange" },
+        new() { Id = "warteschlange", Name = "Warteschlange", Action = NodeAction.Warten, Seconds = 10, Next = "patch" },
         new() { Id = "geschlossen", Name = "Geschlossen", Action = NodeAction.Ansage, AnnouncementId = "geschlossen", Next = "auflegen" },
         new() { Id = "auflegen", Name = "Auflegen", Action = NodeAction.Auflegen },
     ];
