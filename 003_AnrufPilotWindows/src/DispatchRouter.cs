@@ -38,6 +38,7 @@ internal sealed class DispatchRouter(Repository repo, HttpClient http, MpcClient
             {
                 using var document = JsonDocument.Parse(body);
                 var root = document.RootElement;
+                if (root.ValueKind != JsonValueKind.Object) throw new JsonException();
                 if (root.TryGetProperty("accepted", out var a) && a.ValueKind is JsonValueKind.True or JsonValueKind.False) accepted = a.GetBoolean();
                 if (root.TryGetProperty("job_id", out var j)) jobId = j.ToString();
             }
