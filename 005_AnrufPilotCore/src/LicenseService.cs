@@ -157,14 +157,11 @@ public sealed class LicenseService : ILicenseAccess
             if (parts.Length is not 3 || parts[0] is not "DP1")
                 throw new CryptographicException();
             var message = Decode(parts[1]);
-            using var ecdsa = ECDsa.Create();
             // net48 has no ImportFromPem: the P-256 key's point is the last 64 bytes of its DER form.
             var der = Convert.FromBase64String(string.Concat(publicKey.Split('\n').Where(l => !l.StartsWith("-----"))));
-            ecdsa.ImportParameters(new ECParameters { Curve = ECCurve.NamedCurves.nistP256, Q = new ECPoint { X = der.Skip(der.Length - 64).Take(32).ToArray(), Y = der.Skip(der.Length - 32).ToArray() } });
             // The signature is the raw 64-byte r||s form (IEEE P1363), not DER, and it covers the
             // decoded payload bytes rather than the base64 text.
-            if (!ecdsa.VerifyData(message, Decode(parts[2]),
-                HashAlgorithmName.SHA256))
+            if (!VerifyP256(der, message, Decode(parts[2])))
                 throw new CryptographicException();
             var raw = JsonSerializer.Deserialize<LicensePayload>(message)
                       ?? throw new CryptographicException();
@@ -188,6 +185,27 @@ public sealed class LicenseService : ILicenseAccess
             throw new InvalidOperationException(
                 "Lizenzsignatur, Produkt, Laufzeit oder PC-Zuordnung ist ungültig.");
         }
+    }
+
+    private static bool VerifyP256(byte[] der, byte[] message, byte[] signature)
+    {
+        try { return VerifyWithFramework(der, message, signature); }
+        // Mono's ECDsa.Create() throws NotImplementedException: BouncyCastle checks the same
+        // SHA-256 r||s signature there.
+        catch (NotImplementedException)
+        {
+            var signer = Org.BouncyCastle.Security.SignerUtilities.GetSigner("SHA-256withPLAIN-ECDSA");
+            signer.Init(false, Org.BouncyCastle.Security.PublicKeyFactory.CreateKey(der));
+            signer.BlockUpdate(message, 0, message.Length);
+            return signer.VerifySignature(signature);
+        }
+    }
+
+    private static bool VerifyWithFramework(byte[] der, byte[] message, byte[] signature)
+    {
+        using var ecdsa = ECDsa.Create();
+        ecdsa.ImportParameters(new ECParameters { Curve = ECCurve.NamedCurves.nistP256, Q = new ECPoint { X = der.Skip(der.Length - 64).Take(32).ToArray(), Y = der.Skip(der.Length - 32).ToArray() } });
+        return ecdsa.VerifyData(message, signature, HashAlgorithmName.SHA256);
     }
 
     private static string Hash(string token) =>
