@@ -42,6 +42,7 @@ internal sealed class ClientForm : Form
     private bool connecting, closing;
     private readonly TabControl tabs = new() { Dock = DockStyle.Fill };
     private readonly FlowLayoutPanel connectionPage = Page(), connectorPage = Page();
+    private Label connectorState = new();
     private readonly Label status = new() { Dock = DockStyle.Bottom, Height = 28, Padding = new(8, 6, 8, 0), Text = "Nicht verbunden" };
     private readonly TextBox log = new() { Dock = DockStyle.Bottom, Height = 120, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical };
     private readonly DataGridView callGrid, lineGrid, phoneGrid;
@@ -154,7 +155,7 @@ internal sealed class ClientForm : Form
     private void StartConnector()
     {
         bridge = new LocalTapiBridge(settings.Connector, () => settings.PreferredOutgoingLineKey);
-        bridge.Status += text => Ui(() => { Log(text); BuildConnectorPage(); });
+        bridge.Status += text => Ui(() => { Log(text); connectorState.Text = ConnectorState(); });
         bridge.Command += command => Ui(() => LocalCommand(command));
         stabilizer = new ConnectorEventStabilizer(() => settings.DispatchCompatibility, bridge.PublishCall, Diagnostic);
         try { bridge.Start(); Log($"Lokale TAPI-Bridge bereit auf 127.0.0.1:{settings.Connector.LocalPort}"); }
@@ -468,7 +469,7 @@ internal sealed class ClientForm : Form
         var p = Clear(connectorPage);
         var c = settings.Connector; var d = settings.DispatchCompatibility;
         p.Controls.Add(Heading("Lokaler TAPI-Connector"));
-        p.Controls.Add(Note($"{(bridge?.ProviderConnected == true ? "TAPI-Provider verbunden" : "Kein TAPI-Provider verbunden")} · 127.0.0.1:{c.LocalPort} · {keepAliveText}"));
+        p.Controls.Add(connectorState = Note(ConnectorState()));
         p.Controls.Add(Row("Lokaler Token", new TextBox { Text = c.LocalToken, ReadOnly = true, Width = 520 }));
         p.Controls.Add(Number("Lokaler Port (ab Neustart)", c.LocalPort, 1024, 65535, v => c.LocalPort = v));
         var choices = lines.Where(x => x.AllowDial).ToDictionary(x => x.Name + " · " + x.LineKey, x => x.LineKey);
@@ -495,6 +496,8 @@ internal sealed class ClientForm : Form
         p.Controls.Add(Check("Diagnoseprotokoll schreiben", d.WriteDiagnosticLog, v => d.WriteDiagnosticLog = v));
         p.Controls.Add(Bar(Button("Übernehmen und speichern", () => { bridge?.UpdateFormatting(settings.Connector); PublishLines(); Save(); SetStatus("TAPI-Connector-Einstellungen übernommen"); }, true)));
     }
+
+    private string ConnectorState() => $"{(bridge?.ProviderConnected == true ? "TAPI-Provider verbunden" : "Kein TAPI-Provider verbunden")} · 127.0.0.1:{settings.Connector.LocalPort} · {keepAliveText}";
 
     private void Shutdown()
     {
