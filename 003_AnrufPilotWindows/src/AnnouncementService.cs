@@ -91,6 +91,8 @@ internal sealed class AnnouncementService(string folder, HttpClient http) : IAnn
     public static IEnumerable<string> Voices()
     {
         using var synthesizer = new System.Speech.Synthesis.SpeechSynthesizer();
-        return synthesizer.GetInstalledVoices().Where(v => v.Enabled).Select(v => v.VoiceInfo.Name).ToList();
+        // No lambdas over System.Speech types here: they would sit in the class's shared closure type, which Mono
+        // then cannot load without System.Speech, and every announcement (WAV files too) would fail.
+        var names = new List<string>(); foreach (var v in synthesizer.GetInstalledVoices()) if (v.Enabled) names.Add(v.VoiceInfo.Name); return names;
     }
 }

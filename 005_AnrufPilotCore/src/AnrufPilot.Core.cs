@@ -119,7 +119,7 @@ public sealed class TelephonyHub : IDisposable
             // A duration reported by the source wins. Otherwise it is measured from the connect
             // time if the call was answered, or else from the start, so an unanswered call counts
             // its ringing time.
-            if(signal.State is "Beendet" or "Nicht erreicht" or "Abgebrochen" or "Fehler"){c.Ended=signal.Time;c.Seconds=signal.DurationSeconds??(int)((c.Connected.HasValue?signal.Time-c.Connected.Value:signal.Time-c.Started).TotalSeconds);}
+            if(signal.State is "Beendet" or "Nicht erreicht" or "Abgebrochen" or "Fehler" or "Übergeben"){c.Ended=signal.Time;c.Seconds=signal.DurationSeconds??(int)((c.Connected.HasValue?signal.Time-c.Connected.Value:signal.Time-c.Started).TotalSeconds);}
             // Ended calls beyond the 150 most recently ended are dropped, which bounds memory.
             // Their alias entries stay in place.
             foreach(var old in live.Values.Where(x=>x.Ended.HasValue).OrderByDescending(x=>x.Ended).Skip(150).ToList())live.Remove(old.Key);

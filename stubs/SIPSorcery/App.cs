@@ -244,6 +244,7 @@ public sealed class SIPUserAgent : ISIPDialogHandler
     private string? authUser, authPassword;
     private bool established, hungup;
     private TaskCompletionSource<bool>? ackWait;
+    private TaskCompletionSource<int>? transferResult; // final status of the sipfrag NOTIFY after a REFER
 
     /// <summary>The far end ended the call (BYE, or CANCEL before the answer).</summary>
     public event Action<SIPDialogue>? OnCallHungup;
@@ -411,8 +412,9 @@ public sealed class SIPUserAgent : ISIPDialogHandler
     }
 
     /// <summary>
-    /// Blind transfer: REFER with Refer-To in the dialog (digest credentials on 401/407); true when the far end
-    /// accepts it (2xx, usually 202). The NOTIFYs that follow are answered with 200 OK.
+    /// Blind transfer: REFER with Refer-To in the dialog (digest credentials on 401/407). When the far end accepts it
+    /// (2xx, usually 202), the NOTIFYs that follow (answered with 200 OK) report the transfer: true for a final 2xx
+    /// sipfrag, false for a failure; without a final NOTIFY within the timeout the acceptance counts.
     /// </summary>
     public async Task<bool> BlindTransfer(SIPURI destination, TimeSpan timeout, CancellationToken ct, string[]? customHeaders, string username, string password)
     {
@@ -423,6 +425,8 @@ public sealed class SIPUserAgent : ISIPDialogHandler
             d = dialogue;
         }
         SIPResponse? challenge = null;
+        var started = DateTime.UtcNow;
+        var notified = transferResult = new TaskCompletionSource<int>(TaskCreationOptions.RunContinuationsAsynchronously);
         for (int attempt = 0; attempt < 2; attempt++)
         {
             var refer = InDialog(SIPMethodsEnum.REFER, d);
@@ -438,7 +442,11 @@ public sealed class SIPUserAgent : ISIPDialogHandler
             var response = await transport.SendRequestAsync(refer, d.RemoteEndPoint, ms, null, ct);
             if (response is null) return false;
             if (SipUtil.IsChallenge(response) && challenge is null) { challenge = response; continue; }
-            return (int)response.Status is >= 200 and < 300;
+            if ((int)response.Status is < 200 or >= 300) return false;
+            var left = timeout - (DateTime.UtcNow - started);
+            if (left > TimeSpan.Zero && await Task.WhenAny(notified.Task, Task.Delay(left, ct)) == notified.Task) return notified.Task.Result is >= 200 and < 300;
+            ct.ThrowIfCancellationRequested();
+            return true;
         }
         return false;
     }
@@ -538,6 +546,9 @@ public sealed class SIPUserAgent : ISIPDialogHandler
                 return true;
             case SIPMethodsEnum.NOTIFY or SIPMethodsEnum.OPTIONS or SIPMethodsEnum.INFO or SIPMethodsEnum.UPDATE:
                 _ = transport.SendResponseAsync(SIPResponse.GetResponse(request, SIPResponseStatusCodesEnum.Ok, null));
+                // The REFER's progress: a sipfrag body "SIP/2.0 <code> ..."; provisional codes are only progress.
+                var frag = request.Method == SIPMethodsEnum.NOTIFY ? Regex.Match(request.Body ?? "", "^\\s*SIP/2\\.0\\s+(\\d{3})") : Match.Empty;
+                if (frag.Success && int.Parse(frag.Groups[1].Value) >= 200) transferResult?.TrySetResult(int.Parse(frag.Groups[1].Value));
                 return true;
             default:
                 if (request.Header.To.ToTag is null) return false;
