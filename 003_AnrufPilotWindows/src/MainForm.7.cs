@@ -161,8 +161,8 @@ sealed partial class MainForm : Form
             c.Width = max;
         }
     }
-    private void Title(string title, string subtitle) { Add(new Label { Text = title, AutoSize = true, Font = new Font("Segoe UI", 18, FontStyle.Bold), Margin = new(0, 0, 0, 5) }); Note(subtitle); }
-    private void Note(string text) => Add(new Label { Text = text, AutoSize = true, ForeColor = muted, MaximumSize = new(1050, 0), Margin = new(0, 0, 0, 18) });
+    private void Title(string title, string subtitle) { Add(new Label { Text = title, UseMnemonic = false, AutoSize = true, Font = new Font("Segoe UI", 18, FontStyle.Bold), Margin = new(0, 0, 0, 5) }); Note(subtitle); }
+    private void Note(string text) => Add(new Label { Text = text, UseMnemonic = false, AutoSize = true, ForeColor = muted, MaximumSize = new(1050, 0), Margin = new(0, 0, 0, 18) });
     private T Add<T>(T control) where T : Control { content.Controls.Add(control); return control; }
     private FlowLayoutPanel Group(string title)
     {
@@ -213,8 +213,10 @@ sealed partial class MainForm : Form
         var choices = new List<KeyValuePair<string, string>> { new("", "– kein Ziel –") };
         choices.AddRange(edit.Nodes.Select(n => new KeyValuePair<string, string>(n.Id, n.Name)));
         var box = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, DisplayMember = "Value", ValueMember = "Key", DataSource = choices, Dock = DockStyle.Fill };
-        // A null selection is reported as the empty string, the same as the no-target entry.
-        box.SelectedValue = value; box.SelectedValueChanged += (_, _) => update(box.SelectedValue?.ToString() ?? "");
+        // A null selection is reported as the empty string, the same as the no-target entry. The box gets its
+        // own binding context, so the list binds and the value is selected now, not reset to the first entry
+        // (and written back) when the box is added to the page.
+        box.BindingContext = new BindingContext(); box.SelectedValue = value; box.SelectedValueChanged += (_, _) => update(box.SelectedValue?.ToString() ?? "");
         row.Controls.Add(box, 1, 0); return row;
     }
     private CheckBox Check(string label, bool value, Action<bool> update)
@@ -262,7 +264,7 @@ sealed partial class MainForm : Form
         var g = new DataGridView { AutoGenerateColumns = false, DataSource = new System.ComponentModel.BindingList<T>(list), AllowUserToAddRows = false, AllowUserToDeleteRows = false, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill, AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCells, Height = 320, BackgroundColor = card, BorderStyle = BorderStyle.None, RowHeadersVisible = false, SelectionMode = DataGridViewSelectionMode.FullRowSelect, MultiSelect = false, ClipboardCopyMode = DataGridViewClipboardCopyMode.EnableWithoutHeaderText, Margin = new(0, 8, 0, 12), EnableHeadersVisualStyles = false };
         g.ColumnHeadersDefaultCellStyle = new DataGridViewCellStyle { BackColor = accent, ForeColor = Color.White, Font = new Font("Segoe UI", 10, FontStyle.Bold), Padding = new(4, 7, 4, 7), WrapMode = DataGridViewTriState.True };
         g.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.AutoSize;
-        g.DefaultCellStyle = new DataGridViewCellStyle { Font = Font, BackColor = card, ForeColor = ink, SelectionBackColor = Color.FromArgb(209, 237, 237), SelectionForeColor = Color.FromArgb(20, 45, 55), Padding = new(5), WrapMode = DataGridViewTriState.True };
+        g.DefaultCellStyle = new DataGridViewCellStyle { Font = Font, BackColor = card, ForeColor = ink, SelectionBackColor = Color.FromArgb(209, 237, 237), SelectionForeColor = Color.FromArgb(20, 45, 55), Padding = OnMono ? Padding.Empty : new(5), WrapMode = DataGridViewTriState.True };
         foreach (var (name, label) in columns)
         {
             // bool properties get a check box column; the named property must exist on T,
@@ -282,8 +284,9 @@ sealed partial class MainForm : Form
     private void CommitGrids()
     {
         // EndCurrentEdit also finishes an edit still open on the currency manager of the bound
-        // list.
-        foreach (var grid in Find<DataGridView>(content)) { grid.EndEdit(); if (grid.DataSource != null) BindingContext?[grid.DataSource]?.EndCurrentEdit(); }
+        // list. A row just removed from the list can leave the position past its end, which Mono
+        // refuses ("list position"), so such a manager has nothing left to commit.
+        foreach (var grid in Find<DataGridView>(content)) { grid.EndEdit(); if (grid.DataSource != null && BindingContext?[grid.DataSource] is { } manager && manager.Position < manager.Count) manager.EndCurrentEdit(); }
     }
     private static IEnumerable<T> Find<T>(Control root) where T : Control
     {

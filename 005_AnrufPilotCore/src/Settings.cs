@@ -51,15 +51,15 @@ public sealed class Settings
     public bool ShowTrayNotifications { get; set; } = true;
 
     public bool AutoConnect { get; set; } = true;
-    public string TelephonyStartMode { get; set; } = "aus";
+    public string TelephonyStartMode { get; set; } = "Manuell";
     public bool RestartAfterCrash { get; set; } = true;
     public string TelephonyScheduleDays { get; set; } = "Mo,Di,Mi,Do,Fr,Sa,So";
     public string TelephonyScheduleStart { get; set; } = "08:00";
     public string TelephonyScheduleEnd { get; set; } = "22:00";
-    public string Theme { get; set; } = "Professionell Blau";
+    public string Theme { get; set; } = "Hell";
 
     public string PrimaryConnectionName { get; set; } = "Anlage 1 – Fritz!Box";
-    public string PrimaryConnectionType { get; set; } = "Fritz!Box-Anruf-Monitor";
+    public string PrimaryConnectionType { get; set; } = "FRITZ!Box";
     public SipSettings Sip { get; set; } = new();
     public FritzMonitorSettings FritzMonitor { get; set; } = new();
     public List<PhoneConnectionSettings> AdditionalConnections { get; set; } = [];

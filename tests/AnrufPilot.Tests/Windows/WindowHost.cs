@@ -94,9 +94,12 @@ internal sealed class WindowHost
         foreach (Control c in root.Controls) { if (c is T t) yield return t; foreach (var x in All<T>(c)) yield return x; }
     }
     public T Find<T>(Func<T, bool> match) where T : Control => All<T>(Content).First(match);
-    public void Click(string text) { Find<Button>(b => b.Text == text).PerformClick(); Pump(); }
+    public void Click(string text, Control? root = null) { All<Button>(root ?? Content).First(b => b.Text == text).PerformClick(); Pump(); }
     public DataGridView Grid(int index = 0) => All<DataGridView>(Content).ElementAt(index);
     public void Select(DataGridView grid, int row) { grid.CurrentCell = grid.Rows[row].Cells.Cast<DataGridViewCell>().First(c => c.Visible); Pump(); }
-    /// <summary>The text box of the Field row labelled so.</summary>
-    public TextBox Field(string label) => All<TableLayoutPanel>(Content).First(r => r.Controls.OfType<Label>().Any(l => l.Text == label)).Controls.OfType<TextBox>().First();
+    /// <summary>The input of the Field/Choice/Target row labelled so.</summary>
+    public T In<T>(string label) where T : Control => All<TableLayoutPanel>(Content).First(r => r.Controls.OfType<Label>().Any(l => l.Text == label)).Controls.OfType<T>().First();
+    public void Type(string label, string text) { In<TextBox>(label).Text = text; Pump(); }
+    public void Choose(string label, string item) { In<ComboBox>(label).SelectedItem = item; Pump(); }
+    public string Labels() => string.Join("\n", All<Label>(Content).Select(l => l.Text));
 }
