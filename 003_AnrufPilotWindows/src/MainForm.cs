@@ -62,14 +62,13 @@ internal sealed partial class MainForm : Form
         Title("Lizenz & Module", "Lizenz online abrufen oder direkt als Lizenzcode/Datei einspielen. Privat- und Administratorschlüssel gehören ausschließlich ins Lizenzstudio.");
         var info = (Group("Dieser Arbeitsplatz"));
         TextBox machine = new() { Text = license.MachineCode, ReadOnly = true, Width = 520 };
-        info.Controls.Add(machine); info.Controls.Add(Button("PC-Anfragecode kopieren", () => Clipboard.SetText(machine.Text), false));
+        info.Controls.Add(machine); info.Controls.Add(Button("PC-Anfragecode kopieren", licenseScope.CopyMachineCode, false));
         info.Controls.Add(new Label { Text = license.Description, AutoSize = true, MaximumSize = new Size(850, 0) });
         info.Controls.Add(new Label { Text = "Produkt: Anruf-Piloten · Produkt-ID anrufpilot · CTI Client und TAPI-Connector sind Bestandteil derselben Produktlizenz.", AutoSize = true, MaximumSize = new Size(850, 0), ForeColor = muted });
-        info.Controls.Add(Field("E-Mail des Lizenznehmers", edit.License.Email, value => edit.License.Email = value.Trim()));
-        // Both buttons perform the same refresh; they differ only in whether they are shown as the
-        // primary action.
-        info.Controls.Add(Actions(AsyncButton("Online-Lizenz abrufen", () => license.RefreshAsync(shutdown.Token), true),
-            AsyncButton("Online-Status prüfen", () => license.RefreshAsync(shutdown.Token), false),
+        info.Controls.Add(Field("E-Mail des Lizenznehmers", edit.License.Email, licenseScope.SetEmail));
+        // "Online-Lizenz abrufen" fetches the licence by e-mail; "Online-Status prüfen" refreshes it.
+        info.Controls.Add(Actions(AsyncButton("Online-Lizenz abrufen", licenseScope.RetrieveLicenseAsync, true),
+            AsyncButton("Online-Status prüfen", licenseScope.RefreshLicenseAsync, false),
             AsyncButton("CALNOREX Verbindung prüfen", () => licenseScope.ShowServerStatusAsync(), false)));
         var manual = Group("Manuelle Freischaltung · Lizenzcode oder Lizenzdatei");
         TextBox tokenBox;
@@ -77,7 +76,7 @@ internal sealed partial class MainForm : Form
         manual.Controls.Add(tokenBox = new TextBox { Width = 800, Height = 78, Multiline = true, ScrollBars = ScrollBars.Vertical });
         licenseScope.tokenBox = tokenBox;
         manual.Controls.Add(Actions(
-            Button("Aus Zwischenablage einfügen", () => tokenBox.Text = Clipboard.GetText()),
+            Button("Aus Zwischenablage einfügen", licenseScope.PasteToken),
             Button("Lizenzcode aktivieren", ActivateLicenseCode, true),
             Button("Lizenzdatei auswählen", ActivateLicenseFile)));
         manual.Controls.Add(new Label { Text = "Damit lässt sich eine im LizenzStudio erzeugte und signierte Lizenz auch dann einspielen, wenn die Serverübertragung gerade gestört ist. Online-Lizenzen werden weiterhin regelmäßig gegen den Lizenzserver geprüft.", AutoSize = true, MaximumSize = new Size(850, 0), ForeColor = muted });
