@@ -198,9 +198,10 @@ sealed partial class MainForm : Form
         row.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 220)); row.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         row.Controls.Add(new Label { Text = label, AutoSize = true, Padding = new(0, 4, 12, 0) }, 0, 0);
         var box = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Dock = DockStyle.Fill };
-        // A value not among the choices leaves nothing selected.
+        // A value not among the choices leaves nothing selected. A refused choice is reported like a
+        // button error; thrown out of the event it would end the program.
         box.Items.AddRange(choices.Cast<object>().ToArray()); box.SelectedItem = value;
-        box.SelectedIndexChanged += (_, _) => { if (box.SelectedItem is string s) update(s); };
+        box.SelectedIndexChanged += (_, _) => { if (box.SelectedItem is string s) try { update(s); } catch (Exception ex) { Error(ex); } };
         row.Controls.Add(box, 1, 0); return row;
     }
     private Control Target(string label, string value, Action<string> update)
