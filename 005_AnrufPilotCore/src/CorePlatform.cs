@@ -92,8 +92,33 @@ public sealed class MailService
         timeout.CancelAfter(TimeSpan.FromSeconds(45));
         // Any failure, including the 45 second timeout, is marked unclear and never retried,
         // because the server may already have accepted the message.
-        try { using (timeout.Token.Register(smtp.SendAsyncCancel)) await smtp.SendMailAsync(msg); repo.UpdateData(d => { var x = d.MailLog.Find(q => q.Id == row.Id)!; x.State = "Server hat angenommen"; x.Detail = "SMTP-Annahme bestätigt. Zustellung im Empfängerpostfach nicht nachgewiesen."; }); }
+        try { if (OnMono) await SendStartTlsAsync(s, subject, body, wave, timeout.Token); else using (timeout.Token.Register(smtp.SendAsyncCancel)) await smtp.SendMailAsync(msg); repo.UpdateData(d => { var x = d.MailLog.Find(q => q.Id == row.Id)!; x.State = "Server hat angenommen"; x.Detail = "SMTP-Annahme bestätigt. Zustellung im Empfängerpostfach nicht nachgewiesen."; }); }
         catch { repo.UpdateData(d => { var x = d.MailLog.Find(q => q.Id == row.Id)!; x.State = "Unklar"; x.Detail = "Versand nicht bestätigt. SMTP-Zugang und Empfängerpostfach prüfen. Kein automatischer Wiederholungsversuch."; }); throw new InvalidOperationException("E-Mail-Versand nicht bestätigt. SMTP-Zugang, STARTTLS, App-Passwort und Empfänger prüfen. Vor erneutem Versand im Postfach nachsehen, um Doppelversand zu vermeiden."); }
+    }
+    // Mono's SmtpClient runs STARTTLS with TLS 1.0 only, which current servers refuse: there the message goes out
+    // as plain MIME over the same STARTTLS dialog as ProbeAsync (TLS 1.2, certificate checked as there).
+    private static readonly bool OnMono = Type.GetType("Mono.Runtime") != null;
+    private static async Task SendStartTlsAsync(MailSettings s, string subject, string body, byte[]? wave, CancellationToken ct)
+    {
+        async Task<string> Step(Stream x, string? cmd, string code) { if (cmd != null) await CommandAsync(x, cmd, ct); string r = await ReadAsync(x, ct); return r.StartsWith(code) ? r : throw new InvalidOperationException("SMTP: " + r.Trim()); }
+        static string B64(byte[] x) => Convert.ToBase64String(x, Base64FormattingOptions.InsertLineBreaks);
+        using var tcp = new TcpClient(); await tcp.ConnectAsync(s.Host, s.Port, ct); using var plain = tcp.GetStream();
+        await Step(plain, null, "220");
+        if (!(await Step(plain, "EHLO anrufpilot.local", "250")).Contains("STARTTLS", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("SMTP-Server bietet kein STARTTLS an. Keine Zugangsdaten übertragen.");
+        await Step(plain, "STARTTLS", "220");
+        using var tls = new SslStream(plain, false);
+        await tls.AuthenticateAsClientAsync(s.Host).WaitAsync(ct);
+        string helo = await Step(tls, "EHLO anrufpilot.local", "250");
+        if (s.User.Length > 0 && helo.Contains("PLAIN", StringComparison.OrdinalIgnoreCase)) await Step(tls, "AUTH PLAIN " + B64(Encoding.UTF8.GetBytes("\0" + s.User + "\0" + s.Password)), "235");
+        else if (s.User.Length > 0) { await Step(tls, "AUTH LOGIN", "334"); await Step(tls, B64(Encoding.UTF8.GetBytes(s.User)), "334"); await Step(tls, B64(Encoding.UTF8.GetBytes(s.Password)), "235"); }
+        await Step(tls, $"MAIL FROM:<{s.From}>", "250"); await Step(tls, $"RCPT TO:<{s.To}>", "25"); await Step(tls, "DATA", "354");
+        string mark = "=_" + Guid.NewGuid().ToString("N");
+        var mime = new StringBuilder($"Date: {DateTimeOffset.UtcNow:r}\r\nFrom: <{s.From}>\r\nTo: <{s.To}>\r\nSubject: =?utf-8?B?{Convert.ToBase64String(Encoding.UTF8.GetBytes(subject))}?=\r\nMIME-Version: 1.0\r\n");
+        if (wave != null) mime.Append($"Content-Type: multipart/mixed; boundary=\"{mark}\"\r\n\r\n--{mark}\r\n");
+        mime.Append($"Content-Type: text/plain; charset=utf-8\r\nContent-Transfer-Encoding: base64\r\n\r\n{B64(Encoding.UTF8.GetBytes(body))}\r\n");
+        if (wave != null) mime.Append($"--{mark}\r\nContent-Type: audio/wav; name=\"Anrufaufnahme.wav\"\r\nContent-Disposition: attachment; filename=\"Anrufaufnahme.wav\"\r\nContent-Transfer-Encoding: base64\r\n\r\n{B64(wave)}\r\n--{mark}--\r\n");
+        await Step(tls, mime + ".", "250");
+        await CommandAsync(tls, "QUIT", ct);
     }
     /// <summary>
     /// Checks reachability and the STARTTLS certificate without ever sending credentials; gives up
