@@ -181,33 +181,14 @@ internal partial class MainForm
         catch { }
         finally { restoring = false; }
 
-        System.Windows.Forms.Timer? persistTimer = null;
-        persistTimer = new System.Windows.Forms.Timer { Interval = 350 };
-        persistTimer.Tick += (_, _) =>
-        {
-            persistTimer?.Stop();
-            var snapshot = new Dictionary<string, GridColumnLayout>();
-            foreach (DataGridViewColumn column in grid.Columns)
-                snapshot[column.Name] = new GridColumnLayout { Width = column.Width, Visible = column.Visible, DisplayIndex = column.DisplayIndex };
-            // Replaces the whole entry for this key, so columns no longer in the grid drop out of
-            // the file.
-            CtiGridLayouts()[key] = snapshot;
-            SaveCtiGridLayouts();
-        };
-        void Save()
-        {
-            // Restarting the timer on every event means a drag that fires many width changes
-            // writes the file only once, 350 ms after the last one.
-            if (restoring || grid.Columns.Count == 0) return;
-            persistTimer.Stop();
-            persistTimer.Start();
-        }
-        grid.ColumnWidthChanged += (_, _) => Save();
-        grid.ColumnDisplayIndexChanged += (_, _) => Save();
-        grid.ColumnStateChanged += (_, _) => Save();
-        // The timer is released together with the grid; a pending write that has not fired yet is
-        // dropped.
-        grid.Disposed += (_, _) => { persistTimer.Stop(); persistTimer.Dispose(); };
+        // Saving is debounced by GridLayoutScope: a drag that fires many width or order events writes the
+        // file once, 350 ms after the last one, and the timer is released together with the grid.
+        var scope = new GridLayoutScope { grid = grid, owner = this, key = key, persistTimer = new System.Windows.Forms.Timer { Interval = 350 } };
+        scope.persistTimer.Tick += scope.OnPersistTimerTick;
+        grid.ColumnWidthChanged += scope.OnColumnWidthChanged;
+        grid.ColumnDisplayIndexChanged += scope.OnColumnDisplayIndexChanged;
+        grid.ColumnStateChanged += scope.OnColumnStateChanged;
+        grid.Disposed += scope.OnGridDisposed;
     }
 
     /// <summary>
