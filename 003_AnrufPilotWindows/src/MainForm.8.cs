@@ -225,6 +225,8 @@ internal sealed partial class MainForm : Form
                     if (row.DataBoundItem is CallRecord record && record.Id == selectedId)
                     {
                         row.Selected = true;
+                        // "Gewähltes Gespräch beenden" ends the current row, which the new DataSource moved to the top.
+                        liveGrid.CurrentCell = row.Cells[0];
                         break;
                     }
                 }

@@ -35,6 +35,8 @@ public sealed class SIPUDPChannel : SIPChannel
     public SIPUDPChannel(IPEndPoint endPoint, bool useDualMode = false)
     {
         socket = new Socket(endPoint.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
+        // Mono sets SO_REUSEADDR on every socket, so a second program on the same SIP port would silently share it.
+        socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false);
         socket.Bind(endPoint);
         ListeningEndPoint = (IPEndPoint)socket.LocalEndPoint!;
     }
