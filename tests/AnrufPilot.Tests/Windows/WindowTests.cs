@@ -57,13 +57,16 @@ public sealed class WindowTests
     });
 
     [Fact]
-    public void HistoryPurgeDropsExpiredCalls() => WindowHost.Run(w =>
+    public void HistoryPurgeDropsExpiredCallsAndTheDashboardCountsToday() => WindowHost.Run(w =>
     {
         w.Repo.UpdateData(d => d.Calls.AddRange([new CallRecord { Id = "alt", Time = DateTimeOffset.UtcNow.AddDays(-400) }, new CallRecord { Id = "neu" }]));
         w.Open("Verlauf");
         Assert.Equal(2, w.Grid().Rows.Count);
         w.Click("Abgelaufene Daten jetzt löschen");
         Assert.Equal(["neu"], w.Repo.GetCalls().Select(c => c.Id));
+        w.Open("Übersicht");
+        Assert.StartsWith("1 Anrufe", w.Get<Label>("summary").Text);
+        Assert.Single(w.Grid().Rows.Cast<DataGridViewRow>());
         w.AssertClean();
     });
 
