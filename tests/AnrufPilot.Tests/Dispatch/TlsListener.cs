@@ -25,10 +25,11 @@ internal sealed class TlsListener : IDisposable
     public readonly List<Seen> Requests = [];
 
     public TlsListener(Func<Seen, (int, string)> answer) { this.answer = answer; listener.Start(); _ = AcceptAsync(); }
+    public string Thumbprint => certificate.Thumbprint;
     public string Url => "https://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
 
     /// <summary>A client that accepts this listener's certificate (test only; the product validates normally).</summary>
-    public HttpClient Client() => new(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, c, _, _) => c?.Thumbprint == certificate.Thumbprint }) { Timeout = TimeSpan.FromSeconds(10) };
+    public HttpClient Client() => new(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, c, _, _) => c?.GetCertHashString() == Thumbprint }) { Timeout = TimeSpan.FromSeconds(10) };
 
     private async Task AcceptAsync()
     {
