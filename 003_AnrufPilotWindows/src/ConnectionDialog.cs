@@ -135,9 +135,9 @@ internal sealed class ConnectionDialog : Form
         grid.ScrollBars = ScrollBars.Vertical;
         grid.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
         grid.MultiSelect = false;
-        grid.DefaultCellStyle = new DataGridViewCellStyle { BackColor = card, ForeColor = ink, WrapMode = DataGridViewTriState.True, Padding = new Padding(6), SelectionBackColor = Color.FromArgb(220, 239, 242), SelectionForeColor = Color.FromArgb(20, 40, 50) };
+        grid.DefaultCellStyle = new DataGridViewCellStyle { Font = Font, BackColor = card, ForeColor = ink, WrapMode = DataGridViewTriState.True, Padding = Type.GetType("Mono.Runtime") is null ? new Padding(6) : Padding.Empty, SelectionBackColor = Color.FromArgb(220, 239, 242), SelectionForeColor = Color.FromArgb(20, 40, 50) };
         grid.EnableHeadersVisualStyles = false;
-        grid.ColumnHeadersDefaultCellStyle = new DataGridViewCellStyle { BackColor = accent, ForeColor = Color.White, Padding = new Padding(5) };
+        grid.ColumnHeadersDefaultCellStyle = new DataGridViewCellStyle { Font = Font, BackColor = accent, ForeColor = Color.White, Padding = new Padding(5) };
         grid.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.AutoSize;
         foreach (var column in new[] { ("Step", "Prüfung", 22), ("State", "Status", 12), ("Detail", "Ergebnis / nächster Schritt", 66) })
             grid.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = column.Item1, Name = column.Item1, HeaderText = column.Item2, FillWeight = column.Item3, SortMode = DataGridViewColumnSortMode.NotSortable });
