@@ -66,7 +66,7 @@ public class SipCallTests
             await monitor.GetStream().WriteAsync(ring, 0, ring.Length);
             await peer.Connect("c1" + Guid.NewGuid().ToString("N"));
             await peer.Caller.Heard(0x11, 0xFF); // the consent question has been played
-            await Task.Delay(150); await peer.Caller.Key(1);
+            await Task.Delay(500); await peer.Caller.Key(1);
             await peer.Caller.Heard(0x33); // the menu: key 2 as an in-band tone
             await peer.Caller.Audio(TelephonyTests.Tone(697, 1336, 120).Concat(TelephonyTests.Tone(0, 0, 200)).ToArray());
             peer.Reply(await peer.Next("BYE"), 200, "OK");
