@@ -32,7 +32,7 @@ internal sealed partial class MainForm : Form
             }
             lines.Add(adr.edit.Assistant.Enabled ? "OK · KI-Gesprächssteuerung ist eingeschaltet." : "FEHLER · KI-Gesprächssteuerung ist ausgeschaltet.");
             lines.Add((adr.edit.StartNode == "ki") ? "OK · Direkte SIP-Anrufe, die bereits am AnrufPilot ankommen, starten beim KI-Assistenten." : ("HINWEIS · Direkter SIP-Ablauf startet bei '" + adr.edit.StartNode + "'. CTI/TAPI-Leitungen werden unabhängig davon unter CTI-Zentrale gesteuert."));
-            lines.Add(adr.edit.Assistant.Questions.Any(q => q.Enabled && q.Required) ? "OK · Mindestens ein Pflichtfeld ist für Gespräche definiert." : "HINWEIS · Keine aktive Pflichtfrage definiert; die KI kann trotzdem frei sprechen.");
+            lines.Add(adr.edit.Assistant.Questions.Any(IsRequiredQuestion) ? "OK · Mindestens ein Pflichtfeld ist für Gespräche definiert." : "HINWEIS · Keine aktive Pflichtfrage definiert; die KI kann trotzdem frei sprechen.");
             if (adr.edit.Ai.ConversationEngine.Equals("OpenAI", StringComparison.OrdinalIgnoreCase))
             {
                 // Only the key length is checked, so a key of 20 characters or fewer counts as
@@ -47,8 +47,8 @@ internal sealed partial class MainForm : Form
             // The last flag tells the diagnostics whether the edited SIP settings are unchanged
             // from the saved ones, by comparing their JSON.
             IReadOnlyList<ConnectionCheck> checks = await new ConnectionDiagnostics().RunAsync(adr.edit.Sip, adr.phones.PrimaryConnectionState, JsonSerializer.Serialize(adr.edit.Sip, (JsonSerializerOptions)null) == JsonSerializer.Serialize(adr.repo.Settings.Sip, (JsonSerializerOptions)null), null, adr.shutdown.Token);
-            lines.AddRange(checks.Select(x => x.State.ToString() + " · " + x.Step + ": " + x.Detail));
-            foreach (PhoneConnectionSettings pc in adr.edit.AdditionalConnections.Where(x => x.Enabled))
+            lines.AddRange(checks.Select(DescribeCheck));
+            foreach (PhoneConnectionSettings pc in adr.edit.AdditionalConnections.Where(IsEnabledConnection))
             {
                 lines.Add(pc.SipEnabled && pc.Sip.Server.Length > 0 && pc.Sip.User.Length > 0 ? ("OK · " + pc.Name + ": eigene SIP-Nebenstelle vorgesehen, lokaler Port " + pc.Sip.LocalPort.ToString() + ".") : ("HINWEIS · " + pc.Name + ": SIP-Zugang noch nicht vollständig eingetragen."));
             }
@@ -205,12 +205,7 @@ internal sealed partial class MainForm : Form
             }
             try
             {
-                this.owner.CtiGridLayouts()[this.key] = this.grid.Columns.Cast<DataGridViewColumn>().ToDictionary(c => c.Name, c => new GridColumnLayout
-                {
-                    Width = c.Width,
-                    DisplayIndex = c.DisplayIndex,
-                    Visible = c.Visible
-                }, StringComparer.OrdinalIgnoreCase);
+                this.owner.CtiGridLayouts()[this.key] = this.grid.Columns.Cast<DataGridViewColumn>().ToDictionary(ColumnKey, ColumnLayout, StringComparer.OrdinalIgnoreCase);
                 this.owner.SaveCtiGridLayouts();
             }
             catch
@@ -324,15 +319,15 @@ internal sealed partial class MainForm : Form
         }
         // Only enabled TAPI lines with a non-negative DeviceId are restarted; with none, the
         // existing bridge is left running and nothing is torn down.
-        List<CtiLineRule> list = Enumerable.ToList(from x in this.edit.CtiServer.Lines
-                                                   where x.Enabled && x.Source.Equals("TAPI", StringComparison.OrdinalIgnoreCase) && x.DeviceId >= 0
-                                                   select x);
+        List<CtiLineRule> list = this.edit.CtiServer.Lines.Where(IsUsableTapiLine).ToList();
         if (list.Count == 0)
         {
             this.CtiLog("CTI/TAPI-Neustart übersprungen: keine aktive TAPI-Leitung.");
             return;
         }
         this.CtiLog("CTI/TAPI wird weich neu initialisiert · " + reason);
+        // While this restart has no bridge set, the watchdog must not start a second one beside it.
+        this.lastCtiRecoveryUtc = DateTimeOffset.UtcNow;
         try
         {
             // The old bridge is disposed and dropped before discovery, so for the rest of this
@@ -366,8 +361,7 @@ internal sealed partial class MainForm : Form
         this.integratedCtiTapi = value;
         // The set removes duplicate device ids, e.g. two rules on device 3 and one on device 5
         // give two monitored devices, and the log reports 2.
-        HashSet<int> set = Enumerable.ToHashSet(from x in list
-                                                select x.DeviceId);
+        HashSet<int> set = list.Select(LineDeviceId).ToHashSet();
         foreach (int item2 in set)
         {
             this.integratedCtiMonitoredDevices.Add(item2);

@@ -206,7 +206,7 @@ internal sealed partial class MainForm : Form
         {
             var settings = repo.Settings;
             var dashboard = repo.GetDashboardSnapshot(settings.TimeZone);
-            summary.Text = $"{dashboard.CallsToday} Anrufe    ·    {phones.ObservedActiveCalls} live / {phones.ActiveCalls} Assistent    ·    {dashboard.OpenDraftOrders} offene Anfragen\nRealtime-Schätzung heute: {dashboard.SpendToday:0.000} USD    ·    Freigegebenes Wissen: {settings.Knowledge.Count(k => k.Approved)} Einträge";
+            summary.Text = $"{dashboard.CallsToday} Anrufe    ·    {phones.ObservedActiveCalls} live / {phones.ActiveCalls} Assistent    ·    {dashboard.OpenDraftOrders} offene Anfragen\nRealtime-Schätzung heute: {dashboard.SpendToday:0.000} USD    ·    Freigegebenes Wissen: {settings.Knowledge.Count(IsApprovedKnowledge)} Einträge";
         }
         // Each grid may be absent or disposed after navigation, so it is only refreshed while it
         // still exists.
@@ -235,7 +235,7 @@ internal sealed partial class MainForm : Form
         if (monitorSummary is not null && !monitorSummary.IsDisposed)
         {
             var snapshots = phones.Connections;
-            monitorSummary.Text = $"{snapshots.Count} Anlage(n)    ·    {snapshots.Count(x => x.SipReady)} SIP bereit    ·    {snapshots.Count(x => x.MonitorReady)} Live-Monitor verbunden    ·    {phones.ObservedActiveCalls} aktive Signalisierung(en)";
+            monitorSummary.Text = $"{snapshots.Count} Anlage(n)    ·    {snapshots.Count(IsSipReady)} SIP bereit    ·    {snapshots.Count(IsMonitorReady)} Live-Monitor verbunden    ·    {phones.ObservedActiveCalls} aktive Signalisierung(en)";
         }
         if (connectionGrid is not null && !connectionGrid.IsDisposed) connectionGrid.DataSource = new BindingList<TelephonyConnectionSnapshot>(phones.Connections.ToList());
         if (monitorGrid is not null && !monitorGrid.IsDisposed) monitorGrid.DataSource = new BindingList<LiveCallView>(phones.LiveCalls.ToList());
