@@ -162,6 +162,8 @@ internal sealed partial class MainForm
             ("AllowedClients", "Arbeitsplätze"), ("AllowTakeover", "Übernehmen"), ("AllowDial", "Wählen"),
             ("AllowAnswer", "Annehmen"), ("AllowHangup", "Auflegen"));
         grid.Height = 300;
+        // Grid wraps what it is given in a BindingList of its own; bound to lineRows itself, removals show at once.
+        grid.DataSource = lineRows;
         // The key names the stored layout of this grid. The numbers are default column widths in
         // pixels, used until the user resizes a column.
         EnableCtiGridPersistence(grid, "server-lines", new Dictionary<string, int>
@@ -254,6 +256,7 @@ internal sealed partial class MainForm
         // copied pairing code.
         DataGridView clientGrid = Grid(clientRows, ("Enabled", "An"), ("Name", "Arbeitsplatz"), ("FixedExtension", "Nebenstelle"));
         clientGrid.Height = 180;
+        clientGrid.DataSource = clientRows;
         EnableCtiGridPersistence(clientGrid, "server-clients", new Dictionary<string, int>
         {
             ["Enabled"] = 65,
@@ -320,6 +323,7 @@ internal sealed partial class MainForm
         // read-only because nothing here is meant to be edited.
         DataGridView onlineGrid = Grid(integratedCtiClients, ("Name", "Arbeitsplatz"), ("Extension", "Nebenstelle"), ("RemoteAddress", "IP"), ("Connected", "Verbunden seit"));
         onlineGrid.ReadOnly = true;
+        onlineGrid.DataSource = integratedCtiClients;
         onlineGrid.Height = 150;
         EnableCtiGridPersistence(onlineGrid, "server-online", new Dictionary<string, int>
         {

@@ -252,6 +252,7 @@ sealed partial class MainForm : Form
                 string number = root.TryGetProperty("number", out var n) ? n.GetString() ?? "" : "";
                 if (!Rules.ValidPhone(number)) throw new InvalidOperationException("Rufnummer ungültig.");
                 integratedCtiTapi.Dial(rule.DeviceId, number);
+                client.Send(new { type = "command_result", command = "dial_pending", ok = true, message = "Wählauftrag an Anlagen-TAPI übergeben …" });
             }
             else if (command == "answer" && rule.AllowAnswer)
             {

@@ -32,7 +32,7 @@ internal sealed partial class MainForm
                 if (tapiNeeded)
                 {
                     if (integratedCtiTapi == null) await TryRecoverCtiTapiAsync("TAPI-Hilfsprozess läuft nicht");
-                    else if (!IsTapiHelperProcessRunning()) await TryRecoverCtiTapiAsync("SelriRen.Tapi-Hilfsprozess ist nicht mehr vorhanden");
+                    else if (!integratedCtiTapi.Running && !IsTapiHelperProcessRunning()) await TryRecoverCtiTapiAsync("SelriRen.Tapi-Hilfsprozess ist nicht mehr vorhanden");
                 }
             }
 

@@ -21,6 +21,10 @@ internal sealed class TapiBridge(bool bits32) : IDisposable
     public event Action<string>? Log, Status;
 
     public string Bitness => bits32 ? "32-Bit" : "64-Bit";
+    /// <summary>
+    /// The helper's own process is alive (under Mono its process name is "mono", so a search by name misses it).
+    /// </summary>
+    public bool Running { get { lock (gate) return process is { HasExited: false }; } }
     private string ExePath => Path.Combine(AppContext.BaseDirectory, bits32 ? "Tapi32" : "Tapi64", "SelriRen.Tapi.exe");
 
     /// <summary>
