@@ -328,8 +328,6 @@ internal sealed partial class MainForm : Form
         this.CtiLog("CTI/TAPI wird weich neu initialisiert · " + reason);
         // While this restart has no bridge set, the watchdog must not start a second one beside it.
         this.lastCtiRecoveryUtc = DateTimeOffset.UtcNow;
-        // While this restart has no bridge set, the watchdog must not start a second one beside it.
-        this.lastCtiRecoveryUtc = DateTimeOffset.UtcNow;
         try
         {
             // The old bridge is disposed and dropped before discovery, so for the rest of this
