@@ -107,42 +107,22 @@ sealed partial class MainForm : Form
         grid.Columns["Text"]!.FillWeight = 250;
         Add(grid);
         Add(Actions(
-            Button("Neue Ansage", () => { edit.Announcements.Add(new()); Navigate(page); }),
-            Button("Gewählte löschen", () => { if (grid.CurrentRow?.DataBoundItem is Announcement a) { edit.Announcements.Remove(a); Navigate(page); } }),
-            Button("WAV importieren", () =>
-            {
-                if (grid.CurrentRow?.DataBoundItem is not Announcement item) return;
-                using var dialog = new OpenFileDialog { Filter = "WAV-Audio|*.wav" };
-                if (dialog.ShowDialog(this) != DialogResult.OK) return;
-                var info = new FileInfo(dialog.FileName);
-                // Files over 20 MiB (20 × 1024 × 1024 = 20,971,520 bytes) are refused before being
-                // read into memory.
-                if (info.Length > 20 * 1024 * 1024) throw new InvalidOperationException("WAV-Datei ist zu groß.");
-                // The file is read as PCMU and written back as WAV, so the stored copy is in the
-                // app's own format and not a copy of the source file.
-                var wave = WaveAudio.ToWave(WaveAudio.ReadPcmu(File.ReadAllBytes(dialog.FileName)));
-                string folder = Path.Combine(Program.DataDirectory, "Medien");
-                Directory.CreateDirectory(folder);
-                // A GUID file name keeps imports from overwriting one another, even when two files
-                // share a name.
-                string target = Path.Combine(folder, Guid.NewGuid() + ".wav");
-                File.WriteAllBytes(target, wave);
-                item.WavFile = target;
-                grid.Refresh();
-            }),
-            AsyncButton("Anhören", async () => { grid.EndEdit(); if (grid.CurrentRow?.DataBoundItem is Announcement item) await Preview(item); }, true),
-            Button("Wiedergabe stoppen", () => player?.Stop())));
+            Button("Neue Ansage", AddAnnouncement),
+            Button("Gewählte löschen", () => RemoveAnnouncement(grid)),
+            Button("WAV importieren", () => ImportAnnouncementWave(grid)),
+            AsyncButton("Anhören", () => PreviewSelectedAnnouncement(grid), true),
+            Button("Wiedergabe stoppen", StopPreview)));
 
         var engine = Group("Stimme für Ansagen");
-        engine.Controls.Add(Choice("Sprachausgabe", edit.Ai.AnnouncementEngine, new[] { "Lokal", "OpenAI", "Windows" }, v => edit.Ai.AnnouncementEngine = v));
+        engine.Controls.Add(Choice("Sprachausgabe", edit.Ai.AnnouncementEngine, new[] { "Lokal", "OpenAI", "Windows" }, SetAnnouncementEngine));
         engine.Controls.Add(Button("Lokale Stimmen und Hörprobe", () => Navigate("Stimmen & Lokal"), false));
-        engine.Controls.Add(Choice("Cloud-Stimme", edit.Ai.Voice, new[] { "marin", "cedar", "coral", "sage", "alloy", "ash" }, v => edit.Ai.Voice = v));
+        engine.Controls.Add(Choice("Cloud-Stimme", edit.Ai.Voice, new[] { "marin", "cedar", "coral", "sage", "alloy", "ash" }, SetVoice));
         string[] windowsVoices;
         // An empty first entry means no particular Windows voice; if listing the voices fails,
         // that entry is the only choice left and the page still opens.
         try { windowsVoices = new[] { "" }.Concat(AnnouncementService.Voices()).ToArray(); }
         catch { windowsVoices = new[] { "" }; }
-        engine.Controls.Add(Choice("Windows-Stimme", edit.Ai.WindowsVoice, windowsVoices, v => edit.Ai.WindowsVoice = v));
+        engine.Controls.Add(Choice("Windows-Stimme", edit.Ai.WindowsVoice, windowsVoices, SetWindowsVoice));
         engine.Controls.Add(new Label { Text = "Ohne Cloud-Stimme wird die deutsche Windows-Sprachausgabe verwendet. Ein eigener WAV-Mitschnitt kann die Ansage ersetzen. Bei KI-Stimmen wird der KI-Hinweis in der Begrüßung benötigt.", AutoSize = true, MaximumSize = new Size(800, 0), ForeColor = muted });
     }
 
@@ -190,7 +170,7 @@ sealed partial class MainForm : Form
         grid.Height = 220;
         Add(grid);
         Add(Actions(
-            Button("Schritt hinzufügen", () => { var n = new FlowNode { Name = "Neuer Schritt" }; edit.Nodes.Add(n); Navigate(page); }, primary: true),
+            Button("Schritt hinzufügen", AddFlowNode, primary: true),
             Button("Gewählten löschen", () =>
                 { if (grid.CurrentRow?.DataBoundItem is FlowNode n && n.Id != "hinweis" && n.Id != "handy" && n.Id != "warteschlange" && n.Id != "auflegen") { edit.Nodes.Remove(n); Navigate(page); } }),
             Button("Start: Ansage → Handy", () => { edit.StartNode = "hinweis"; Navigate(page); })));
@@ -198,8 +178,8 @@ sealed partial class MainForm : Form
         grid.SelectionChanged += (_, _) => RefreshNodeEditor(grid, editor);
         RefreshNodeEditor(grid, editor);
         var settings = Group("Einstieg und Zentrale");
-        settings.Controls.Add(Target("Standard-Startschritt", edit.StartNode, v => edit.StartNode = v));
-        settings.Controls.Add(Target("Zentrale bei KI-Übergabe", edit.FallbackNode, v => edit.FallbackNode = v));
+        settings.Controls.Add(Target("Standard-Startschritt", edit.StartNode, SetStartNode));
+        settings.Controls.Add(Target("Zentrale bei KI-Übergabe", edit.FallbackNode, SetFallbackNode));
 
     }
 }
