@@ -178,7 +178,8 @@ sealed partial class MainForm : Form
         var row = new TableLayoutPanel { ColumnCount = 2, AutoSize = true, Margin = new(0, 4, 0, 6) };
         row.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 220)); row.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         row.Controls.Add(new Label { Text = label, AutoSize = true, Padding = new(0, 6, 12, 0), Dock = DockStyle.Fill }, 0, 0);
-        var box = new TextBox { Text = value, Dock = DockStyle.Fill, UseSystemPasswordChar = secret, Multiline = multi, Height = multi ? 100 : 31, ScrollBars = multi ? ScrollBars.Vertical : ScrollBars.None, BorderStyle = BorderStyle.FixedSingle, BackColor = background, ForeColor = ink, Margin = new(0, 3, 0, 3) };
+        // Multiline comes before the password mask: Mono clears the mask when Multiline is set after it.
+        var box = new TextBox { Text = value, Dock = DockStyle.Fill, Multiline = multi, UseSystemPasswordChar = secret, Height = multi ? 100 : 31, ScrollBars = multi ? ScrollBars.Vertical : ScrollBars.None, BorderStyle = BorderStyle.FixedSingle, BackColor = background, ForeColor = ink, Margin = new(0, 3, 0, 3) };
         box.TextChanged += (_, _) => update(box.Text); row.Controls.Add(box, 1, 0); return row;
     }
     private Control Number(string label, decimal value, decimal min, decimal max, Action<decimal> update, int decimals = 0)

@@ -24,9 +24,9 @@ internal sealed partial class MainForm
             AsyncButton("Testmail senden", async () =>
             {
                 Save();
-                await new MailService(repo).SendAsync(edit.Mail, "FL AnrufPilot · Testmail", "Diese Testmail wurde vom FL AnrufPilot gesendet. Der SMTP-Zugang ist eingerichtet.", null, shutdown.Token);
-                status.Text = "Testmail vom Server angenommen.";
-                Navigate(page);
+                // The page is rebuilt either way, so the log shows the attempt also when it stays unclear.
+                try { await new MailService(repo).SendAsync(edit.Mail, "FL AnrufPilot · Testmail", "Diese Testmail wurde vom FL AnrufPilot gesendet. Der SMTP-Zugang ist eingerichtet.", null, shutdown.Token); status.Text = "Testmail vom Server angenommen."; }
+                finally { Navigate(page); }
             })));
         mail.Controls.Add(new Label { Text = "Port 587 mit STARTTLS verwenden. Die Prüfung sendet keine Zugangsdaten; erst die Testmail meldet sich mit Benutzer und Passwort an.", AutoSize = true, MaximumSize = new Size(850, 0), ForeColor = muted });
         var log = Grid(repo.GetMailLog(100), ("Created", "Zeit"), ("To", "Empfänger"), ("Subject", "Betreff"), ("State", "Status"), ("Detail", "Details"));

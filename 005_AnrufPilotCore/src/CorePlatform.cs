@@ -102,7 +102,7 @@ public sealed class MailService
     {
         async Task<string> Step(Stream x, string? cmd, string code) { if (cmd != null) await CommandAsync(x, cmd, ct); string r = await ReadAsync(x, ct); return r.StartsWith(code) ? r : throw new InvalidOperationException("SMTP: " + r.Trim()); }
         static string B64(byte[] x) => Convert.ToBase64String(x, Base64FormattingOptions.InsertLineBreaks);
-        using var tcp = new TcpClient(); await tcp.ConnectAsync(s.Host, s.Port, ct); using var plain = tcp.GetStream();
+        using var tcp = new TcpClient(); using var abort = ct.Register(tcp.Close); await tcp.ConnectAsync(s.Host, s.Port, ct); using var plain = tcp.GetStream();
         await Step(plain, null, "220");
         if (!(await Step(plain, "EHLO anrufpilot.local", "250")).Contains("STARTTLS", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("SMTP-Server bietet kein STARTTLS an. Keine Zugangsdaten übertragen.");
         await Step(plain, "STARTTLS", "220");
@@ -127,7 +127,8 @@ public sealed class MailService
     public static async Task<string> ProbeAsync(MailSettings s, CancellationToken ct)
     {
         Validate(s); using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct); timeout.CancelAfter(TimeSpan.FromSeconds(12)); ct = timeout.Token;
-        using var tcp = new TcpClient(); await tcp.ConnectAsync(s.Host, s.Port, ct); using var plain = tcp.GetStream();
+        // net48 reads do not end on the token: closing the connection when it fires keeps the time limit.
+        using var tcp = new TcpClient(); using var abort = ct.Register(tcp.Close); await tcp.ConnectAsync(s.Host, s.Port, ct); using var plain = tcp.GetStream();
         if (!(await ReadAsync(plain, ct)).StartsWith("220")) throw new InvalidOperationException("SMTP-Begrüßung fehlt.");
         await CommandAsync(plain, "EHLO anrufpilot.local", ct);
         string helo = await ReadAsync(plain, ct);
