@@ -140,7 +140,7 @@ public sealed class LocalAgent(Settings settings, Repository repo, IDispatch dis
     private async Task<string> BookAsync(JsonElement a, CancellationToken ct)
     {
         if (!settings.BusinessMode.Equals("Taxi", StringComparison.OrdinalIgnoreCase)) return "Ich nehme Ihr Anliegen gern als Rückrufwunsch auf.";
-        if (draft?.State is OrderState.Bereit or OrderState.Senden or OrderState.Angenommen) return "Für dieses Gespräch wurde die Fahrt bereits übertragen.";
+        if (draft?.State is OrderState.Bereit or OrderState.Senden or OrderState.Angenommen or OrderState.Unklar) return "Für dieses Gespräch wurde die Fahrt bereits übertragen.";
         Address Place(string key) => a.TryGetProperty(key, out var p) && p.ValueKind == JsonValueKind.Object ? new() { Street = Text(p, "street"), Number = Text(p, "house_number"), City = Text(p, "city"), Zip = Text(p, "zip") } : new();
         var order = new Order { Id = draft?.Id ?? "FL-" + Guid.NewGuid().ToString("N"), CallId = call.Id, Name = Text(a, "name"), Phone = Text(a, "phone"), Pickup = Place("pickup"), Destination = Place("destination"), Note = Text(a, "note"),
             Passengers = a.TryGetProperty("passengers", out var n) && n.TryGetInt32(out var count) ? count : 1 };

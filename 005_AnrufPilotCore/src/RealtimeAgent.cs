@@ -244,10 +244,10 @@ public sealed class RealtimeAgent(Settings settings, Repository repo, IDispatch 
     private async Task<object> PrepareAsync(JsonElement a, CancellationToken ct)
     {
         if (settings.BusinessMode != "Taxi") return new { ok = false, message = "Für allgemeine Anliegen create_callback verwenden." };
-        // Once an order is ready, sent or accepted, a repeated tool call only reports its state,
+        // Once an order is ready, sent, accepted or unclear, a repeated tool call only reports its state,
         // so one call can never submit two rides. A draft in any other state is overwritten below
         // under the same Id.
-        if (draft?.State is OrderState.Bereit or OrderState.Senden or OrderState.Angenommen)
+        if (draft?.State is OrderState.Bereit or OrderState.Senden or OrderState.Angenommen or OrderState.Unklar)
             return new { accepted = draft.State == OrderState.Angenommen, state = draft.State.ToString(), message = "Für dieses Gespräch existiert bereits eine Übertragung. Keine zweite Fahrt anlegen." };
         // Reusing the draft's Id makes a corrected retry overwrite the earlier saved order instead
         // of creating a second one.

@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Text.Json;
 using AnrufPilot.Core;
 using AnrufPilot.Tests.Core;
@@ -114,5 +115,37 @@ public sealed class DispatchTests : IDisposable
         Assert.Contains("dispatch-mpc", (await Assert.ThrowsAsync<InvalidOperationException>(() => router.SubmitAsync(order, CancellationToken.None))).Message);
         Assert.Empty(server!.Requests);
         Assert.Equal(OrderState.Entwurf, repo.GetOrder(order.Id)!.State);
+    }
+
+    private sealed class Caller : ICall, ICallAudio
+    {
+        public event Action<byte[]>? InputPcmu; public event Action<char>? Digit;
+        public string Id => "call-9"; string ICall.Caller => "+49 171 234567";
+        public Task PlayAsync(Announcement a, CancellationToken ct) => Task.CompletedTask;
+        public void ClearDigits() { }
+        public Task<char?> WaitDigitAsync(TimeSpan timeout, CancellationToken ct) => Task.FromResult<char?>('1');
+        public Task<bool> TransferAsync(string phone, CancellationToken ct) => Task.FromResult(false);
+        public Task RunAiAsync(CancellationToken ct) => Task.CompletedTask;
+        public void Hangup() { }
+        public void QueuePcmu(byte[] data, string itemId = "") { }
+        public void FlushAudio() { }
+        public Task DrainAsync(CancellationToken ct) => Task.CompletedTask;
+        public (string ItemId, int PlayedMs) InterruptPlayback() => ("", 0);
+    }
+
+    [Fact]
+    public async Task AiBookingAfterKey1SeesTheAnswerAndNeverResendsAnUnclearOrder()
+    {
+        var router = Router(_ => (202, "{\"status\":\"queued\"}"), mpc: false);
+        var s = repo.Settings; s.Dispatch.AutomaticBooking = true; repo.SetSettings(s);
+        var line = new Caller();
+        using var agent = new RealtimeAgent(s, repo, router, line, line, new AssistantSession(s, repo, line, "Anlage 1", "301234"));
+        var time = Rules.Local(DateTimeOffset.UtcNow, s.TimeZone).AddHours(2).ToString("yyyy-MM-ddTHH:mm");
+        using var args = JsonDocument.Parse($$$"""{"name":"Erika Muster","phone":"+49 171 234567","passengers":2,"pickup_time":"{{{time}}}","pickup":{"street":"Hauptstraße","house_number":"5","city":"Musterstadt"},"destination":{"street":"Bahnhofplatz","house_number":"1","city":"Musterstadt"}}""");
+        Task<object> Prepare() => (Task<object>)typeof(RealtimeAgent).GetMethod("PrepareAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(agent, [args.RootElement, CancellationToken.None])!;
+        Assert.Contains("accepted = False, state = Unklar", (await Prepare()).ToString());
+        Assert.Contains("state = Unklar", (await Prepare()).ToString());   // the caller asks again: reported, not resent
+        Assert.Single(server!.Requests);
+        Assert.Equal((OrderState.Unklar, true), (Assert.Single(repo.GetOrders()).State, repo.GetOrders()[0].CallerConfirmed));
     }
 }
