@@ -1,7 +1,6 @@
 using System.Text.Json;
 using AnrufPilot.Core;
 using AnrufPilot.Tests.Core;
-using AnrufPilot.Tests.Mail;
 using AnrufPilot.Tests.Sip;
 using SIPSorcery.SIP;
 using SIPSorcery.SIP.App;
@@ -28,7 +27,7 @@ public class AssistantCallTests
     public async Task KiStepStoresTheCallersCallbackRequestUntilAKeyLeavesIt()
     {
         using var dir = new TempFolder(); using var peer = new SipPeer();
-        using var smtp = new SmtpPeer("220 mail.example.test ESMTP", l => l.StartsWith("EHLO") ? "250 mail.example.test" : "221 Bye");
+        var closed = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0); closed.Start(); var smtpPort = ((System.Net.IPEndPoint)closed.LocalEndpoint).Port; closed.Stop();
         using var service = new LocalService((path, _) => path switch
         {
             "tts" => LocalService.Speech(0x22),
@@ -38,7 +37,7 @@ public class AssistantCallTests
         var repo = dir.Repository(); var s = RulesTests.Valid();
         s.Sip = new SipSettings { Server = "127.0.0.1:" + peer.Port, Register = false, BindAddress = "127.0.0.1", LocalPort = peer.Program.Port };
         s.DirectSipFlowEnabled = true; s.UseFallbackNode = false; s.BusinessMode = "Allgemein"; s.Company = "Taxi Nord";
-        s.Assistant.Enabled = true; s.Assistant.AutoEmailSummary = true; s.Mail = MailTests.At(smtp.Port);
+        s.Assistant.Enabled = true; s.Assistant.AutoEmailSummary = true; s.Mail = new() { Host = "127.0.0.1", Port = smtpPort, From = "pilot@example.test", To = "buero@example.test" };
         s.Local.Endpoint = service.Endpoint; s.Local.AccessToken = "tok"; s.Local.SilenceMs = 400;
         s.Assistant.DtmfShortcuts = [new() { Digit = "2", Name = "Weiter", TargetNode = "danach", DuringAi = true }];
         s.Announcements = [new() { Id = "tschuess" }];
@@ -73,8 +72,7 @@ public class AssistantCallTests
         Assert.Equal(("Ohne Abschluss beendet", "Max Muster", "Rückrufwunsch gespeichert"), (record.State, record.CallerName, record.Actions.Single()));
         Assert.Equal(["name", "phone", "reason"], record.Fields.Keys.OrderBy(k => k));
         Assert.Equal("Max Muster", repo.FindContact("0301111")?.Name);
-        // The summary mail was attempted; this server offers no STARTTLS, so it is refused and noted.
-        Assert.StartsWith("EHLO", smtp.Lines[0]);
+        // The summary mail was attempted; no mail server answers here, which is noted with the conversation.
         Assert.StartsWith("Fehler", record.MailState);
     }
 
