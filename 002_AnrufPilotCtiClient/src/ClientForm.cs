@@ -304,8 +304,8 @@ internal sealed class ClientForm : Form
         UpdateActions();
         if (!fresh || evt.State != "Klingelt" || evt.Direction != "Eingehend") return;
         if (settings.Connector.ShowBalloonOnRing) tray.ShowBalloonTip(5000, "Anruf · " + evt.LineName, (row.Name.Length > 0 ? row.Name + " · " : "") + row.Caller, ToolTipIcon.Info);
-        // RingSound names a WAV file; any other non-empty value plays the system sound.
-        try { if (File.Exists(settings.RingSound)) new SoundPlayer(settings.RingSound).Play(); else if (settings.RingSound.Length > 0) SystemSounds.Asterisk.Play(); } catch { }
+        // RingSound names a WAV file; anything else rings silently (Mono's system sounds spin without a sound device).
+        try { if (File.Exists(settings.RingSound)) new SoundPlayer(settings.RingSound).Play(); } catch { }
     }
 
     private void RefreshNames()
