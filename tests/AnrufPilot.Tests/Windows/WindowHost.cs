@@ -53,6 +53,10 @@ internal sealed class WindowHost
             };
             try
             {
+                // Mono's WindowsFormsSynchronizationContext posts through one static control made on the first UI
+                // thread; once that test's thread has ended, awaits on later threads would never continue.
+                var invoker = new Control(); invoker.CreateControl();
+                typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static)?.SetValue(null, invoker);
                 host.Repo = OpenRepository(folder ?? NewFolder());
                 host.Form = new MainForm(host.Repo, http);
                 host.Form.Show();
