@@ -84,6 +84,7 @@ public class CtiHubTests
                 (cti.BindAddress, cti.Port, cti.DiscoveryPort, cti.Clients) = ("127.0.0.1", port, FreeUdpPort(), [account]);
                 cti.Lines = [new CtiLineRule { DeviceId = 0, Name = "Zentrale" },
                     new CtiLineRule { DeviceId = 1, Name = "Vertrieb", AllowDial = false, AssistantExtension = "40", TimeRules = [new CtiTimeActionRule { Name = "Immer KI", Days = "Mo,Di,Mi,Do,Fr,Sa,So", Start = "00:00", End = "00:00", Mode = "KI" }] }];
+                w.Edit.Sip.Server = "127.0.0.1";
                 var start = (Task)w.Call("StartIntegratedCtiAsync")!;
                 Until(() => start.IsCompleted, 60);
                 start.GetAwaiter().GetResult();
@@ -99,6 +100,7 @@ public class CtiHubTests
                 }
 
                 using var desk = Desk.Login(port, account, WindowHost.Pump);
+                Assert.Equal(["tapi:0", "tapi:1", "sip:primary"], desk.Lines.EnumerateArray().Select(l => l.GetProperty("lineKey").GetString()));
                 File.AppendAllText(control, "ring 0 030123456\n");
                 var ring = desk.NextCall("tapi:0", "Klingelt");
                 Assert.Equal("030123456", ring.GetProperty("caller").GetString());
@@ -149,6 +151,7 @@ public class CtiHubTests
         private readonly BlockingCollection<JsonElement> inbox = new();
         private readonly Action? idle;
         public readonly Task Closed;
+        public JsonElement Lines;
 
         public Desk(int port, Action? idle = null)
         {
@@ -181,7 +184,7 @@ public class CtiHubTests
             while (!connect.Wait(20)) idle?.Invoke();
             var desk = connect.Result;
             desk.Send(new { type = "hello", token = account.Token, name = account.Name, extension = "" });
-            desk.Next("welcome"); desk.Next("lines"); desk.Next("phonebook_end");
+            desk.Next("welcome"); desk.Lines = desk.Next("lines").GetProperty("lines"); desk.Next("phonebook_end");
             return desk;
         }
 
