@@ -41,7 +41,7 @@ internal sealed partial class MainForm
         recordings.ReadOnly = true; recordings.Height = 220; Add(recordings);
         Add(Actions(
             Button("Abspielen", () => { if (recordings.CurrentRow?.DataBoundItem is RecordingRecord r) { player?.Stop(); player?.Dispose(); player = new SoundPlayer(new MemoryStream(repo.ReadRecording(r.Id))); player.Play(); } }, true),
-            Button("Wiedergabe stoppen", () => player?.Stop()),
+            Button("Wiedergabe stoppen", StopPreview),
             Button("Als WAV speichern", () =>
             {
                 if (recordings.CurrentRow?.DataBoundItem is not RecordingRecord r) return;

@@ -74,41 +74,26 @@ public class DispatchAndDialPlanTests
         Assert.Equal(("https://m.example/p", "https://t.example/x", "1"), (flat.BaseUrl, flat.TokenUrl, flat.TenantId));
     }
 
-    private sealed class Answers(Func<HttpRequestMessage, string, HttpResponseMessage> answer) : HttpMessageHandler
+    private sealed class Answers(Func<HttpRequestMessage, HttpResponseMessage> answer) : HttpMessageHandler
     {
-        public readonly List<string> Seen = [];
-        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-        {
-            var body = request.Content is null ? "" : await request.Content.ReadAsStringAsync();
-            Seen.Add(request.RequestUri + " " + request.Headers.Authorization);
-            return answer(request, body);
-        }
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) => Task.FromResult(answer(request));
     }
 
     private static HttpResponseMessage Json(HttpStatusCode code, string json) => new(code) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
 
     [Fact]
-    public async Task SubmitStoresAcceptanceOrLeavesTheOrderUnclear()
+    public async Task SubmitWithoutAReceiptLeavesTheOrderUnclear()
     {
         using var folder = new TempFolder();
         var repo = folder.Repository();
         var s = repo.Settings;
         s.Mpc = new MpcSettings { Enabled = true, BaseUrl = "https://mpc.invalid/p", TokenUrl = "https://mpc.invalid/p/token", ClientId = "c", ClientSecret = "x", ApiKey = "k" };
         repo.SetSettings(s);
-        var jobAnswer = "{\"jobDetailID\":\"J-9\"}";
-        var handler = new Answers((r, body) => r.RequestUri!.AbsolutePath.EndsWith("/token") ? Json(HttpStatusCode.OK, "{\"access_token\":\"T1\",\"expires_in\":600}")
-            : body.Contains("\"ProviderJobID\":\"") ? Json(HttpStatusCode.OK, jobAnswer) : Json(HttpStatusCode.BadRequest, "{}"));
-        var mpc = new MpcClient(new HttpClient(handler), repo);
+        // The accepted answer with its receipt goes through the router in Dispatch/DispatchTests.
+        var handler = new Answers(r => Json(HttpStatusCode.OK, r.RequestUri!.AbsolutePath.EndsWith("/token") ? "{\"access_token\":\"T1\",\"expires_in\":600}" : "{\"ok\":true}"));
         var order = Ride(); order.State = OrderState.Bereit; repo.SaveOrder(order);
-
-        var sent = await mpc.SubmitAsync(order, CancellationToken.None);
-        Assert.Equal((OrderState.Angenommen, "J-9"), (sent.State, sent.RemoteId));
-        Assert.Equal(OrderState.Angenommen, repo.GetOrder(order.Id)!.State);
-        Assert.Equal(["https://mpc.invalid/p/token ", "https://mpc.invalid/p/jobs Bearer T1"], handler.Seen);
-
-        jobAnswer = "{\"ok\":true}";
-        var unclear = await mpc.SubmitAsync(Ride(), CancellationToken.None);
+        var unclear = await new MpcClient(new HttpClient(handler), repo).SubmitAsync(order, CancellationToken.None);
         Assert.Equal((OrderState.Unklar, ""), (unclear.State, unclear.RemoteId));
-        Assert.Equal(3, handler.Seen.Count);   // the token is reused
+        Assert.Equal(OrderState.Unklar, repo.GetOrder(order.Id)!.State);
     }
 }

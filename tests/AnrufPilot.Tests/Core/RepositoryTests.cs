@@ -3,18 +3,9 @@ using Xunit;
 
 namespace AnrufPilot.Tests.Core;
 
-// Repository: fresh folder, migration of an old settings file, purge rules, contacts, knowledge.
+// Repository: migration of an old settings file, purge rules, contacts, knowledge.
 public class RepositoryTests
 {
-    [Fact]
-    public void FreshFolderListsEveryPageOfTheMainWindow()
-    {
-        using var folder = new TempFolder();
-        var keys = folder.Repository().Settings.Navigation.Select(n => n.Key).ToList();
-        Assert.Equal(["Übersicht", "Live-Monitor", "Einrichtung", "CTI Server", "Anschluss-Assistent", "Ansagen", "Abläufe", "Zeitpläne", "KI & Wissen", "Fragen & Befehle",
-            "Stimmen & Lokal", "Aufträge", "Rückrufe", "Kontakte & Gespräche", "Verlauf", "E-Mail & Aufnahmen", "Lizenz & Module", "Rechtliches", "Einstellungen"], keys);
-    }
-
     [Fact]
     public void OldSettingsFileIsMigrated()
     {

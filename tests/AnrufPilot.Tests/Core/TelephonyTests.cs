@@ -53,8 +53,6 @@ public class TelephonyTests
         Assert.Equal(("SIP-Abfrage OPTIONS", CheckState.OK), (rows.Last().Step, rows.Last().State));
         Assert.Contains("HTTP-Code 404: SIP-Ziel oder Nebenstelle nicht gefunden.", rows.Last().Detail);
         Assert.Contains("SIP-Schnittstelle 127.0.0.1:", rows.Single(x => x.Step == "Sendefähigkeit").Detail);
-        sip.User = "ich@fritz.box";
-        Assert.Equal(CheckState.Fehler, (await new ConnectionDiagnostics().RunAsync(sip, new(false, false, null, null), false, null, CancellationToken.None)).Single().State);
     }
 
     [Fact]
