@@ -123,7 +123,8 @@ sealed partial class MainForm : Form
         // Minimizing hides the window entirely; it is restored from the tray icon.
         Resize += (_, _) => { if (WindowState == FormWindowState.Minimized) Hide(); };
         // Closing the window only hides it while closing is false. The form really closes only
-        // once that flag is set.
+        // once that flag is set; Application.Exit (Program.Fatal) sets it and removes the tray icon.
+        FormClosing += (_, e) => { if (e.CloseReason == CloseReason.ApplicationExitCall && !closing) { closing = true; tray.Visible = false; tray.Dispose(); } };
         FormClosing += (_, e) =>
         {
             if (!closing)
