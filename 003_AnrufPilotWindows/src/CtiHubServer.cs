@@ -662,7 +662,7 @@ internal sealed class CtiHubServer : IDisposable
         public ClientSession(Guid id, string name, string extension, string remote, StreamWriter writer, TcpClient tcp, Func<ClientSession, object, object?> outboundTransform) { Id = id; Name = name; Extension = extension; RemoteAddress = remote; this.writer = writer; this.tcp = tcp; this.outboundTransform = outboundTransform; }
         public DateTimeOffset LastInboundUtc => new(Interlocked.Read(ref lastInboundTicks), TimeSpan.Zero);
         public DateTimeOffset LastSuccessfulSendUtc => new(Interlocked.Read(ref lastSuccessfulSendTicks), TimeSpan.Zero);
-        public DateTimeOffset? OldestPendingCallAckUtc => pendingCallAcks.IsEmpty ? null : pendingCallAcks.Values.Min();
+        public DateTimeOffset? OldestPendingCallAckUtc => pendingCallAcks.Values.Min(x => (DateTimeOffset?)x);
         public void MarkInbound() => Interlocked.Exchange(ref lastInboundTicks, DateTimeOffset.UtcNow.UtcDateTime.Ticks);
 
         public void SetAllowedLines(IEnumerable<CtiLineInfo> lines)
