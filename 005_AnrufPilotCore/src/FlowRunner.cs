@@ -176,6 +176,8 @@ public sealed class SipHost(
         if (transport != null) return;
         Settings s = repository.Settings;
         s.Sip = Json.Clone(sipSettings);
+        // A further connection now stands in s.Sip; its own entry would count its port twice.
+        s.AdditionalConnections.RemoveAll(x => x.Id == ConnectionId);
         List<string> problems = Rules.Validate(s);
         if (problems.Count > 0) throw new InvalidOperationException(string.Join("\n", problems));
         if (string.IsNullOrWhiteSpace(s.Sip.Server)) throw new InvalidOperationException("Router-IP oder SIP-Server fehlt. Unter Einrichtung den Zugang eintragen und Verbindung prüfen.");

@@ -162,6 +162,31 @@ public class SipCallTests
     }
 
     [Fact]
+    public async Task FurtherConnectionRegistersOnItsOwnPortAndTakesACallButNotOnTheMainPort()
+    {
+        using var dir = new TempFolder(); using var peer = new SipPeer(); using var further = new SipPeer();
+        var (hub, repo) = Hub(dir, peer, s => s.AdditionalConnections = [new() { Name = "Anlage 2", Sip = new SipSettings { Server = "127.0.0.1:" + further.Port, Register = false, BindAddress = "127.0.0.1", LocalPort = peer.Program.Port } }]);
+        try
+        {
+            await hub.StartAsync(CancellationToken.None);
+            Assert.Contains("Jede gleichzeitig aktive SIP-Anlage benötigt einen eigenen lokalen UDP-Port.", hub.Connections[0].SipStatus);
+            var s = repo.Settings; var second = s.AdditionalConnections[0].Sip;
+            (s.Sip.User, s.Sip.Password, second.Register, second.User, second.Password, second.LocalPort) = ("621", "secret", true, "622", "secret", further.Program.Port);
+            s.Sip.Register = true; repo.SetSettings(s);
+            await hub.StartAsync(CancellationToken.None);
+            foreach (var registrar in new[] { peer, further }) { var r = await registrar.Next("REGISTER"); registrar.Reply(r, 200, "OK", $"Contact: {SipPeer.H(r, "Contact")}\r\n"); }
+            await Until(() => hub.Connections.Count == 2 && hub.Connections.All(x => x.SipReady));
+            await further.Connect("c7" + Guid.NewGuid().ToString("N"));
+            await further.Caller.Heard(0x22);
+            Assert.Equal("Anlage 2", repo.Data.Calls.Single().ConnectionName);
+            var stop = Task.Run(hub.Dispose);
+            foreach (var registrar in new[] { peer, further }) registrar.Reply(await registrar.Next("REGISTER", "Expires: 0"), 200, "OK");
+            await stop;
+        }
+        finally { hub.Dispose(); }
+    }
+
+    [Fact]
     public async Task SecondCallIsBusyWhileTheOnlySlotIsTaken()
     {
         using var dir = new TempFolder(); using var peer = new SipPeer();
