@@ -136,6 +136,8 @@ sealed partial class MainForm : Form
         };
         telephonyScheduleTimer.Tick += async (_, _) => await EvaluateTelephonyStartModeAsync(false);
         telephonyScheduleTimer.Start();
+        // An instance started by the maintenance restart counts today's scheduled restart as done.
+        if (Environment.GetCommandLineArgs().Contains("--maintenance-restart")) lastCtiScheduledRun = Rules.Local(DateTimeOffset.UtcNow, edit.TimeZone).Date;
         ctiMaintenanceTimer.Tick += async (_, _) => await EvaluateCtiMaintenanceAsync();
         ctiMaintenanceTimer.Start();
         // Order matters: the license is refreshed before the CTI hub starts and before the

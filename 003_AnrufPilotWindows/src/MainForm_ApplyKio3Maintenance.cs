@@ -165,9 +165,11 @@ partial class MainForm
         Save();
         CtiLog("FL AnrufPilot wird neu gestartet · " + reason);
         var exe = Environment.ProcessPath!;
-        // cmd waits about 2 s before starting the new instance, giving this process time to shut
-        // down first.
-        Process.Start(new ProcessStartInfo("cmd.exe") { UseShellExecute = false, CreateNoWindow = true, ArgumentList = { "/d", "/c", "timeout /t 2 /nobreak >nul & start \"\" \"" + exe + "\" --maintenance-restart" } });
+        // cmd (elsewhere sh) waits about 2 s before starting the new instance, giving this process time
+        // to shut down first. Under Mono the process is the runtime, which is handed the program's exe.
+        if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+            Process.Start(new ProcessStartInfo("cmd.exe") { UseShellExecute = false, CreateNoWindow = true, ArgumentList = { "/d", "/c", "timeout /t 2 /nobreak >nul & start \"\" \"" + exe + "\" --maintenance-restart" } });
+        else Process.Start(new ProcessStartInfo("/bin/sh", "-c 'sleep 2; exec \"$0\" \"$1\" --maintenance-restart' '" + exe + "' '" + Application.ExecutablePath + "'") { UseShellExecute = false });
         // The new process is started before this one is torn down; every timer is stopped so no
         // tick runs during shutdown.
         closing = true;
