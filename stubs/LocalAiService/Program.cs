@@ -129,6 +129,11 @@ static double Correlation(List<(double A, double B)> pairs)
 //   "rückruf", "zurückrufen", "rufen … zurück"             -> callback with the name the caller gave ("ich heiße …",
 //        "mein name ist …") and a number he said (5 or more digits) or the number from the instructions; without a
 //        name: ask for it
+//   "taxi", "fahrt" in the last sentence, or in an earlier one when the last gives "von …", "nach …" or "um <hour>"
+//        -> booking with the name as for the callback, a number said (not a house number with its zip) or the number
+//        from the instructions, pickup "von <street> <number>[,] [<zip>] <city>", destination "nach …", pickup_time today
+//        "um HH[:mm]" (left out without a time), passengers "<n> personen|fahrgäste|leute" (else 1); without pickup
+//        or destination: ask for it
 //   "ich heiße …", "mein name ist …"                      -> capture {name}
 //   the name of a command listed in the instructions      -> command (confirmed when the sentence holds "ja")
 //   knowledge in the instructions                          -> speak it
@@ -139,6 +144,18 @@ static JsonObject Chat(string system, List<(string Role, string Content)> messag
     var last = said.LastOrDefault() ?? ""; var l = last.ToLowerInvariant();
     string? Name() => said.Select(s => Regex.Match(s, @"(?:ich heiße|mein name ist)\s+([\p{L} .-]+?)\s*[.,!?]*$", RegexOptions.IgnoreCase)).LastOrDefault(m => m.Success)?.Groups[1].Value.Trim();
     JsonObject Say(string action, string say) => new() { ["action"] = action, ["say"] = say };
+    string Phone(IEnumerable<string> sentences)
+    {
+        var phone = sentences.Select(s => Regex.Match(s, @"\+?\d[\d /-]{4,}\d")).LastOrDefault(m => m.Success)?.Value
+            ?? Regex.Match(system, @"Anrufernummer: ([^.]+)\.").Groups[1].Value;
+        return phone == "unterdrückt" ? "" : phone;
+    }
+    Match? Last(string pattern) => said.Select(s => Regex.Match(s, pattern, RegexOptions.IgnoreCase)).LastOrDefault(m => m.Success);
+    static JsonObject Address(string text)
+    {
+        var a = Regex.Match(text, @"^(.+?)\s+(\d+[a-z]?)\b,?\s*(\d{5})?\s*([^.,!?]*?)(?:\s+für\s.*|[.,!?].*)?$", RegexOptions.IgnoreCase);
+        return new() { ["street"] = a.Success ? a.Groups[1].Value : text, ["house_number"] = a.Groups[2].Value, ["city"] = a.Groups[4].Value, ["zip"] = a.Groups[3].Value };
+    }
     if (new[] { "tschüss", "wiederhören", "das war alles" }.Any(l.Contains))
     { var end = Say("end", "Vielen Dank für Ihren Anruf. Auf Wiederhören."); end["summary"] = "Anrufer: " + string.Join(" ", said); return end; }
     if (new[] { "zentrale", "mitarbeiter", "verbinden" }.Any(l.Contains)) return Say("transfer", "Einen Moment, ich verbinde Sie mit der Zentrale.");
@@ -146,11 +163,23 @@ static JsonObject Chat(string system, List<(string Role, string Content)> messag
     {
         var name = Name();
         if (name is null) return Say("speak", "Gern. Wie ist Ihr Name?");
-        var phone = said.Select(s => Regex.Match(s, @"\+?\d[\d /-]{4,}\d")).LastOrDefault(m => m.Success)?.Value
-            ?? Regex.Match(system, @"Anrufernummer: ([^.]+)\.").Groups[1].Value;
         var callback = Say("callback", $"Danke, {name}. Ihr Rückrufwunsch ist notiert.");
-        callback["name"] = name; callback["phone"] = phone == "unterdrückt" ? "" : phone; callback["reason"] = last;
+        callback["name"] = name; callback["phone"] = Phone(said); callback["reason"] = last;
         return callback;
+    }
+    if (said.Any(s => Regex.IsMatch(s, "taxi|fahrt", RegexOptions.IgnoreCase)) && Regex.IsMatch(l, @"taxi|fahrt|\b(?:von|nach)\s|\bum\s+\d"))
+    {
+        var from = Last(@"\bvon\s+(.+?)(?=\s+nach\s|\s+um\s+\d|[\s.!?]*$)")?.Groups[1].Value;
+        var to = Last(@"\bnach\s+(.+?)(?=\s+von\s|\s+um\s+\d|[\s.!?]*$)")?.Groups[1].Value;
+        if (from is null) return Say("speak", "Gern. Von wo sollen wir Sie abholen?");
+        if (to is null) return Say("speak", "Wohin möchten Sie fahren?");
+        var booking = Say("booking", "Gern, ich nehme Ihre Fahrt auf.");
+        booking["name"] = Name() ?? ""; booking["phone"] = Phone(said.Select(s => Regex.Replace(s, @"\d+[a-z]?,?\s+\d{5}\b", " ")));
+        if (Last(@"\bum\s+(\d{1,2})(?:[:.](\d{2}))?") is { } time)
+            booking["pickup_time"] = DateTime.Today.AddHours(int.Parse(time.Groups[1].Value)).AddMinutes(time.Groups[2].Success ? int.Parse(time.Groups[2].Value) : 0).ToString("yyyy-MM-ddTHH:mm", System.Globalization.CultureInfo.InvariantCulture);
+        booking["passengers"] = Last(@"(\d+)\s+(?:personen|fahrgäste|leute)") is { } persons ? int.Parse(persons.Groups[1].Value) : 1;
+        booking["note"] = ""; booking["pickup"] = Address(from); booking["destination"] = Address(to);
+        return booking;
     }
     if (Name() is { } given && Regex.IsMatch(last, "ich heiße|mein name ist", RegexOptions.IgnoreCase))
     { var capture = Say("capture", $"Danke, {given}. Wie kann ich Ihnen helfen?"); capture["fields"] = new JsonObject { ["name"] = given }; return capture; }
