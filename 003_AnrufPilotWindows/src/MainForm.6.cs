@@ -205,6 +205,10 @@ sealed partial class MainForm : Form
             var rule = edit.CtiServer.Lines.FirstOrDefault(x => x.Enabled && CtiHubServer.EnsureKey(x) == lineKey && x.Allows(client.Name))
                 ?? throw new InvalidOperationException("Leitung ist für diesen Arbeitsplatz nicht freigegeben.");
             string callId = root.TryGetProperty("call", out var cc) ? cc.GetString() ?? "" : "";
+            // The named call must be on that line too, so an allowed key cannot act on another line's call.
+            CtiCallEvent? known; lock (activeCtiCallsGate) activeCtiCalls.TryGetValue(callId, out known);
+            if (command is "take" or "answer" or "drop" && (virtualCtiCalls.TryGetValue(callId, out var named) ? named : known)?.LineKey != lineKey)
+                throw new InvalidOperationException("Der Anruf gehört nicht zu dieser Leitung.");
             // Test calls are served from virtualCtiCalls only when the id has the "demo-" prefix
             // and is still known. They never reach the TAPI line, and only drop, take and answer
             // are mapped for them.

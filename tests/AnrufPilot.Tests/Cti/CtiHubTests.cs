@@ -83,7 +83,8 @@ public class CtiHubTests
                 var cti = w.Edit.CtiServer;
                 (cti.BindAddress, cti.Port, cti.DiscoveryPort, cti.Clients) = ("127.0.0.1", port, FreeUdpPort(), [account]);
                 cti.Lines = [new CtiLineRule { DeviceId = 0, Name = "Zentrale" },
-                    new CtiLineRule { DeviceId = 1, Name = "Vertrieb", AllowDial = false, AssistantExtension = "40", TimeRules = [new CtiTimeActionRule { Name = "Immer KI", Days = "Mo,Di,Mi,Do,Fr,Sa,So", Start = "00:00", End = "00:00", Mode = "KI" }] }];
+                    new CtiLineRule { DeviceId = 1, Name = "Vertrieb", AllowDial = false, AssistantExtension = "40", TimeRules = [new CtiTimeActionRule { Name = "Immer KI", Days = "Mo,Di,Mi,Do,Fr,Sa,So", Start = "00:00", End = "00:00", Mode = "KI" }] },
+                    new CtiLineRule { DeviceId = 2, Name = "Service", AllowDial = false, AllowedClients = "Arbeitsplatz 2" }];
                 w.Edit.Sip.Server = "127.0.0.1";
                 var start = (Task)w.Call("StartIntegratedCtiAsync")!;
                 Until(() => start.IsCompleted, 60);
@@ -123,6 +124,13 @@ public class CtiHubTests
                 w.Click("Rückruf über AP CTI");
                 var dial = desk.NextCall("tapi:0", "Wählt");
                 Assert.Equal(("Ausgehend", "0301234567"), (dial.GetProperty("direction").GetString(), dial.GetProperty("called").GetString()));
+
+                // A call on a line the desk is not allowed on cannot be dropped through a line key it is allowed on.
+                File.AppendAllText(control, "ring 2 0401234567\n");
+                Until(() => Log(w).Any(l => l.Contains("TAPI-Ereignis · Device 2")), 15);
+                var foreign = Log(w).First(l => l.Contains("TAPI-Ereignis · Device 2")).Split(new[] { "· Call " }, StringSplitOptions.None)[1];
+                desk.Send(new { type = "command", command = "drop", lineKey = "tapi:0", call = foreign });
+                Assert.Contains("nicht zu dieser Leitung", desk.Next("error").GetProperty("message").GetString());
             });
         }
         finally { Environment.SetEnvironmentVariable("TAPI32_CONTROL", old); File.Delete(control); }
