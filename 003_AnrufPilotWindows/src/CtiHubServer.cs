@@ -110,19 +110,19 @@ internal sealed class CtiHubServer : IDisposable
             tcp.NoDelay = true;
             network = tcp.GetStream();
             ssl = new SslStream(network, false);
+            // The 10-second limit applies to the TLS handshake and the first message. After login, reads wait on
+            // the server token alone, and idle desks are left to the transport watchdog.
+            using var handshakeCts = CancellationTokenSource.CreateLinkedTokenSource(serverCt);
+            handshakeCts.CancelAfter(TimeSpan.FromSeconds(10));
             await ssl.AuthenticateAsServerAsync(new SslServerAuthenticationOptions
             {
                 ServerCertificate = certificate,
                 ClientCertificateRequired = false,
                 EnabledSslProtocols = SslProtocols.Tls12 | SslProtocols.Tls13,
                 CertificateRevocationCheckMode = X509RevocationMode.NoCheck
-            }, serverCt);
+            }, handshakeCts.Token);
             reader = new StreamReader(ssl, Encoding.UTF8, false, 8192, true);
             writer = new StreamWriter(ssl, new UTF8Encoding(false), 8192, true) { AutoFlush = true };
-            // The 10-second limit applies only to the first message. After login, reads wait on
-            // the server token alone, and idle desks are left to the transport watchdog.
-            using var handshakeCts = CancellationTokenSource.CreateLinkedTokenSource(serverCt);
-            handshakeCts.CancelAfter(TimeSpan.FromSeconds(10));
             var first = await CtiProtocol.ReadAsync(reader, handshakeCts.Token) ?? throw new InvalidOperationException("Keine Anmeldung vom CTI-Client erhalten.");
             var type = first.TryGetProperty("type", out var t) ? t.GetString() ?? "" : "";
             // A probe answers with the server identity and certificate fingerprint, then closes
@@ -215,7 +215,8 @@ internal sealed class CtiHubServer : IDisposable
         catch (OperationCanceledException) { }
         catch (Exception ex)
         {
-            try { if (writer is not null) await CtiProtocol.WriteAsync(writer, new { type = "error", message = ex.Message }, CancellationToken.None); } catch { }
+            // A registered session writes through its send gate, so the frame cannot interleave with a call being sent.
+            try { var error = new { type = "error", message = ex.Message }; if (session is not null) await session.SendAsync(error, CancellationToken.None); else if (writer is not null) await CtiProtocol.WriteAsync(writer, error, CancellationToken.None); } catch { }
             Log?.Invoke($"CTI-Client abgewiesen/getrennt: {ex.Message}");
         }
         finally
@@ -324,7 +325,7 @@ internal sealed class CtiHubServer : IDisposable
             client.Send(new { type = "call", call = effective }, ex => Log?.Invoke($"CTI-Ruf an {client.Name} fehlgeschlagen: {ex.Message}"));
         // Den gemerkten Anrufer nach einem Endzustand verwerfen, damit eine
         // später wiederverwendete CallID keine alte Identität weiterverteilt.
-        if (call.Direction.Equals("Eingehend", StringComparison.OrdinalIgnoreCase) && call.State is "Beendet" or "Getrennt" or "Abgebrochen" or "Fehler")
+        if (call.Direction.Equals("Eingehend", StringComparison.OrdinalIgnoreCase) && IsTerminalState(call.State))
             stableIncomingCallers.TryRemove(call.CallId, out _);
         return recipients.Length;
     }

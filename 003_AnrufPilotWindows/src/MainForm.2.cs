@@ -22,7 +22,7 @@ internal sealed partial class MainForm : Form
         var qGrid=Grid<AssistantQuestion>(edit.Assistant.Questions,("Enabled","An"),("Order","Nr."),("Mode","Modus"),("Label","Bezeichnung"),("Key","Feld"),("Question","Frage"),("Required","Pflicht"),("Kind","Typ"),("Hint","Hinweis"));
         qGrid.Height=330; qp.Controls.Add(qGrid);
         qp.Controls.Add(Actions(
-            Button("Neue Frage", () => { edit.Assistant.Questions.Add(new AssistantQuestion { Order = edit.Assistant.Questions.Select(x=>x.Order).DefaultIfEmpty(0).Max()+10, Key = "feld_" + (edit.Assistant.Questions.Count+1) }); Navigate("Fragen & Befehle"); }, primary:true),
+            Button("Neue Frage", () => { edit.Assistant.Questions.Add(new AssistantQuestion { Order = edit.Assistant.Questions.Select(x=>x.Order).DefaultIfEmpty(0).Max()+10, Key = Enumerable.Range(edit.Assistant.Questions.Count+1, edit.Assistant.Questions.Count+1).Select(n => "feld_" + n).First(k => edit.Assistant.Questions.All(x => x.Key != k)) }); Navigate("Fragen & Befehle"); }, primary:true),
             Button("Gewählte löschen", () => { if (qGrid.CurrentRow?.DataBoundItem is AssistantQuestion q) { edit.Assistant.Questions.Remove(q); Navigate("Fragen & Befehle"); } }),
             Button("Nach Reihenfolge sortieren", () => { CommitGrids(); edit.Assistant.Questions = edit.Assistant.Questions.OrderBy(x=>x.Order).ToList(); Navigate("Fragen & Befehle"); }),
             Button("Taxi-Vorlage wiederherstellen", () => { if (MessageBox.Show(this, "Aktuelle Fragen durch die Standardvorlage ersetzen?", "Fragen", MessageBoxButtons.YesNo)==DialogResult.Yes) { edit.Assistant.Questions = AssistantDefaults.Questions(); Navigate("Fragen & Befehle"); } })));

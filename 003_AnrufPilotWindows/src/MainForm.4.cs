@@ -81,6 +81,7 @@ internal partial class MainForm
         // Commits a checkbox still in edit mode; without it the last click may not be reflected in
         // the cell values read below.
         matrix.EndEdit();
+        var updates = new List<(CtiLineRule Line, string AllowedClients)>();
         foreach (DataGridViewRow row in matrix.Rows)
         {
             if (row.Tag is not CtiLineRule line) continue;
@@ -91,14 +92,13 @@ internal partial class MainForm
                 // A cell that was never set reads as null and counts as unticked.
                 if (Convert.ToBoolean(row.Cells[col.Index].Value ?? false)) allowed.Add(client.Name);
             }
-            // Throwing here leaves earlier rows already written to their line rules but skips
-            // ApplyLiveCtiSettings and Save, so the in-memory state can differ from the saved
-            // file.
+            // Rules are written only once every row has a client, so throwing here changes no line.
             if (allowed.Count == 0) throw new InvalidOperationException($"Leitung '{line.Name}' hat keinen Arbeitsplatz. Bitte mindestens einen Haken setzen.");
             // An empty string is stored when every enabled client is ticked; a partial selection
             // is stored as a "; "-joined name list in grid column order, e.g. "Anna; Tom".
-            line.AllowedClients = allowed.Count == clients.Count ? "" : string.Join("; ", allowed);
+            updates.Add((line, allowed.Count == clients.Count ? "" : string.Join("; ", allowed)));
         }
+        foreach (var (line, allowedClients) in updates) line.AllowedClients = allowedClients;
         ApplyLiveCtiSettings();
         Save();
         status.Text = "Leitungs-/Arbeitsplatz-Zuordnung gespeichert und an verbundene Clients übertragen.";

@@ -72,10 +72,10 @@ internal sealed partial class MainForm
                 foreach (var x in desired) integratedCtiMonitoredDevices.Add(x);
                 try
                 {
-                    // The returned task is not awaited, so the catch only sees exceptions thrown
-                    // synchronously before the first await.
-                    integratedCtiTapi.StartAsync(desired);
-                    CtiLog("TAPI-Überwachung aktualisiert: " + (desired.Count == 0 ? "keine aktive TAPI-Leitung" : string.Join(", ", desired.OrderBy(x => x))));
+                    // The returned task is not awaited: the catch sees exceptions thrown before the first
+                    // await, a later failure is logged and forgets the set, so the next edit starts again.
+                    integratedCtiTapi.StartAsync(desired).ContinueWith(t => Ui(() => { integratedCtiMonitoredDevices.Clear(); CtiLog("TAPI-Überwachung konnte nicht aktualisiert werden: " + t.Exception!.GetBaseException().Message); }), TaskContinuationOptions.OnlyOnFaulted);
+                    CtiLog("TAPI-Überwachung wird aktualisiert: " + (desired.Count == 0 ? "keine aktive TAPI-Leitung" : string.Join(", ", desired.OrderBy(x => x))));
                 }
                 catch (Exception ex) { CtiLog("TAPI-Überwachung konnte nicht aktualisiert werden: " + ex.Message); }
             }
@@ -88,9 +88,9 @@ internal sealed partial class MainForm
     /// </summary>
     private void SelectClientsForLine(CtiLineRule line)
     {
-        // With no clients the dialog would show an empty list, so the error is raised before it
+        // With no enabled client the dialog would show an empty list, so the error is raised before it
         // opens.
-        if (edit.CtiServer.Clients.Count == 0) throw new InvalidOperationException("Zuerst unter Arbeitsplätze mindestens einen Client anlegen.");
+        if (!edit.CtiServer.Clients.Any(x => x.Enabled)) throw new InvalidOperationException("Zuerst unter Arbeitsplätze mindestens einen aktiven Client anlegen.");
         using var dlg = new Form();
         dlg.Text = "Arbeitsplätze für " + line.Name;
         dlg.Size = new System.Drawing.Size(900, 650); dlg.MinimumSize = new System.Drawing.Size(760, 520); dlg.StartPosition = FormStartPosition.CenterParent; dlg.Font = Font;
@@ -150,6 +150,7 @@ internal sealed partial class MainForm
         // Lines are matched by reference, which is valid because the dialog items wrap the same
         // objects taken from the lines list.
         var checkedLines = list.CheckedItems.Cast<ClientLineChoice>().Select(x => x.Line).ToHashSet();
+        var updates = new List<(CtiLineRule Line, string AllowedClients)>();
         foreach (var line in lines)
         {
             var set = line.AllowedClients.Split(new[] { ',', ';' }).Select(x => x.Trim()).Where(x => x.Length > 0).ToHashSet(StringComparer.OrdinalIgnoreCase);
@@ -157,10 +158,13 @@ internal sealed partial class MainForm
             // clients before this client is added or removed.
             if (set.Count == 0) set = clients.ToHashSet(StringComparer.OrdinalIgnoreCase);
             if (checkedLines.Contains(line)) set.Add(client.Name); else set.Remove(client.Name);
+            // An empty set would be stored as "" and read as "all clients", so it is rejected before any line changes.
+            if (set.Count == 0) throw new InvalidOperationException($"Leitung '{line.Name}' hätte keinen Arbeitsplatz mehr. Mindestens ein Arbeitsplatz muss je Leitung ausgewählt bleiben.");
             // Collapses back to "" when the set holds exactly the enabled clients. Example:
             // clients A and B, set {A, B} gives ""; set {A} gives "A".
-            line.AllowedClients = set.Count == clients.Count && clients.All(set.Contains) ? "" : string.Join("; ", set.OrderBy(x => x, StringComparer.OrdinalIgnoreCase));
+            updates.Add((line, set.Count == clients.Count && clients.All(set.Contains) ? "" : string.Join("; ", set.OrderBy(x => x, StringComparer.OrdinalIgnoreCase))));
         }
+        foreach (var (line, allowedClients) in updates) line.AllowedClients = allowedClients;
         ApplyLiveCtiSettings();
     }
 

@@ -123,6 +123,7 @@ internal sealed partial class MainForm
         foreach (var old in virtualCtiCalls.Values.ToArray())
         {
             integratedCtiServer?.PublishCall(old with { State = "Beendet", Time = DateTimeOffset.Now });
+            phones.ObserveExternal(new CallSignal("CTI-Test", "cti-test-" + old.DeviceId, old.LineName, old.CallId, "Eingehend", "Beendet", old.Caller, old.Called, DateTimeOffset.Now));
             virtualCtiCalls.Remove(old.CallId);
         }
         CtiLog("Manuelle TAPI-Freigabe angefordert · alle bekannten Calls werden aufgelegt.");
@@ -168,7 +169,7 @@ partial class MainForm
         // cmd (elsewhere sh) waits about 2 s before starting the new instance, giving this process time
         // to shut down first. Under Mono the process is the runtime, which is handed the program's exe.
         if (Environment.OSVersion.Platform == PlatformID.Win32NT)
-            Process.Start(new ProcessStartInfo("cmd.exe") { UseShellExecute = false, CreateNoWindow = true, ArgumentList = { "/d", "/c", "timeout /t 2 /nobreak >nul & start \"\" \"" + exe + "\" --maintenance-restart" } });
+            Process.Start(new ProcessStartInfo("cmd.exe", "/d /c timeout /t 2 /nobreak >nul & start \"\" \"" + exe + "\" --maintenance-restart") { UseShellExecute = false, CreateNoWindow = true });
         else Process.Start(new ProcessStartInfo("/bin/sh", "-c 'sleep 2; exec \"$0\" \"$1\" --maintenance-restart' '" + exe + "' '" + Application.ExecutablePath + "'") { UseShellExecute = false });
         // The new process is started before this one is torn down; every timer is stopped so no
         // tick runs during shutdown.

@@ -9,6 +9,8 @@ internal static class Program{
  [STAThread] static void Main(){
   // Only the first instance in the session owns the mutex; later starts only signal it and exit.
   using var mutex=new Mutex(true,@"Local\CALNOREX.AnrufPilot",out bool created);
+  // A restarted instance waits up to 10 s for the old one, which still holds the mutex while it shuts down.
+  if(!created&&Environment.GetCommandLineArgs().Any(x=>x is "--crash-restart" or "--maintenance-restart")){try{created=mutex.WaitOne(10000);}catch(AbandonedMutexException){created=true;}}
   using(activateSignal=new EventWaitHandle(false,EventResetMode.AutoReset,@"Local\CALNOREX.AnrufPilot.Activate"))
  {
   // A second instance wakes the running one's activation listener instead of opening another

@@ -34,6 +34,7 @@ internal sealed class TapiBridge(bool bits32) : IDisposable
     {
         if (process is not null && !process.HasExited) return;
         if (!File.Exists(ExePath)) throw new InvalidOperationException("TAPI-Hilfsprogramm fehlt: " + ExePath);
+        process?.Dispose();
         process = new Process { StartInfo = new ProcessStartInfo(ExePath)
         {
             UseShellExecute = false,
@@ -158,6 +159,7 @@ internal static class TapiAutoDiscovery
         else if (mode.Equals("64-Bit", StringComparison.OrdinalIgnoreCase)) candidates.Add(false);
         else { if (Environment.Is64BitOperatingSystem) candidates.Add(false); candidates.Add(true); }
         List<TapiDevice>? empty = null;
+        var errors = new List<string>();
         foreach (var bits in candidates.Distinct())
         {
             try
@@ -168,12 +170,14 @@ internal static class TapiAutoDiscovery
                 // Keeps the first empty listing as the fallback result.
                 empty ??= devices;
             }
-            catch (Exception) when (candidates.Count > 1)
+            catch (Exception ex) when (candidates.Count > 1)
             {
+                errors.Add((bits ? "32-Bit" : "64-Bit") + "-TAPI konnte nicht geprüft werden: " + ex.Message);
             }
             catch (Exception ex) { throw new InvalidOperationException((bits ? "32-Bit" : "64-Bit") + "-TAPI konnte nicht geprüft werden: " + ex.Message); }
         }
-        // When nothing is found, reports the OS-native bitness with an empty list.
+        // When every bitness failed, their errors are reported; when nothing is found, the OS-native bitness with an empty list.
+        if (empty is null && errors.Count > 0) throw new InvalidOperationException(string.Join(" ", errors));
         return (!Environment.Is64BitOperatingSystem, empty ?? new(), "Keine Windows-TAPI-Leitung gefunden. Bei Auerswald den LAN-TAPI-Treiber nur auf diesem Hauptrechner installieren und konfigurieren.");
     }
 }

@@ -136,6 +136,32 @@ public class CtiHubTests
         finally { Environment.SetEnvironmentVariable("TAPI32_CONTROL", old); File.Delete(control); }
     }
 
+    /// <summary>
+    /// Workstation assignment: the matrix and a workstation's line list refuse a change that leaves a line without any
+    /// workstation, and then no line has changed.
+    /// </summary>
+    [Fact]
+    public void AssignmentLeavingALineWithoutWorkstationChangesNoLine()
+    {
+        WindowHost.Run(w =>
+        {
+            var cti = w.Edit.CtiServer;
+            cti.Clients = [Account("A"), Account("B")];
+            cti.Lines = [new CtiLineRule { DeviceId = 0, Name = "Zentrale", AllowedClients = "A" }, new CtiLineRule { DeviceId = 1, Name = "Vertrieb", AllowedClients = "B" }];
+            w.OnDialog = f =>
+            {
+                if (WindowHost.All<DataGridView>(f).FirstOrDefault() is { } matrix) (matrix.Rows[0].Cells["C_B"].Value, matrix.Rows[1].Cells["C_B"].Value) = (true, false);
+                if (WindowHost.All<CheckedListBox>(f).FirstOrDefault() is { } list) { list.SetItemChecked(0, true); list.SetItemChecked(1, false); }
+                f.DialogResult = DialogResult.OK;
+                return true;
+            };
+            Assert.Contains("'Vertrieb' hat keinen Arbeitsplatz", Assert.Throws<InvalidOperationException>(() => w.Call("ConfigureClientLineMatrix")).Message);
+            Assert.Equal(["A", "B"], cti.Lines.Select(l => l.AllowedClients));
+            Assert.Contains("'Vertrieb' hätte keinen Arbeitsplatz", Assert.Throws<InvalidOperationException>(() => w.Call("SelectLinesForClient", cti.Clients[1])).Message);
+            Assert.Equal(["A", "B"], cti.Lines.Select(l => l.AllowedClients));
+        });
+    }
+
     private static string State(JsonElement message) => message.GetProperty("call").GetProperty("state").GetString()!;
 
     private static string[] Log(WindowHost w) { lock (w.Get<object>("ctiLogHistoryGate")) return w.Get<Queue<string>>("ctiLogHistory").ToArray(); }
