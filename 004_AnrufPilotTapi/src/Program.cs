@@ -77,20 +77,20 @@ internal static class Program
                     switch(cmd)
                     {
                         case "list":ListDevices();break;
-                        case "monitor":{uint d=r.GetProperty("device").GetUInt32();OpenMany(new[]{(d,r.TryGetProperty("redirect",out var x)&&x.GetBoolean())});Emit(new{type="monitoring",devices=new[]{d},device=d,redirect=false});break;}
+                        case "monitor":{uint d=r.GetProperty("device").GetUInt32();bool redirect=r.TryGetProperty("redirect",out var x)&&x.GetBoolean();OpenMany(new[]{(d,redirect)});Emit(new{type="monitoring",devices=new[]{d},device=d,redirect});break;}
                         case "monitor_many":{var ds=r.GetProperty("devices").EnumerateArray().Select(x=>(device:x.GetProperty("device").GetUInt32(),owner:x.TryGetProperty("owner",out var o)&&o.GetBoolean())).ToList();OpenMany(ds);Emit(new{type="monitoring",devices=ds.Select(x=>x.device).ToArray()});break;}
-                        case "redirect":{uint c=ParseCall(r);string d=r.GetProperty("destination").GetString()??"";ValidateNumber(d);EnsureOwner(c);Request("redirect",c,lineRedirectW(c,d,0));break;}
+                        case "redirect":{uint c=ParseCall(r);string d=r.GetProperty("destination").GetString()??"";ValidateNumber(d);EnsureOwner(c);lock(pending)Request("redirect",c,lineRedirectW(c,d,0));break;}
                         case "dial":{uint dev=r.GetProperty("device").GetUInt32();string d=r.GetProperty("destination").GetString()??"";ValidateNumber(d);uint handle;lock(gate){if(!lines.TryGetValue(dev,out handle))throw new InvalidOperationException("TAPI-Leitung wird nicht überwacht.");}
                             // The buffer is zeroed so a synchronous success that leaves no handle
                             // reads as call 0. It is freed on throw and on a negative reply; on a
                             // positive reply its ownership passes to the pending entry.
-                            nint buf=Marshal.AllocHGlobal(4);Marshal.WriteInt32(buf,0);int reply;try{reply=lineMakeCallW(handle,buf,d,0,0);}catch{Marshal.FreeHGlobal(buf);throw;}if(reply<0){Marshal.FreeHGlobal(buf);Check(reply);}
+                            nint buf=Marshal.AllocHGlobal(4);Marshal.WriteInt32(buf,0);lock(pending){int reply;try{reply=lineMakeCallW(handle,buf,d,0,0);}catch{Marshal.FreeHGlobal(buf);throw;}if(reply<0){Marshal.FreeHGlobal(buf);Check(reply);}
                             // A positive reply is an asynchronous request id: the buffer stays
                             // allocated until the matching LINE_REPLY or CloseLines frees it. A
                             // zero reply means the handle is already in the buffer.
-                            if(reply>0){lock(pending)pending[reply]=new("dial",0,buf,dev);Emit(new{type="dial_pending",device=dev,requestId=reply});break;}uint c=(uint)Marshal.ReadInt32(buf);Marshal.FreeHGlobal(buf);if(c!=0)lock(gate){var now=DateTimeOffset.UtcNow;callDevices[c]=dev;callDirections[c]="Ausgehend";callLastEventUtc[c]=now;if(callStates.TryAdd(c,UNKNOWN))callStateSinceUtc[c]=now;else callStateSinceUtc.TryAdd(c,now);}Emit(new{type="dial_success",device=dev,call=c.ToString(),requestId=0});break;}
-                        case "answer":{uint c=ParseCall(r);EnsureOwner(c);Request("answer",c,lineAnswer(c,0,0));break;}
-                        case "drop":{uint c=ParseCall(r);EnsureOwner(c);int reply=lineDrop(c,0,0);if(reply<0)Check(reply);if(reply>0){lock(pending)pending[reply]=new("drop",c,0,0);Emit(new{type="drop_pending",call=c.ToString(),requestId=reply});break;}Emit(new{type="drop_success",call=c.ToString(),requestId=0});break;}
+                            if(reply>0){pending[reply]=new("dial",0,buf,dev);Emit(new{type="dial_pending",device=dev,requestId=reply});break;}}uint c=(uint)Marshal.ReadInt32(buf);Marshal.FreeHGlobal(buf);if(c!=0)lock(gate){var now=DateTimeOffset.UtcNow;callDevices[c]=dev;callDirections[c]="Ausgehend";callLastEventUtc[c]=now;if(callStates.TryAdd(c,UNKNOWN))callStateSinceUtc[c]=now;else callStateSinceUtc.TryAdd(c,now);}Emit(new{type="dial_success",device=dev,call=c.ToString(),requestId=0});break;}
+                        case "answer":{uint c=ParseCall(r);EnsureOwner(c);lock(pending)Request("answer",c,lineAnswer(c,0,0));break;}
+                        case "drop":{uint c=ParseCall(r);EnsureOwner(c);lock(pending){int reply=lineDrop(c,0,0);if(reply<0)Check(reply);if(reply>0){pending[reply]=new("drop",c,0,0);Emit(new{type="drop_pending",call=c.ToString(),requestId=reply});break;}}Emit(new{type="drop_success",call=c.ToString(),requestId=0});break;}
                         // A missing "enabled" means enabled. Limits are clamped, e.g.
                         // ringingSeconds 10 becomes 30 and disconnectedSeconds 600 becomes 300.
                         case "watchdog":{watchdogEnabled=!r.TryGetProperty("enabled",out var e)||e.GetBoolean();if(r.TryGetProperty("ringingSeconds",out var v))watchdogRingingSeconds=Math.Clamp(v.GetInt32(),30,1800);if(r.TryGetProperty("setupSeconds",out v))watchdogSetupSeconds=Math.Clamp(v.GetInt32(),30,1800);if(r.TryGetProperty("disconnectedSeconds",out v))watchdogDisconnectedSeconds=Math.Clamp(v.GetInt32(),5,300);if(r.TryGetProperty("connectedMinutes",out v))watchdogConnectedMinutes=Math.Clamp(v.GetInt32(),0,1440);Emit(new{type="watchdog_config",enabled=watchdogEnabled,ringingSeconds=watchdogRingingSeconds,setupSeconds=watchdogSetupSeconds,disconnectedSeconds=watchdogDisconnectedSeconds,connectedMinutes=watchdogConnectedMinutes});break;}
@@ -166,7 +166,7 @@ internal static class Program
                 // Negotiates an API version between 0x10004 and 0x20000; the 16-byte buffer
                 // receives the extension id and is not used further.
                 Check(lineNegotiateAPIVersion(app,request.device,0x10004,0x20000,out uint api,ver));
-                uint media=LINEMEDIAMODE_INTERACTIVEVOICE,priv=LINECALLPRIVILEGE_MONITOR;
+                uint media=LINEMEDIAMODE_INTERACTIVEVOICE,priv=request.redirect?LINECALLPRIVILEGE_MONITOR|LINECALLPRIVILEGE_OWNER:LINECALLPRIVILEGE_MONITOR;
                 // The device index plus one is passed as the callback instance, so instance 0 can
                 // mean "no device"; ReadEvents subtracts one again.
                 Check(lineOpenW(app,request.device,out uint line,api,0,request.device+1,priv,media,0));
@@ -183,15 +183,16 @@ internal static class Program
         lock(gate){values=lines.Values.ToList();lines.Clear();lineDevices.Clear();callDevices.Clear();callDirections.Clear();callStates.Clear();callLastEventUtc.Clear();callStateSinceUtc.Clear();callConnectedSinceUtc.Clear();recoveryRequestedUtc.Clear();}
         List<nint> buffers;
         // Buffers of pending dials are freed here because their LINE_REPLY will no longer be
-        // handled after the entries are cleared.
+        // handled after the entries are cleared; only after the lines are closed, so a dial
+        // completing meanwhile cannot write its call handle into freed memory.
         lock(pending){buffers=pending.Values.Where(x=>x.Buffer!=0).Select(x=>x.Buffer).ToList();pending.Clear();}
-        foreach(nint buffer in buffers)
-        {
-            try{Marshal.FreeHGlobal(buffer);}catch{}
-        }
         foreach(uint v in values)
         {
             try{lineClose(v);}catch{}
+        }
+        foreach(nint buffer in buffers)
+        {
+            try{Marshal.FreeHGlobal(buffer);}catch{}
         }
     }
     static void Check(int result){if(result<0)throw new InvalidOperationException($"TAPI meldet Fehler 0x{(uint)result:X8}. Leitung, Treiber-Bitness und unterstützte Funktion prüfen.");}
@@ -292,7 +293,8 @@ internal static class Program
             {
                 int id=(int)m.Param1,result=(int)m.Param2;
                 // The reply id is removed from pending under its lock before any use, so a reply
-                // is handled at most once; a LINE_REPLY with no matching entry is skipped.
+                // is handled at most once; a LINE_REPLY with no matching entry is skipped. Requests
+                // hold this lock from their TAPI call until their entry is stored.
                 PendingOperation? op;lock(pending){if(!pending.Remove(id,out op))continue;}
                 if(op==null)continue;
                 uint call=op.Call;
@@ -320,7 +322,7 @@ internal static class Program
                 uint fallback=0,state;string direction;lock(gate){var now=DateTimeOffset.UtcNow;fallback=callDevices.GetValueOrDefault(m.Device,instanceDevice);state=callStates.GetValueOrDefault(m.Device,UNKNOWN);direction=callDirections.GetValueOrDefault(m.Device,"Unbekannt");callLastEventUtc[m.Device]=now;if(!callStates.ContainsKey(m.Device)){callStates[m.Device]=UNKNOWN;callStateSinceUtc[m.Device]=now;}else callStateSinceUtc.TryAdd(m.Device,now);}
                 // This emit reports the last stored state, because LINE_CALLINFO carries no state
                 // of its own.
-                if(fallback==0 && instanceDevice!=0)fallback=instanceDevice;var x=Call(m.Device,fallback);var name=lineNames.GetValueOrDefault(x.Device,"TAPI "+x.Device);
+                if(fallback==0 && instanceDevice!=0)fallback=instanceDevice;var x=Call(m.Device,fallback);string name;lock(gate)name=lineNames.GetValueOrDefault(x.Device,"TAPI "+x.Device);
                 Emit(new{type="call",call=m.Device.ToString(),device=x.Device,line=instanceDevice,lineName=name,state,stateName=StateName(state),direction,caller=x.Caller,callerName=x.CallerName,called=x.Called,calledName=x.CalledName,connected=x.Connected,connectedName=x.ConnectedName,ownerPrivilege=true});
             }
             else if(m.Message==LINE_CALLSTATE)
@@ -329,7 +331,7 @@ internal static class Program
                 // The line from the message is used only when no device is mapped for the call.
                 uint fallback=mapped!=0 || instanceDevice==0?mapped:instanceDevice;
                 var x=Call(m.Device,fallback);lock(gate){if(x.Device==0 && instanceDevice!=0){x.Device=instanceDevice;callDevices[m.Device]=instanceDevice;}}
-                var name=lineNames.GetValueOrDefault(x.Device,"TAPI "+x.Device);
+                string name;lock(gate)name=lineNames.GetValueOrDefault(x.Device,"TAPI "+x.Device);
                 string direction;
                 lock(gate)
                 {
@@ -457,7 +459,7 @@ internal static class Program
     }
     static void ForceDeallocate(uint instanceId,string reason)
     {
-        uint device,state;string direction;
+        uint device,state;string direction,name;
         lock(gate)
         {
             device=callDevices.GetValueOrDefault(instanceId,0U);
@@ -472,10 +474,11 @@ internal static class Program
         {
             callDevices.Remove(instanceId);callDirections.Remove(instanceId);callStates.Remove(instanceId);
             callLastEventUtc.Remove(instanceId);callStateSinceUtc.Remove(instanceId);callConnectedSinceUtc.Remove(instanceId);recoveryRequestedUtc.Remove(instanceId);
+            name=lineNames.GetValueOrDefault(ci.Device,"TAPI "+ci.Device);
         }
         Emit(new{type="trace",message=$"TAPI-Watchdog: Call-Handle zwangsweise freigegeben · Call {instanceId} · {reason}",call=instanceId.ToString(),device});
         // A synthetic IDLE event is emitted, so the app sees the call end even though TAPI never
         // reported it.
-        Emit(new{type="call",call=instanceId.ToString(),device=ci.Device,line=device,lineName=lineNames.GetValueOrDefault(ci.Device,"TAPI "+ci.Device),state=IDLE,stateName=StateName(IDLE),direction,caller=ci.Caller,callerName=ci.CallerName,called=ci.Called,calledName=ci.CalledName,connected=ci.Connected,connectedName=ci.ConnectedName,ownerPrivilege=true});
+        Emit(new{type="call",call=instanceId.ToString(),device=ci.Device,line=device,lineName=name,state=IDLE,stateName=StateName(IDLE),direction,caller=ci.Caller,callerName=ci.CallerName,called=ci.Called,calledName=ci.CalledName,connected=ci.Connected,connectedName=ci.ConnectedName,ownerPrivilege=true});
     }
 }
