@@ -120,9 +120,9 @@ public sealed class TelephonyHub : IDisposable
             // time if the call was answered, or else from the start, so an unanswered call counts
             // its ringing time.
             if(signal.State is "Beendet" or "Nicht erreicht" or "Abgebrochen" or "Fehler" or "Übergeben"){c.Ended=signal.Time;c.Seconds=signal.DurationSeconds??(int)((c.Connected.HasValue?signal.Time-c.Connected.Value:signal.Time-c.Started).TotalSeconds);}
-            // Ended calls beyond the 150 most recently ended are dropped, which bounds memory.
-            // Their alias entries stay in place.
-            foreach(var old in live.Values.Where(x=>x.Ended.HasValue).OrderByDescending(x=>x.Ended).Skip(150).ToList())live.Remove(old.Key);
+            // Ended calls beyond the 150 most recently ended are dropped with their alias entries,
+            // which bounds memory; a late signal for a dropped call starts a row of its own.
+            foreach(var old in live.Values.Where(x=>x.Ended.HasValue).OrderByDescending(x=>x.Ended).Skip(150).ToList()){live.Remove(old.Key);foreach(var a in aliases.Where(x=>x.Value==old.Key).Select(x=>x.Key).ToList())aliases.Remove(a);}
         }
         // Events are raised outside the lock so handlers can read hub properties without blocking
         // on the gate.
@@ -130,12 +130,12 @@ public sealed class TelephonyHub : IDisposable
     }
     private static bool NumbersMatch(string a,string b)
     {
-        static string N(string x)=>new string(x.Where(char.IsDigit).ToArray());
+        static string N(string x)=>new string(x.Where(char.IsDigit).ToArray()).TrimStart('0');
         if(string.IsNullOrWhiteSpace(a)||string.IsNullOrWhiteSpace(b))return false;
-        // Only non-digit characters are ignored. A suffix match needs at least 6 digits on the
-        // shorter side, so "0301234567" and "+49301234567" match, but "4567" never matches a
-        // longer number. An empty or blank number never matches, so such signals always start
-        // their own row.
+        // Non-digit characters and leading zeros (trunk or international prefix) are ignored. A
+        // suffix match needs at least 6 digits on the shorter side, so "0301234567" and
+        // "+49301234567" match, but "4567" never matches a longer number. An empty or blank number
+        // never matches, so such signals always start their own row.
         a=N(a);b=N(b);return a==b||(a.Length>=6&&b.EndsWith(a))||(b.Length>=6&&a.EndsWith(b));
     }
     /// <summary>

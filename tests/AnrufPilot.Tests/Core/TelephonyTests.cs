@@ -56,6 +56,16 @@ public class TelephonyTests
     }
 
     [Fact]
+    public void LiveRowMergesTheNationalAndInternationalFormOfOneNumber()
+    {
+        using var dir = new TempFolder(); using var hub = new TelephonyHub(dir.Repository(), null!, null!, new BasicLicense());
+        var now = DateTimeOffset.UtcNow;
+        hub.ObserveExternal(new CallSignal("FRITZ!Box", "primary", "Anlage 1", "0", "Eingehend", "Klingelt", "0301234567", "100", now));
+        hub.ObserveExternal(new CallSignal("TAPI", "primary", "Anlage 1", "7", "Eingehend", "Klingelt", "+49301234567", "100", now.AddSeconds(1)));
+        Assert.Equal("FRITZ!Box + TAPI", Assert.Single(hub.LiveCalls).Source);
+    }
+
+    [Fact]
     public void G711DecodesAndConvertsBetweenLaws()
     {
         Assert.Equal((0, -32124, 32124), (G711.FromMu(0xFF), G711.FromMu(0x00), G711.FromMu(0x80)));
