@@ -302,9 +302,9 @@ public sealed class SipHost(
                 repository.UpdateData(d => {
                     CallRecord? r = d.Calls.Find(x => x.Id == call.Id);
                     if (r != null) { r.Seconds = (int)(ended - started).TotalSeconds;
-                        // Statuses for forwarding, errors and reached limits are kept. Every other
-                        // final status becomes "Beendet".
-                        if (!r.Status.StartsWith("Weiter") && !r.Status.Contains("fehler", StringComparison.OrdinalIgnoreCase)
+                        // Statuses for forwarding, errors, failed acceptance and reached limits are kept.
+                        // Every other final status becomes "Beendet".
+                        if (!r.Status.StartsWith("Weiter") && !r.Status.Contains("fehler", StringComparison.OrdinalIgnoreCase) && !r.Status.Contains("fehlgeschlagen", StringComparison.OrdinalIgnoreCase)
                             && !r.Status.Contains("limit", StringComparison.OrdinalIgnoreCase)) r.Status = "Beendet"; }
                 });
                 CallSignal?.Invoke(new CallSignal("SIP", ConnectionId, ConnectionName, call.Id, "Eingehend", "Beendet", call.Caller, called, ended, (int)(ended - started).TotalSeconds));

@@ -29,7 +29,8 @@ public sealed class FritzCallMonitor : IDisposable
         // again.
         if (loop != null) return;
         cts = CancellationTokenSource.CreateLinkedTokenSource(parent);
-        loop = Task.Run(() => RunAsync(cts.Token));
+        var token = cts.Token;
+        loop = Task.Run(() => RunAsync(token));
     }
 
     private async Task RunAsync(CancellationToken ct)

@@ -194,7 +194,7 @@ public static class Rules
         if (s.Assistant.Commands.Any(c => c.Enabled && !new[] { "Speichern", "E-Mail senden", "Weiterleiten", "Rückruf speichern" }.Contains(c.Action, StringComparer.OrdinalIgnoreCase)))
             errors.Add("Fragen & Befehle: unbekannte Befehlsaktion. Erlaubt sind Speichern, E-Mail senden, Weiterleiten und Rückruf speichern.");
         // An empty target is allowed for forwarding commands.
-        if (s.Assistant.Commands.Any(c => c.Enabled && c.Action == "Weiterleiten" && c.Target.Length > 0 && !ValidPhone(c.Target)))
+        if (s.Assistant.Commands.Any(c => c.Enabled && string.Equals(c.Action, "Weiterleiten", StringComparison.OrdinalIgnoreCase) && c.Target.Length > 0 && !ValidPhone(c.Target)))
             errors.Add("Fragen & Befehle: ein Weiterleitungsziel ist ungültig.");
 
         // Tastensteuerung: eindeutige Tasten
