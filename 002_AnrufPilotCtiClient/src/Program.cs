@@ -86,10 +86,14 @@ internal sealed class LocalTapiBridge : IDisposable
                 return;
             }
             // Registering before "OK" ensures a call event broadcast right after the handshake
-            // already reaches this peer.
-            lock (gate) peers.Add(writer);
+            // already reaches this peer; every write to a peer holds its writer's lock, so "OK"
+            // still comes first and lines from several threads never interleave.
+            lock (writer)
+            {
+                lock (gate) peers.Add(writer);
+                writer.WriteLine("OK");
+            }
             Status?.Invoke("Lokaler TAPI-Provider verbunden · Windows-TAPI kann Rufereignisse empfangen");
-            await writer.WriteLineAsync("OK");
             SendLines(writer);
             while (!ct.IsCancellationRequested)
             {
@@ -201,10 +205,13 @@ internal sealed class LocalTapiBridge : IDisposable
         {
             // The count line comes first so the reader knows how many LINE records follow; indexes
             // run 0 to count-1.
-            w.WriteLine("LINES\t" + snapshot.Count);
-            for (var i = 0; i < snapshot.Count; i++)
-                w.WriteLine("LINE\t" + i + "\t" + Escape(snapshot[i].LineKey) + "\t" + Escape(snapshot[i].Name) + "\t" + (snapshot[i].AllowDial ? 1 : 0) + "\t" + (snapshot[i].AllowTakeover ? 1 : 0) + "\t" + (snapshot[i].AllowHangup ? 1 : 0));
-            w.Flush();
+            lock (w)
+            {
+                w.WriteLine("LINES\t" + snapshot.Count);
+                for (var i = 0; i < snapshot.Count; i++)
+                    w.WriteLine("LINE\t" + i + "\t" + Escape(snapshot[i].LineKey) + "\t" + Escape(snapshot[i].Name) + "\t" + (snapshot[i].AllowDial ? 1 : 0) + "\t" + (snapshot[i].AllowTakeover ? 1 : 0) + "\t" + (snapshot[i].AllowHangup ? 1 : 0));
+                w.Flush();
+            }
         }
         catch { }
     }
@@ -215,7 +222,7 @@ internal sealed class LocalTapiBridge : IDisposable
         lock (gate) copy = peers.ToList();
         var delivered = 0;
         foreach (var p in copy)
-            try { p.WriteLine(text); p.Flush(); delivered++; }
+            try { lock (p) { p.WriteLine(text); p.Flush(); } delivered++; }
             catch { }
         return delivered;
     }

@@ -59,6 +59,24 @@ public class ConnectorTests
         Assert.False(bridge.ProviderConnected);
     }
 
+    // A provider logging in while calls are published from another thread gets "OK" first, then only whole lines.
+    [Fact]
+    public void BridgeSendsOkThenWholeLinesWhileCallsArePublished()
+    {
+        var port = FreePort();
+        using var bridge = new LocalTapiBridge(new CtiConnectorClientSettings { LocalPort = port, LocalToken = "4F1C9A0E77D2" }, () => "");
+        bridge.Start();
+        bridge.UpdateLines(Enumerable.Range(0, 500).Select(i => new CtiLineInfo("tapi:" + i, "tapi", i, "Leitung " + i, false, "", true, true, true, true)).ToList());
+        using var stop = new CancellationTokenSource();
+        var publisher = Task.Run(() => { while (!stop.IsCancellationRequested) bridge.PublishCall(Call("a", "Klingelt")); });
+        using var peer = new Peer(port, "4F1C9A0E77D2");
+        var seen = Enumerable.Range(0, 700).Select(_ => peer.Read()).ToList();
+        stop.Cancel();
+        publisher.Wait();
+        Assert.Equal("OK", seen[0]);
+        Assert.All(seen.Skip(1), x => Assert.Matches(@"^(CALL(\t[\w+/=]+){6}|LINES\t500|LINE\t\d+(\t[\w+/=]+){2}(\t1){3})$", x));
+    }
+
     internal static int FreePort()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
