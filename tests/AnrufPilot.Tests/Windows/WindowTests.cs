@@ -67,6 +67,13 @@ public sealed class WindowTests
         w.Open("Übersicht");
         Assert.StartsWith("1 Anrufe", w.Get<Label>("summary").Text);
         Assert.Single(w.Grid().Rows.Cast<DataGridViewRow>());
+        // "Gewähltes Gespräch beenden" ends the current row, which stays on the chosen call across a refresh.
+        w.Repo.UpdateData(d => d.Calls.Add(new CallRecord { Id = "zweit" }));
+        w.Call("RefreshLive");
+        w.Select(w.Grid(), 1);
+        var chosen = ((CallRecord)w.Grid().CurrentRow!.DataBoundItem).Id;
+        w.Call("RefreshLive");
+        Assert.Equal(chosen, ((CallRecord)w.Grid().CurrentRow!.DataBoundItem).Id);
         w.AssertClean();
     });
 
