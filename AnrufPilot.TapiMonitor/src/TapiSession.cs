@@ -267,12 +267,12 @@ internal sealed class TapiSession : IDisposable
         if (m.Message == LINE_CLOSE || m.Message == LINE_REPLY || m.Message == LINE_CREATE || m.Message == LINE_REMOVE)
         {
             // This is instanceDevice when set, otherwise 0.
-            var device = (uint)(instanceDevice != uint.MaxValue ? (int)instanceDevice : 0);
+            var device = instanceDevice != uint.MaxValue ? instanceDevice : 0;
             Emit(device, MessageName(m.Message), "", default, $"hDevice=0x{m.Device:X} · P1=0x{(ulong)m.Param1:X} · P2=0x{(ulong)m.Param2:X} · P3=0x{(ulong)m.Param3:X}");
             return;
         }
         {
-            var device = (uint)(instanceDevice != uint.MaxValue ? (int)instanceDevice : 0);
+            var device = instanceDevice != uint.MaxValue ? instanceDevice : 0;
             Emit(device, MessageName(m.Message), "", default,
                 $"hDevice=0x{m.Device:X} · P1=0x{(ulong)m.Param1:X} · P2=0x{(ulong)m.Param2:X} · P3=0x{(ulong)m.Param3:X}");
         }
@@ -361,11 +361,11 @@ internal sealed class TapiSession : IDisposable
     static void Check(int rc, string op) { if (rc < 0) throw new InvalidOperationException(op + ": TAPI-Fehler " + Error(rc)); }
 
     static string MessageName(uint x) => x switch {
-        0 => "LINE_ADDRESSSTATE", 1 => "LINE_CALLINFO", 2 => "LINE_CALLSTATE", 3 => "LINE_CLOSE",
+        0 => "LINE_ADDRESSSTATE", LINE_CALLINFO => "LINE_CALLINFO", LINE_CALLSTATE => "LINE_CALLSTATE", LINE_CLOSE => "LINE_CLOSE",
         4 => "LINE_DEVSPECIFIC", 5 => "LINE_DEVSPECIFICFEATURE", 6 => "LINE_GATHERDIGITS", 7 => "LINE_GENERATE",
-        8 => "LINE_LINEDEVSTATE", 9 => "LINE_MONITORDIGITS", 10 => "LINE_MONITORMEDIA", 11 => "LINE_MONITORTONE",
-        12 => "LINE_REPLY", 13 => "LINE_REQUEST", 19 => "LINE_CREATE", 21 => "LINE_AGENTSPECIFIC", 22 => "LINE_AGENTSTATUS",
-        23 => "LINE_APPNEWCALL", 24 => "LINE_PROXYREQUEST", 25 => "LINE_REMOVE", _ => $"MESSAGE_{x}"
+        LINE_LINEDEVSTATE => "LINE_LINEDEVSTATE", 9 => "LINE_MONITORDIGITS", 10 => "LINE_MONITORMEDIA", 11 => "LINE_MONITORTONE",
+        LINE_REPLY => "LINE_REPLY", 13 => "LINE_REQUEST", LINE_CREATE => "LINE_CREATE", 21 => "LINE_AGENTSPECIFIC", 22 => "LINE_AGENTSTATUS",
+        LINE_APPNEWCALL => "LINE_APPNEWCALL", 24 => "LINE_PROXYREQUEST", LINE_REMOVE => "LINE_REMOVE", _ => $"MESSAGE_{x}"
     };
     static string StateName(uint x) => x switch {
         IDLE => "IDLE/Beendet", OFFERING => "OFFERING/Klingelt", ACCEPTED => "ACCEPTED/Angenommen", DIALTONE => "DIALTONE",
