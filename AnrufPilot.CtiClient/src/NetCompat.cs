@@ -1,5 +1,5 @@
 // net48 lacks the options-based, cancellable SslStream handshake and the cancellable TcpListener accept
-// that LocalTapiBridge.cs and Program.cs call; these map them onto the net48 overloads.
+// that CtiConnection.cs and LocalTapiBridge.cs call; these map them onto the net48 overloads.
 using System.Net.Sockets;
 using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
