@@ -629,7 +629,7 @@ internal sealed class ClientForm : Form
         {
             if (e.Button != MouseButtons.Right) return;
             var menu = new ContextMenuStrip();
-            foreach (DataGridViewColumn column in g.Columns) { var c = column; menu.Items.Add(new ToolStripMenuItem(c.HeaderText, null, (_, _) => { c.Visible = !c.Visible; Keep(); }) { Checked = c.Visible }); }
+            foreach (DataGridViewColumn column in g.Columns) { menu.Items.Add(new ToolStripMenuItem(column.HeaderText, null, (_, _) => { column.Visible = !column.Visible; Keep(); }) { Checked = column.Visible }); }
             menu.Show(Cursor.Position);
         };
         g.DataError += (_, e) => e.ThrowException = false;

@@ -249,8 +249,7 @@ internal sealed class LocalTapiBridge : IDisposable
             // matching no dialable line is still written as the default.
             if (chosen is null && wanted.Length == 0)
                 chosen = snapshot.FirstOrDefault(x => x.AllowDial);
-            var activeLine = chosen;
-            sb.AppendLine("DefaultLineKey=" + Ini(activeLine?.LineKey ?? wanted));
+            sb.AppendLine("DefaultLineKey=" + Ini(chosen?.LineKey ?? wanted));
             sb.AppendLine("Count=" + snapshot.Count);
             for (var i = 0; i < snapshot.Count; i++)
             {
