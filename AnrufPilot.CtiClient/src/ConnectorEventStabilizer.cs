@@ -198,23 +198,23 @@ internal sealed class ConnectorEventStabilizer : IDisposable
     {
         var result = new List<ReannouncePair>();
         if (!cfg.ReannounceWaitingIncomingAfterActiveEnds) return result;
-        foreach (var client in sessions.Where(x => x != ended &&
+        foreach (var waiting in sessions.Where(x => x != ended &&
             x.Direction.Equals("Eingehend", StringComparison.OrdinalIgnoreCase) &&
             x.RingingSeen && !x.Answered && !x.WaitingReannounced &&
             x.PendingTerminal is null && x.LastMeaningfulState == "Klingelt").ToArray())
         {
-            var oldLocal = client.StableId;
+            var oldLocal = waiting.StableId;
             // The serial makes each new ID unique, for example "abc" becomes "abc~wait~3". The
             // application therefore sees a new ring rather than a repeat of the old call.
             var newLocal = oldLocal + "~wait~" +
                 (++reannounceSerial).ToString(System.Globalization.CultureInfo.InvariantCulture);
-            var close = new CtiCallEvent(oldLocal, client.LineKey, client.DeviceId, client.LineName,
-                "Beendet", client.Direction, client.Caller, client.Called, now);
-            client.StableId = newLocal;
-            client.WaitingReannounced = true;
+            var close = new CtiCallEvent(oldLocal, waiting.LineKey, waiting.DeviceId, waiting.LineName,
+                "Beendet", waiting.Direction, waiting.Caller, waiting.Called, now);
+            waiting.StableId = newLocal;
+            waiting.WaitingReannounced = true;
             var open = close with { CallId = newLocal, State = "Klingelt", Time = now };
             result.Add(new ReannouncePair(close, open));
-            log($"WAITING REANNOUNCE PREPARE · {client.ControlCallId} · lokal {oldLocal} → {newLocal} · {client.Caller}");
+            log($"WAITING REANNOUNCE PREPARE · {waiting.ControlCallId} · lokal {oldLocal} → {newLocal} · {waiting.Caller}");
         }
         return result;
     }
