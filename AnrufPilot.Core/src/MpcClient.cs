@@ -13,16 +13,16 @@ using System.Text.Json.Nodes;
 /// Die Zeitfelder des Auftragskörpers stehen in lokaler Zeit im Format yyyy-MM-ddTHH:mm:ss.
 /// </summary>
 public sealed class MpcClient : IDispatch {
-    HttpClient rh; Repository ri;
+    HttpClient http; Repository repository;
     /// <summary>serialisiert Token-Erneuerung und Absendung</summary>
     readonly SemaphoreSlim gate = new(1, 1);
     string token = ""; DateTimeOffset expires;
     string tokenProfile = "";
 
-    public MpcClient(HttpClient http, Repository repository) { rh = http; ri = repository; }
+    public MpcClient(HttpClient http, Repository repository) { this.http = http; this.repository = repository; }
 
-    public bool Enabled => ri.Settings.Mpc.Enabled;
-    public bool Automatic => ri.Settings.Mpc.AutomaticBooking;
+    public bool Enabled => repository.Settings.Mpc.Enabled;
+    public bool Automatic => repository.Settings.Mpc.AutomaticBooking;
 
     static void Https(string url) {
         if(!Uri.TryCreate(url, UriKind.Absolute, out var u) || u.Scheme != "https")
@@ -58,7 +58,7 @@ public sealed class MpcClient : IDispatch {
             Content = new StringContent(JsonSerializer.Serialize(new {
                 grant_type = "client_credentials", client_id = c.ClientId, client_secret = c.ClientSecret}),
                 Encoding.UTF8, "application/json") };
-        using var res = await rh.SendAsync(req, ct);
+        using var res = await http.SendAsync(req, ct);
         if(!res.IsSuccessStatusCode) throw new InvalidOperationException($"MPC-Anmeldung fehlgeschlagen (HTTP {(int)res.StatusCode}).");
         using var doc = JsonDocument.Parse(await res.Content.ReadAsStringAsync(ct));
         token = doc.RootElement.GetProperty("access_token").GetString() ?? throw new InvalidOperationException("MPC-Token fehlt.");
@@ -72,20 +72,20 @@ public sealed class MpcClient : IDispatch {
     public async Task CheckLoginAsync(CancellationToken ct) {
         await gate.WaitAsync(ct);
         // Runs under the same gate as submission so a login check cannot race a token refresh.
-        try { await TokenAsync(ri.Settings.Mpc, ct); } finally { gate.Release(); }
+        try { await TokenAsync(repository.Settings.Mpc, ct); } finally { gate.Release(); }
     }
 
     public async Task<Order> SubmitAsync(Order order, CancellationToken ct) {
         await gate.WaitAsync(ct);
         try {
-            var c = ri.Settings.Mpc;
+            var c = repository.Settings.Mpc;
             Https(c.OrderUrl);
             if(c.ApiKey.Length == 0) throw new InvalidOperationException("MPC API-Taste fehlt.");
             var tok = await TokenAsync(c, ct);
             using var request = new HttpRequestMessage(HttpMethod.Post, c.OrderUrl) {
                 Headers = { { "Authorization", "Bearer " + tok }, { "X-API-Key", c.ApiKey } },
                 Content = new StringContent(JsonSerializer.Serialize(Payload(order, c)), Encoding.UTF8, "application/json") };
-            using var result = await rh.SendAsync(request, ct);
+            using var result = await http.SendAsync(request, ct);
             var body = await result.Content.ReadAsStringAsync(ct);
             // Clearing the profile makes the next call fetch a fresh token even though the expiry
             // has not passed; this attempt still fails with the exception below.
@@ -94,12 +94,12 @@ public sealed class MpcClient : IDispatch {
             var receipt = Receipt(body);
             // The stored copy is preferred so that changes made while the request was in flight
             // are kept; if the order is not stored, a copy of the passed order is used.
-            var live = ri.GetOrders().FirstOrDefault(x => x.Id == order.Id) ?? Json.Clone(order);
+            var live = repository.GetOrders().FirstOrDefault(x => x.Id == order.Id) ?? Json.Clone(order);
             // Only a recognisable receipt counts as acceptance; a 2xx answer without one is left
             // unclear for a check in the dispatch, never resent automatically.
             live.Result="An Zentrale gesendet"+(receipt==null?" · keine Auftragsnummer erkannt, im Dispatch prüfen":$" · Auftrag {receipt}")+(c.AutomaticBooking?" · automatische Zuweisung":"");
             live.RemoteId=receipt ?? live.RemoteId; live.State=receipt==null?OrderState.Unklar:OrderState.Angenommen;
-            ri.SaveOrder(live); return live;
+            repository.SaveOrder(live); return live;
         } finally { gate.Release(); }
     }
 
