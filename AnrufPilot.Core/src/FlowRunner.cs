@@ -125,7 +125,7 @@ Wichtig: Der Herstellerhinweis stammt nur aus erreichbaren Netzwerk-/SIP-Merkmal
 public sealed class SipHost(
     Repository repo,
     IAnnouncements announcements,
-    IDispatch mpc,
+    IDispatch dispatch,
     ILicenseAccess? access = null,
     SipSettings? connectionSip = null,
     string connectionId = "primary",
@@ -133,7 +133,7 @@ public sealed class SipHost(
 {
     private readonly Repository repository = repo;
     private readonly IAnnouncements announcementSource = announcements;
-    private readonly IDispatch dispatch = mpc;
+    private readonly IDispatch dispatch = dispatch;
     private readonly ILicenseAccess license = access ?? new BasicLicense();
     /// <summary>
     /// The clone decouples this host from later edits to the stored SIP settings until a new host

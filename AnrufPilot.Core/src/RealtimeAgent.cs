@@ -6,7 +6,7 @@ using System.Threading.Channels;
 
 namespace AnrufPilot.Core;
 
-public sealed class RealtimeAgent(Settings settings, Repository repo, IDispatch mpc, ICall call, ICallAudio audio, AssistantSession session) : IDisposable
+public sealed class RealtimeAgent(Settings settings, Repository repo, IDispatch dispatch, ICall call, ICallAudio audio, AssistantSession session) : IDisposable
 {
     private readonly ClientWebSocket socket = new();
     private readonly SemaphoreSlim sendGate = new(1, 1), toolGate = new(1, 1);
@@ -263,7 +263,7 @@ public sealed class RealtimeAgent(Settings settings, Repository repo, IDispatch 
         draft = order; repo.SaveOrder(order);
         // Without automatic dispatch, the order is only stored for the dispatcher to check, and
         // the model is told not to confirm it.
-        if (!mpc.Enabled || !mpc.Automatic) return new { accepted = false, waiting_for_dispatcher = true, message = "Fahrtanfrage gespeichert und wird durch die Zentrale geprüft. Sage ausdrücklich: Anfrage aufgenommen, noch keine verbindliche Buchungsbestätigung." };
+        if (!dispatch.Enabled || !dispatch.Automatic) return new { accepted = false, waiting_for_dispatcher = true, message = "Fahrtanfrage gespeichert und wird durch die Zentrale geprüft. Sage ausdrücklich: Anfrage aufgenommen, noch keine verbindliche Buchungsbestätigung." };
 
         // Muting stops caller audio from entering the queue and stops model audio from being
         // played while the call itself plays the readback and waits for a key, so the model cannot
@@ -285,7 +285,7 @@ public sealed class RealtimeAgent(Settings settings, Repository repo, IDispatch 
         // a stored, caller-confirmed record; the exception then reaches the model as an ok=false
         // result.
         order.CallerConfirmed = true; order.State = OrderState.Bereit; repo.SaveOrder(order);
-        draft = await mpc.SubmitAsync(order, ct);
+        draft = await dispatch.SubmitAsync(order, ct);
         return new { accepted = draft.State == OrderState.Angenommen, state = draft.State.ToString(), remote_id = draft.RemoteId, message = draft.Result };
 
         Address Address(string name) { var e = a.GetProperty(name); return new() { Street = e.GetProperty("street").GetString() ?? "", Number = e.GetProperty("house_number").GetString() ?? "", City = e.GetProperty("city").GetString() ?? "", Zip = e.TryGetProperty("zip", out var z) ? z.GetString() ?? "" : "" }; }

@@ -16,7 +16,7 @@ public sealed class SipCall : ICall, ICallAudio, IDisposable
     private readonly Settings settings;
     private readonly Repository repo;
     private readonly IAnnouncements announcements;
-    private readonly IDispatch mpc;
+    private readonly IDispatch dispatch;
     private readonly DateTimeOffset deadline;
     private readonly CancellationTokenSource lifetime = new();
     /// <summary>
@@ -61,7 +61,7 @@ public sealed class SipCall : ICall, ICallAudio, IDisposable
 
     public SipCall(string id, string caller, string called,
         SIPUserAgent agent, Settings settings, Repository repo,
-        IAnnouncements announcements, IDispatch mpc,
+        IAnnouncements announcements, IDispatch dispatch,
         SIPTransport transport, ILicenseAccess license,
         string connectionId, string connectionName, Action<CallSignal>? signal = null)
     {
@@ -77,7 +77,7 @@ public sealed class SipCall : ICall, ICallAudio, IDisposable
         this.settings = settings;
         this.repo = repo;
         this.announcements = announcements;
-        this.mpc = mpc;
+        this.dispatch = dispatch;
         Diagnostics = new CallDiagnostics(id, caller);
         // The deadline backs LimitReached, while CancelAfter ends Token at the same limit, so both
         // measure from construction rather than from answer.
@@ -503,7 +503,7 @@ public sealed class SipCall : ICall, ICallAudio, IDisposable
         {
             if (settings.Ai.ConversationEngine == "Lokal")
             {
-                using var local = new LocalAgent(settings, repo, mpc, this, this, session);
+                using var local = new LocalAgent(settings, repo, dispatch, this, this, session);
                 await local.RunAsync(aiCts.Token);
             }
             else
@@ -512,7 +512,7 @@ public sealed class SipCall : ICall, ICallAudio, IDisposable
                     throw new InvalidOperationException("KI-Zugang fehlt.");
                 if (repo.SpendToday(settings.TimeZone) >= settings.Ai.DailyBudgetUsd)
                     throw new InvalidOperationException("Tagesbudget erreicht.");
-                using var ai = new RealtimeAgent(settings, repo, mpc, this, this, session);
+                using var ai = new RealtimeAgent(settings, repo, dispatch, this, this, session);
                 // The cloud agent gets a callback that plays the greeting as a normal announcement
                 // through this call's audio queue.
                 await ai.RunAsync(aiCts.Token, token => PlayAsync(
