@@ -65,21 +65,21 @@ public sealed class Repository
         }
         // Both the old and new key are accepted, so an existing entry is renamed rather than
         // duplicated.
-        NavigationItem? monitor=settings.Navigation.FirstOrDefault(n => n.Key=="CTI Server" || n.Key=="CTI-Zentrale");
-        if(monitor==null)
+        NavigationItem? ctiItem=settings.Navigation.FirstOrDefault(n => n.Key=="CTI Server" || n.Key=="CTI-Zentrale");
+        if(ctiItem==null)
         {
-            int over=settings.Navigation.FindIndex(n => n.Key=="Einrichtung");
+            int setupIndex=settings.Navigation.FindIndex(n => n.Key=="Einrichtung");
             // Goes right after "Einrichtung" if present, otherwise at position 3, or at the end
             // when the list is shorter.
-            int at=over>=0 ? over+1 : Math.Min(3, settings.Navigation.Count);
+            int at=setupIndex>=0 ? setupIndex+1 : Math.Min(3, settings.Navigation.Count);
             settings.Navigation.Insert(at, new NavigationItem("CTI Server"){Label="CTI-Zentrale", Visible=true});
             migrated=true;
         }
         else
         {
-            if(monitor.Key!="CTI Server"){ monitor.Key="CTI Server"; migrated=true; }
-            if(monitor.Label!="CTI-Zentrale"){ monitor.Label="CTI-Zentrale"; migrated=true; }
-            if(!monitor.Visible){ monitor.Visible=true; migrated=true; }
+            if(ctiItem.Key!="CTI Server"){ ctiItem.Key="CTI Server"; migrated=true; }
+            if(ctiItem.Label!="CTI-Zentrale"){ ctiItem.Label="CTI-Zentrale"; migrated=true; }
+            if(!ctiItem.Visible){ ctiItem.Visible=true; migrated=true; }
         }
         foreach(string key in new[]{"Fragen & Befehle","Kontakte & Gespräche"})
             if(!settings.Navigation.Any(n=>n.Key==key)){ settings.Navigation.Insert(Math.Min(3,settings.Navigation.Count),new NavigationItem(key)); migrated=true; }

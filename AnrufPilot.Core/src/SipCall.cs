@@ -328,11 +328,11 @@ public sealed class SipCall : ICall, ICallAudio, IDisposable
         // Recording stops before handing over, so audio from the target leg is not recorded.
         StopRecording();
         Diagnostics.Transfer("Ziel wird angewählt (" + settings.Sip.TransferMethod + ")");
-        var statusTarget = SIPURI.ParseSIPURI("sip:" + dial + "@" +
+        var target = SIPURI.ParseSIPURI("sip:" + dial + "@" +
             settings.Sip.Server.Replace("sip:", ""));
         if (settings.Sip.TransferMethod == "Brücke")
         {
-            var ok = await BridgeAsync(statusTarget, ct);
+            var ok = await BridgeAsync(target, ct);
             if (!ok) Diagnostics.Transfer("Brücke fehlgeschlagen: Ziel, Wahlrecht und freie Verbindung prüfen");
             return ok;
         }
@@ -342,7 +342,7 @@ public sealed class SipCall : ICall, ICallAudio, IDisposable
         {
             // A successful REFER sets transferred, which makes Hangup skip sending BYE on a leg
             // the phone system now owns.
-            transferred = await agent.BlindTransfer(statusTarget,
+            transferred = await agent.BlindTransfer(target,
                 TimeSpan.FromSeconds(settings.Sip.DialTimeoutSeconds), ct,
                 null, settings.Sip.User, settings.Sip.Password);
             Diagnostics.Transfer(transferred

@@ -102,12 +102,12 @@ public sealed class TelephonyHub : IDisposable
     public void ObserveExternal(CallSignal signal) => Observe(signal);
     private void Observe(CallSignal signal)
     {
-        lock(gate){var ck=$"{signal.Source}|{signal.ConnectionId}|{signal.Id}|{signal.Direction}";
+        lock(gate){var aliasKey=$"{signal.Source}|{signal.ConnectionId}|{signal.Id}|{signal.Direction}";
             // A signal joins an open call on the same connection and direction whose numbers match
             // and whose start lies within 8 seconds, so SIP and call-monitor reports of one call
             // merge into a single row. The alias key makes later signals from the same source and
             // id skip this search.
-            if(!aliases.TryGetValue(ck,out var key)){var match=live.Values.FirstOrDefault(x=>!x.Ended.HasValue&&x.ConnectionId==signal.ConnectionId&&x.Direction==signal.Direction&&NumbersMatch(x.RemoteNumber,signal.RemoteNumber)&&Math.Abs((x.Started-signal.Time).TotalSeconds)<=8);key=match?.Key??Guid.NewGuid().ToString("N");aliases[ck]=key;
+            if(!aliases.TryGetValue(aliasKey,out var key)){var match=live.Values.FirstOrDefault(x=>!x.Ended.HasValue&&x.ConnectionId==signal.ConnectionId&&x.Direction==signal.Direction&&NumbersMatch(x.RemoteNumber,signal.RemoteNumber)&&Math.Abs((x.Started-signal.Time).TotalSeconds)<=8);key=match?.Key??Guid.NewGuid().ToString("N");aliases[aliasKey]=key;
                 if(match==null)live[key]=new LiveCallView{Key=key,Started=signal.Time,ConnectionId=signal.ConnectionId,Connection=signal.ConnectionName,Direction=signal.Direction,RemoteNumber=signal.RemoteNumber,LocalNumber=signal.LocalNumber,State=signal.State,Source=signal.Source};}
             var c=live[key];if(!string.IsNullOrWhiteSpace(signal.RemoteNumber))c.RemoteNumber=signal.RemoteNumber;if(!string.IsNullOrWhiteSpace(signal.LocalNumber))c.LocalNumber=signal.LocalNumber;
             // The source list grows as " + " joined names. The check is a case-insensitive
@@ -130,13 +130,13 @@ public sealed class TelephonyHub : IDisposable
     }
     private static bool NumbersMatch(string a,string b)
     {
-        static string N(string x)=>new string(x.Where(char.IsDigit).ToArray()).TrimStart('0');
+        static string Digits(string x)=>new string(x.Where(char.IsDigit).ToArray()).TrimStart('0');
         if(string.IsNullOrWhiteSpace(a)||string.IsNullOrWhiteSpace(b))return false;
         // Non-digit characters and leading zeros (trunk or international prefix) are ignored. A
         // suffix match needs at least 6 digits on the shorter side, so "0301234567" and
         // "+49301234567" match, but "4567" never matches a longer number. An empty or blank number
         // never matches, so such signals always start their own row.
-        a=N(a);b=N(b);return a==b||(a.Length>=6&&b.EndsWith(a))||(b.Length>=6&&a.EndsWith(b));
+        a=Digits(a);b=Digits(b);return a==b||(a.Length>=6&&b.EndsWith(a))||(b.Length>=6&&a.EndsWith(b));
     }
     /// <summary>
     /// The id is passed to every SIP host. Connections that only have a call monitor take no part.
