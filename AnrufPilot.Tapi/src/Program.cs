@@ -386,12 +386,12 @@ internal static class Program
         {
             foreach(var pair in callStates)
             {
-                var instanceId=pair.Key;
+                var call=pair.Key;
                 var state=pair.Value;
-                if(instanceId==0 || state==IDLE)continue;
+                if(call==0 || state==IDLE)continue;
                 // Falls back to the last event time and then to now, so a call with no timestamps
                 // gets age 0 and is not released yet.
-                var since=callStateSinceUtc.GetValueOrDefault(instanceId,callLastEventUtc.GetValueOrDefault(instanceId,now));
+                var since=callStateSinceUtc.GetValueOrDefault(call,callLastEventUtc.GetValueOrDefault(call,now));
                 var age=(now-since).TotalSeconds;
                 bool staleCall=(state==OFFERING && age>=watchdogRingingSeconds)
                     || ((state==PROCEEDING||state==DIALTONE||state==DIALING||state==RINGBACK||state==BUSY||state==SPECIALINFO||state==ONHOLDPENDCONF||state==ONHOLDPENDTRANSFER||state==UNKNOWN) && age>=watchdogSetupSeconds)
@@ -399,86 +399,86 @@ internal static class Program
                 // The connected limit applies only when connectedMinutes is above 0; 0 turns it
                 // off.
                 if(!staleCall && watchdogConnectedMinutes>0 && (state==ACCEPTED || state==CONNECTED || state==ONHOLD || state==CONFERENCED)
-                   && callConnectedSinceUtc.TryGetValue(instanceId,out var connectedSince)
+                   && callConnectedSinceUtc.TryGetValue(call,out var connectedSince)
                    && (now-connectedSince)>=TimeSpan.FromMinutes(watchdogConnectedMinutes))
                     staleCall=true;
-                if(staleCall)stale.Add(instanceId);
+                if(staleCall)stale.Add(call);
             }
         }
         // The drops run outside the gate lock because they call into TAPI and emit output.
-        foreach(var instanceId in stale)
-            TryReleaseTrackedCall(instanceId,"Watchdog",false,now);
+        foreach(var call in stale)
+            TryReleaseTrackedCall(call,"Watchdog",false,now);
         var forced=new List<uint>();
         lock(gate)
         {
             foreach(var entry in recoveryRequestedUtc)
                 if((now-entry.Value)>=TimeSpan.FromSeconds(12))forced.Add(entry.Key);
         }
-        foreach(var instanceId in forced)
-            ForceDeallocate(instanceId,"Watchdog: TAPI meldete nach Auflegeversuch kein IDLE");
+        foreach(var call in forced)
+            ForceDeallocate(call,"Watchdog: TAPI meldete nach Auflegeversuch kein IDLE");
     }
     static void ReleaseTrackedCalls(string reason,bool all)
     {
         List<uint> values;
         lock(gate)values=callStates.Where(x=>x.Key!=0&&x.Value!=IDLE).Select(x=>x.Key).Distinct().ToList();
-        foreach(var instanceId in values)
-            TryReleaseTrackedCall(instanceId,reason,all,DateTimeOffset.UtcNow);
+        foreach(var call in values)
+            TryReleaseTrackedCall(call,reason,all,DateTimeOffset.UtcNow);
         Emit(new{type="release_all_requested",reason,count=values.Count});
     }
-    static void TryReleaseTrackedCall(uint instanceId,string reason,bool force,DateTimeOffset now)
+    static void TryReleaseTrackedCall(uint call,string reason,bool force,DateTimeOffset now)
     {
         uint device,state;string direction;
         lock(gate)
         {
-            if(!callStates.TryGetValue(instanceId,out state)||state==IDLE)return;
+            if(!callStates.TryGetValue(call,out state)||state==IDLE)return;
             // Without force, a call already being released is not dropped again; the 12-second
             // rule handles it.
-            if(recoveryRequestedUtc.ContainsKey(instanceId)&&!force)return;
+            if(recoveryRequestedUtc.ContainsKey(call)&&!force)return;
             // The request time is recorded before the drop, so a failing drop is still forced out
             // after 12 seconds.
-            recoveryRequestedUtc[instanceId]=now;
-            device=callDevices.GetValueOrDefault(instanceId,0U);
-            direction=callDirections.GetValueOrDefault(instanceId,"Unbekannt");
+            recoveryRequestedUtc[call]=now;
+            device=callDevices.GetValueOrDefault(call,0U);
+            direction=callDirections.GetValueOrDefault(call,"Unbekannt");
         }
         try
         {
-            EnsureOwner(instanceId);
-            int result=lineDrop(instanceId,0,0);
+            EnsureOwner(call);
+            int result=lineDrop(call,0,0);
             if(result<0)throw new InvalidOperationException($"lineDrop 0x{(uint)result:X8}");
             if(result>0)
-                lock(pending)pending[result]=new("watchdog_drop",instanceId,0,device);
-            Emit(new{type="trace",message=$"TAPI-Watchdog: Auflegen angefordert · Call {instanceId} · {StateName(state)} · {reason}",call=instanceId.ToString(),device,direction,state,stateName=StateName(state),requestId=result});
+                lock(pending)pending[result]=new("watchdog_drop",call,0,device);
+            Emit(new{type="trace",message=$"TAPI-Watchdog: Auflegen angefordert · Call {call} · {StateName(state)} · {reason}",call=call.ToString(),device,direction,state,stateName=StateName(state),requestId=result});
         }
         catch(Exception ex)
         {
-            Emit(new{type="trace",message=$"TAPI-Watchdog: lineDrop fehlgeschlagen · Call {instanceId} · {ex.Message}",call=instanceId.ToString(),device});
+            Emit(new{type="trace",message=$"TAPI-Watchdog: lineDrop fehlgeschlagen · Call {call} · {ex.Message}",call=call.ToString(),device});
             // A failed drop frees the handle at once only when forced or already disconnected;
             // otherwise the 12-second rule applies.
-            if(force||state==DISCONNECTED)ForceDeallocate(instanceId,reason+": Drop fehlgeschlagen");
+            if(force||state==DISCONNECTED)ForceDeallocate(call,reason+": Drop fehlgeschlagen");
         }
     }
-    static void ForceDeallocate(uint instanceId,string reason)
+    static void ForceDeallocate(uint call,string reason)
     {
         uint device,state;string direction,name;
         lock(gate)
         {
-            device=callDevices.GetValueOrDefault(instanceId,0U);
-            state=callStates.GetValueOrDefault(instanceId,UNKNOWN);
-            direction=callDirections.GetValueOrDefault(instanceId,"Unbekannt");
+            device=callDevices.GetValueOrDefault(call,0U);
+            state=callStates.GetValueOrDefault(call,UNKNOWN);
+            direction=callDirections.GetValueOrDefault(call,"Unbekannt");
         }
         CallData ci;
         // Call details are read before deallocation, because the handle is invalid afterwards.
-        try{ci=Call(instanceId,device);}catch{ci=new(){Device=device};}
-        try{lineDeallocateCall(instanceId);}catch{}
+        try{ci=Call(call,device);}catch{ci=new(){Device=device};}
+        try{lineDeallocateCall(call);}catch{}
         lock(gate)
         {
-            callDevices.Remove(instanceId);callDirections.Remove(instanceId);callStates.Remove(instanceId);
-            callLastEventUtc.Remove(instanceId);callStateSinceUtc.Remove(instanceId);callConnectedSinceUtc.Remove(instanceId);recoveryRequestedUtc.Remove(instanceId);
+            callDevices.Remove(call);callDirections.Remove(call);callStates.Remove(call);
+            callLastEventUtc.Remove(call);callStateSinceUtc.Remove(call);callConnectedSinceUtc.Remove(call);recoveryRequestedUtc.Remove(call);
             name=lineNames.GetValueOrDefault(ci.Device,"TAPI "+ci.Device);
         }
-        Emit(new{type="trace",message=$"TAPI-Watchdog: Call-Handle zwangsweise freigegeben · Call {instanceId} · {reason}",call=instanceId.ToString(),device});
+        Emit(new{type="trace",message=$"TAPI-Watchdog: Call-Handle zwangsweise freigegeben · Call {call} · {reason}",call=call.ToString(),device});
         // A synthetic IDLE event is emitted, so the app sees the call end even though TAPI never
         // reported it.
-        Emit(new{type="call",call=instanceId.ToString(),device=ci.Device,line=device,lineName=name,state=IDLE,stateName=StateName(IDLE),direction,caller=ci.Caller,callerName=ci.CallerName,called=ci.Called,calledName=ci.CalledName,connected=ci.Connected,connectedName=ci.ConnectedName,ownerPrivilege=true});
+        Emit(new{type="call",call=call.ToString(),device=ci.Device,line=device,lineName=name,state=IDLE,stateName=StateName(IDLE),direction,caller=ci.Caller,callerName=ci.CallerName,called=ci.Called,calledName=ci.CalledName,connected=ci.Connected,connectedName=ci.ConnectedName,ownerPrivilege=true});
     }
 }
