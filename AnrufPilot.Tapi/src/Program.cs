@@ -417,12 +417,12 @@ internal static class Program
         foreach(var call in forced)
             ForceDeallocate(call,"Watchdog: TAPI meldete nach Auflegeversuch kein IDLE");
     }
-    static void ReleaseTrackedCalls(string reason,bool all)
+    static void ReleaseTrackedCalls(string reason,bool force)
     {
         List<uint> values;
         lock(gate)values=callStates.Where(x=>x.Key!=0&&x.Value!=IDLE).Select(x=>x.Key).Distinct().ToList();
         foreach(var call in values)
-            TryReleaseTrackedCall(call,reason,all,DateTimeOffset.UtcNow);
+            TryReleaseTrackedCall(call,reason,force,DateTimeOffset.UtcNow);
         Emit(new{type="release_all_requested",reason,count=values.Count});
     }
     static void TryReleaseTrackedCall(uint call,string reason,bool force,DateTimeOffset now)
