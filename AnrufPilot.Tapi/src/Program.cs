@@ -160,19 +160,19 @@ internal static class Program
         CloseLines();
         foreach(var request in ds)
         {
-            nint ver=Marshal.AllocHGlobal(16);
+            nint extensionId=Marshal.AllocHGlobal(16);
             try
             {
                 // Negotiates an API version between 0x10004 and 0x20000; the 16-byte buffer
                 // receives the extension id and is not used further.
-                Check(lineNegotiateAPIVersion(app,request.device,0x10004,0x20000,out uint api,ver));
+                Check(lineNegotiateAPIVersion(app,request.device,0x10004,0x20000,out uint api,extensionId));
                 uint media=LINEMEDIAMODE_INTERACTIVEVOICE,priv=request.redirect?LINECALLPRIVILEGE_MONITOR|LINECALLPRIVILEGE_OWNER:LINECALLPRIVILEGE_MONITOR;
                 // The device index plus one is passed as the callback instance, so instance 0 can
                 // mean "no device"; ReadEvents subtracts one again.
                 Check(lineOpenW(app,request.device,out uint line,api,0,request.device+1,priv,media,0));
                 lock(gate){lines[request.device]=line;lineDevices[line]=request.device;if(!lineNames.ContainsKey(request.device))lineNames[request.device]="TAPI "+request.device;}
                 Emit(new{type="line_opened",device=request.device,name=lineNames.GetValueOrDefault(request.device,"TAPI "+request.device),media,privilege=priv,redirect=(priv&LINECALLPRIVILEGE_OWNER)!=0});
-            }finally{Marshal.FreeHGlobal(ver);}
+            }finally{Marshal.FreeHGlobal(extensionId);}
         }
     }
     static void CloseLines()
@@ -202,10 +202,10 @@ internal static class Program
         var names=new Dictionary<uint,string>();
         for(uint i=0;i<devices;i++)
         {
-            nint ver=Marshal.AllocHGlobal(16),caps=Marshal.AllocHGlobal(65536);
+            nint extensionId=Marshal.AllocHGlobal(16),caps=Marshal.AllocHGlobal(65536);
             try
             {
-                Check(lineNegotiateAPIVersion(app,i,0x10004,0x20000,out uint v,ver));
+                Check(lineNegotiateAPIVersion(app,i,0x10004,0x20000,out uint v,extensionId));
                 // The first field of the caps block is its total size, which TAPI needs before
                 // filling it.
                 Marshal.WriteInt32(caps,65536);Check(lineGetDevCapsW(app,i,v,0,caps));
@@ -216,7 +216,7 @@ internal static class Program
                 names[i]=name;
                 list.Add(new{id=i,name=name,apiVersion=v});
             }catch(Exception ex){list.Add(new{id=i,name="Nicht verfügbar",error=ex.Message});}
-            finally{Marshal.FreeHGlobal(ver);Marshal.FreeHGlobal(caps);}
+            finally{Marshal.FreeHGlobal(extensionId);Marshal.FreeHGlobal(caps);}
         }
         lock(gate)foreach(var entry in names)lineNames[entry.Key]=entry.Value;
         Emit(new{type="devices",items=list});
