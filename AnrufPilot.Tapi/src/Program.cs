@@ -9,7 +9,7 @@ internal static class Program
     const uint LINECALLPRIVILEGE_MONITOR=2, LINECALLPRIVILEGE_OWNER=4;
     const uint LINEMEDIAMODE_UNKNOWN=2, LINEMEDIAMODE_INTERACTIVEVOICE=4, LINEMEDIAMODE_AUTOMATEDVOICE=8;
     const uint IDLE=1,OFFERING=2,ACCEPTED=4,DIALTONE=8,DIALING=0x10,RINGBACK=0x20,BUSY=0x40,SPECIALINFO=0x80,CONNECTED=0x100,PROCEEDING=0x200,ONHOLD=0x400,CONFERENCED=0x800,ONHOLDPENDCONF=0x1000,ONHOLDPENDTRANSFER=0x2000,DISCONNECTED=0x4000,UNKNOWN=0x8000;
-    static uint app,devices; static CancellationTokenSource watch=new(); static readonly object output=new();
+    static uint app,deviceCount; static CancellationTokenSource watch=new(); static readonly object output=new();
     static readonly object gate=new(); static readonly Dictionary<uint,uint> lines=new(), lineDevices=new(), callDevices=new();
     static readonly Dictionary<uint,string> lineNames=new();
     static readonly Dictionary<uint,string> callDirections=new();
@@ -65,7 +65,7 @@ internal static class Program
         {
             // Options 2 selects event delivery through lineGetMessage, which ReadEvents polls;
             // version 0x20000 is the highest version requested.
-            uint version=0x20000;Init p=new(){Total=(uint)Marshal.SizeOf<Init>(),Options=2};Check(lineInitializeExW(out app,0,0,"SelriRen CTI",out devices,ref version,ref p));
+            uint version=0x20000;Init p=new(){Total=(uint)Marshal.SizeOf<Init>(),Options=2};Check(lineInitializeExW(out app,0,0,"SelriRen CTI",out deviceCount,ref version,ref p));
             Emit(new{type="ready",bridgeBits=IntPtr.Size*8,tapiBits=32,messageBytes=Marshal.SizeOf<NativeMessage>()});
             ListDevices();
             watch=new();var reader=Task.Run(()=>ReadEvents(watch.Token));
@@ -155,7 +155,7 @@ internal static class Program
         var ds=requested.GroupBy(x=>x.device).Select(g=>(device:g.Key,redirect:g.Any(x=>x.redirect))).ToList();
         // Every index is checked before CloseLines runs, so an invalid request leaves the lines
         // that are already open untouched.
-        if(ds.Any(x=>x.device>=devices))throw new InvalidOperationException("Mindestens eine TAPI-Leitung existiert nicht.");
+        if(ds.Any(x=>x.device>=deviceCount))throw new InvalidOperationException("Mindestens eine TAPI-Leitung existiert nicht.");
         // Each monitor command replaces the whole set of open lines, not just adds to it.
         CloseLines();
         foreach(var request in ds)
@@ -200,7 +200,7 @@ internal static class Program
     {
         var list=new List<object>();
         var names=new Dictionary<uint,string>();
-        for(uint i=0;i<devices;i++)
+        for(uint i=0;i<deviceCount;i++)
         {
             nint extensionId=Marshal.AllocHGlobal(16),caps=Marshal.AllocHGlobal(65536);
             try
