@@ -322,16 +322,16 @@ internal static class Program
                 uint fallback=0,state;string direction;lock(gate){var now=DateTimeOffset.UtcNow;fallback=callDevices.GetValueOrDefault(m.Device,instanceDevice);state=callStates.GetValueOrDefault(m.Device,UNKNOWN);direction=callDirections.GetValueOrDefault(m.Device,"Unbekannt");callLastEventUtc[m.Device]=now;if(!callStates.ContainsKey(m.Device)){callStates[m.Device]=UNKNOWN;callStateSinceUtc[m.Device]=now;}else callStateSinceUtc.TryAdd(m.Device,now);}
                 // This emit reports the last stored state, because LINE_CALLINFO carries no state
                 // of its own.
-                if(fallback==0 && instanceDevice!=0)fallback=instanceDevice;var x=Call(m.Device,fallback);string name;lock(gate)name=lineNames.GetValueOrDefault(x.Device,"TAPI "+x.Device);
-                Emit(new{type="call",call=m.Device.ToString(),device=x.Device,line=instanceDevice,lineName=name,state,stateName=StateName(state),direction,caller=x.Caller,callerName=x.CallerName,called=x.Called,calledName=x.CalledName,connected=x.Connected,connectedName=x.ConnectedName,ownerPrivilege=true});
+                if(fallback==0 && instanceDevice!=0)fallback=instanceDevice;var details=Call(m.Device,fallback);string name;lock(gate)name=lineNames.GetValueOrDefault(details.Device,"TAPI "+details.Device);
+                Emit(new{type="call",call=m.Device.ToString(),device=details.Device,line=instanceDevice,lineName=name,state,stateName=StateName(state),direction,caller=details.Caller,callerName=details.CallerName,called=details.Called,calledName=details.CalledName,connected=details.Connected,connectedName=details.ConnectedName,ownerPrivilege=true});
             }
             else if(m.Message==LINE_CALLSTATE)
             {
                 uint s=(uint)m.Param1;uint mapped;lock(gate)mapped=callDevices.GetValueOrDefault(m.Device,instanceDevice);
                 // The line from the message is used only when no device is mapped for the call.
                 uint fallback=mapped!=0 || instanceDevice==0?mapped:instanceDevice;
-                var x=Call(m.Device,fallback);lock(gate){if(x.Device==0 && instanceDevice!=0){x.Device=instanceDevice;callDevices[m.Device]=instanceDevice;}}
-                string name;lock(gate)name=lineNames.GetValueOrDefault(x.Device,"TAPI "+x.Device);
+                var details=Call(m.Device,fallback);lock(gate){if(details.Device==0 && instanceDevice!=0){details.Device=instanceDevice;callDevices[m.Device]=instanceDevice;}}
+                string name;lock(gate)name=lineNames.GetValueOrDefault(details.Device,"TAPI "+details.Device);
                 string direction;
                 lock(gate)
                 {
@@ -365,7 +365,7 @@ internal static class Program
                     // Calls never seen offering or dialing stay "Unbekannt".
                     direction=callDirections.GetValueOrDefault(m.Device,s==OFFERING?"Eingehend":"Unbekannt");
                 }
-                Emit(new{type="call",call=m.Device.ToString(),device=x.Device,line=instanceDevice,lineName=name,state=s,stateName=StateName(s),direction=direction,caller=x.Caller,callerName=x.CallerName,called=x.Called,calledName=x.CalledName,connected=x.Connected,connectedName=x.ConnectedName,privilege=(ulong)m.Param3});
+                Emit(new{type="call",call=m.Device.ToString(),device=details.Device,line=instanceDevice,lineName=name,state=s,stateName=StateName(s),direction=direction,caller=details.Caller,callerName=details.CallerName,called=details.Called,calledName=details.CalledName,connected=details.Connected,connectedName=details.ConnectedName,privilege=(ulong)m.Param3});
                 // On IDLE the handle is deallocated after the emit, so Call() above could still
                 // read its details.
                 if(s==IDLE)
