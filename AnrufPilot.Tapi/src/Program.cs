@@ -129,8 +129,7 @@ internal static class Program
     {
         // Owner privilege is needed to answer, redirect or drop a call on a line opened only for
         // monitoring.
-        int r=lineSetCallPrivilege(call,LINECALLPRIVILEGE_OWNER);
-        if(r<0)Check(r);
+        Check(lineSetCallPrivilege(call,LINECALLPRIVILEGE_OWNER));
     }
     /// <summary>
     /// A negative result throws, a positive one is an asynchronous id answered later by LINE_REPLY,
