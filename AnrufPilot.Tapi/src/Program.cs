@@ -73,14 +73,14 @@ internal static class Program
             {
                 try
                 {
-                    using var doc=JsonDocument.Parse(line);var r=doc.RootElement;var cmd=r.GetProperty("command").GetString();
+                    using var doc=JsonDocument.Parse(line);var request=doc.RootElement;var cmd=request.GetProperty("command").GetString();
                     switch(cmd)
                     {
                         case "list":ListDevices();break;
-                        case "monitor":{uint device=r.GetProperty("device").GetUInt32();bool redirect=r.TryGetProperty("redirect",out var x)&&x.GetBoolean();OpenMany(new[]{(device,redirect)});Emit(new{type="monitoring",devices=new[]{device},device,redirect});break;}
-                        case "monitor_many":{var ds=r.GetProperty("devices").EnumerateArray().Select(x=>(device:x.GetProperty("device").GetUInt32(),owner:x.TryGetProperty("owner",out var o)&&o.GetBoolean())).ToList();OpenMany(ds);Emit(new{type="monitoring",devices=ds.Select(x=>x.device).ToArray()});break;}
-                        case "redirect":{uint call=ParseCall(r);string destination=r.GetProperty("destination").GetString()??"";ValidateNumber(destination);EnsureOwner(call);lock(pending)Request("redirect",call,lineRedirectW(call,destination,0));break;}
-                        case "dial":{uint dev=r.GetProperty("device").GetUInt32();string destination=r.GetProperty("destination").GetString()??"";ValidateNumber(destination);uint handle;lock(gate){if(!lines.TryGetValue(dev,out handle))throw new InvalidOperationException("TAPI-Leitung wird nicht überwacht.");}
+                        case "monitor":{uint device=request.GetProperty("device").GetUInt32();bool redirect=request.TryGetProperty("redirect",out var x)&&x.GetBoolean();OpenMany(new[]{(device,redirect)});Emit(new{type="monitoring",devices=new[]{device},device,redirect});break;}
+                        case "monitor_many":{var ds=request.GetProperty("devices").EnumerateArray().Select(x=>(device:x.GetProperty("device").GetUInt32(),owner:x.TryGetProperty("owner",out var o)&&o.GetBoolean())).ToList();OpenMany(ds);Emit(new{type="monitoring",devices=ds.Select(x=>x.device).ToArray()});break;}
+                        case "redirect":{uint call=ParseCall(request);string destination=request.GetProperty("destination").GetString()??"";ValidateNumber(destination);EnsureOwner(call);lock(pending)Request("redirect",call,lineRedirectW(call,destination,0));break;}
+                        case "dial":{uint dev=request.GetProperty("device").GetUInt32();string destination=request.GetProperty("destination").GetString()??"";ValidateNumber(destination);uint handle;lock(gate){if(!lines.TryGetValue(dev,out handle))throw new InvalidOperationException("TAPI-Leitung wird nicht überwacht.");}
                             // The buffer is zeroed so a synchronous success that leaves no handle
                             // reads as call 0. It is freed on throw and on a negative reply; on a
                             // positive reply its ownership passes to the pending entry.
@@ -89,11 +89,11 @@ internal static class Program
                             // allocated until the matching LINE_REPLY or CloseLines frees it. A
                             // zero reply means the handle is already in the buffer.
                             if(reply>0){pending[reply]=new("dial",0,buf,dev);Emit(new{type="dial_pending",device=dev,requestId=reply});break;}}uint call=(uint)Marshal.ReadInt32(buf);Marshal.FreeHGlobal(buf);if(call!=0)lock(gate){var now=DateTimeOffset.UtcNow;callDevices[call]=dev;callDirections[call]="Ausgehend";callLastEventUtc[call]=now;if(callStates.TryAdd(call,UNKNOWN))callStateSinceUtc[call]=now;else callStateSinceUtc.TryAdd(call,now);}Emit(new{type="dial_success",device=dev,call=call.ToString(),requestId=0});break;}
-                        case "answer":{uint call=ParseCall(r);EnsureOwner(call);lock(pending)Request("answer",call,lineAnswer(call,0,0));break;}
-                        case "drop":{uint call=ParseCall(r);EnsureOwner(call);lock(pending){int reply=lineDrop(call,0,0);if(reply<0)Check(reply);if(reply>0){pending[reply]=new("drop",call,0,0);Emit(new{type="drop_pending",call=call.ToString(),requestId=reply});break;}}Emit(new{type="drop_success",call=call.ToString(),requestId=0});break;}
+                        case "answer":{uint call=ParseCall(request);EnsureOwner(call);lock(pending)Request("answer",call,lineAnswer(call,0,0));break;}
+                        case "drop":{uint call=ParseCall(request);EnsureOwner(call);lock(pending){int reply=lineDrop(call,0,0);if(reply<0)Check(reply);if(reply>0){pending[reply]=new("drop",call,0,0);Emit(new{type="drop_pending",call=call.ToString(),requestId=reply});break;}}Emit(new{type="drop_success",call=call.ToString(),requestId=0});break;}
                         // A missing "enabled" means enabled. Limits are clamped, e.g.
                         // ringingSeconds 10 becomes 30 and disconnectedSeconds 600 becomes 300.
-                        case "watchdog":{watchdogEnabled=!r.TryGetProperty("enabled",out var e)||e.GetBoolean();if(r.TryGetProperty("ringingSeconds",out var v))watchdogRingingSeconds=Math.Clamp(v.GetInt32(),30,1800);if(r.TryGetProperty("setupSeconds",out v))watchdogSetupSeconds=Math.Clamp(v.GetInt32(),30,1800);if(r.TryGetProperty("disconnectedSeconds",out v))watchdogDisconnectedSeconds=Math.Clamp(v.GetInt32(),5,300);if(r.TryGetProperty("connectedMinutes",out v))watchdogConnectedMinutes=Math.Clamp(v.GetInt32(),0,1440);Emit(new{type="watchdog_config",enabled=watchdogEnabled,ringingSeconds=watchdogRingingSeconds,setupSeconds=watchdogSetupSeconds,disconnectedSeconds=watchdogDisconnectedSeconds,connectedMinutes=watchdogConnectedMinutes});break;}
+                        case "watchdog":{watchdogEnabled=!request.TryGetProperty("enabled",out var e)||e.GetBoolean();if(request.TryGetProperty("ringingSeconds",out var v))watchdogRingingSeconds=Math.Clamp(v.GetInt32(),30,1800);if(request.TryGetProperty("setupSeconds",out v))watchdogSetupSeconds=Math.Clamp(v.GetInt32(),30,1800);if(request.TryGetProperty("disconnectedSeconds",out v))watchdogDisconnectedSeconds=Math.Clamp(v.GetInt32(),5,300);if(request.TryGetProperty("connectedMinutes",out v))watchdogConnectedMinutes=Math.Clamp(v.GetInt32(),0,1440);Emit(new{type="watchdog_config",enabled=watchdogEnabled,ringingSeconds=watchdogRingingSeconds,setupSeconds=watchdogSetupSeconds,disconnectedSeconds=watchdogDisconnectedSeconds,connectedMinutes=watchdogConnectedMinutes});break;}
                         case "release_all":ReleaseTrackedCalls("manuell",true);break;
                         case "close":CloseLines();break;case "stop":break;
                     }
@@ -112,10 +112,10 @@ internal static class Program
             if(app!=0)lineShutdown(app);
         }
     }
-    static uint ParseCall(JsonElement r)
+    static uint ParseCall(JsonElement request)
     {
         // Call ids arrive as decimal strings; 0 is rejected, since 0 is never a valid handle here.
-        if(!uint.TryParse(r.GetProperty("call").GetString()??"",out uint call)||call==0)
+        if(!uint.TryParse(request.GetProperty("call").GetString()??"",out uint call)||call==0)
             throw new InvalidOperationException("Ungültige TAPI-Anrufkennung.");
         return call;
     }
