@@ -236,7 +236,7 @@ internal sealed class CtiHubServer : IDisposable
 
     private async Task SendLines(ClientSession client, CancellationToken ct)
     {
-        var lines = settings.Lines.Where(x => x.Enabled && x.Allows(client.Name)).Select(x => new CtiLineInfo(EnsureKey(x), x.Source, x.DeviceId, x.Name, x.AutoAssistant, x.AllowedClients, x.AllowTakeover, x.AllowDial, x.AllowAnswer, x.AllowHangup)).ToArray();
+        var lines = settings.Lines.Where(x => x.Enabled && x.Allows(client.Name)).Select(x => new CtiLineInfo(LineKeyOf(x), x.Source, x.DeviceId, x.Name, x.AutoAssistant, x.AllowedClients, x.AllowTakeover, x.AllowDial, x.AllowAnswer, x.AllowHangup)).ToArray();
         client.SetAllowedLines(lines);
         await client.SendAsync(new { type = "lines", lines }, ct);
     }
@@ -269,7 +269,7 @@ internal sealed class CtiHubServer : IDisposable
     {
         // A ringing incoming event built for preview counts which connected desks would receive
         // this line now.
-        var probe = new CtiCallEvent("preview", EnsureKey(line), line.DeviceId, line.Name, "Klingelt", "Eingehend", "", "", DateTimeOffset.Now);
+        var probe = new CtiCallEvent("preview", LineKeyOf(line), line.DeviceId, line.Name, "Klingelt", "Eingehend", "", "", DateTimeOffset.Now);
         return clients.Values.Where(c => c.CanReceive(probe)).Select(c => c.Name).OrderBy(x => x, StringComparer.OrdinalIgnoreCase).ToArray();
     }
 
@@ -291,7 +291,7 @@ internal sealed class CtiHubServer : IDisposable
         var normalizedKey = (call.LineKey ?? "").Trim();
         // Rules are searched by line key first, then by TAPI device ID, then by line name. The
         // first enabled match in settings order wins at each step.
-        var lineRule = settings.Lines.FirstOrDefault(x => x.Enabled && string.Equals(EnsureKey(x).Trim(), normalizedKey, StringComparison.OrdinalIgnoreCase));
+        var lineRule = settings.Lines.FirstOrDefault(x => x.Enabled && string.Equals(LineKeyOf(x).Trim(), normalizedKey, StringComparison.OrdinalIgnoreCase));
         if (lineRule is null && call.DeviceId >= 0)
             lineRule = settings.Lines.FirstOrDefault(x => x.Enabled && x.Source.Equals("TAPI", StringComparison.OrdinalIgnoreCase) && x.DeviceId == call.DeviceId);
         if (lineRule is null && !string.IsNullOrWhiteSpace(call.LineName))
@@ -318,7 +318,7 @@ internal sealed class CtiHubServer : IDisposable
         // The outgoing event is rewritten to the matched rule's canonical key, device and name, so
         // clients' permission checks and acks use the same key regardless of which lookup found
         // the rule.
-        var effective = call with { LineKey = EnsureKey(lineRule), DeviceId = lineRule.DeviceId, LineName = lineRule.Name, Caller = effectiveCaller };
+        var effective = call with { LineKey = LineKeyOf(lineRule), DeviceId = lineRule.DeviceId, LineName = lineRule.Name, Caller = effectiveCaller };
         var recipients = clients.Values.Where(c => c.CanReceive(effective)).ToArray();
         Log?.Invoke($"CTI-Ruf verteilen: {effective.LineKey} · {effective.State} · {effective.Direction} · {effective.Caller} → {recipients.Length}/{clients.Count} Client(s){(recipients.Length == 0 ? "" : ": " + string.Join(", ", recipients.Select(x => x.Name)))}");
         foreach (var client in recipients)
@@ -334,7 +334,7 @@ internal sealed class CtiHubServer : IDisposable
     /// An explicit key wins. Otherwise SIP lines are keyed by their connection ID and all other
     /// sources by TAPI device ID.
     /// </summary>
-    public static string EnsureKey(CtiLineRule x) => !string.IsNullOrWhiteSpace(x.LineKey) ? x.LineKey : (x.Source.Equals("SIP", StringComparison.OrdinalIgnoreCase) ? "sip:" + x.ConnectionId : "tapi:" + x.DeviceId);
+    public static string LineKeyOf(CtiLineRule x) => !string.IsNullOrWhiteSpace(x.LineKey) ? x.LineKey : (x.Source.Equals("SIP", StringComparison.OrdinalIgnoreCase) ? "sip:" + x.ConnectionId : "tapi:" + x.DeviceId);
 
     public void SetSeparateConnectedStatePerClient(bool enabled) => separateConnectedStatePerClient = enabled;
 
@@ -567,7 +567,7 @@ internal sealed class CtiHubServer : IDisposable
         var normalizedKey = (call.LineKey ?? "").Trim();
         // The lookup order must stay the same as in PublishCall so that a replay resolves to the
         // same line as the original broadcast.
-        var lineRule = settings.Lines.FirstOrDefault(x => x.Enabled && string.Equals(EnsureKey(x).Trim(), normalizedKey, StringComparison.OrdinalIgnoreCase));
+        var lineRule = settings.Lines.FirstOrDefault(x => x.Enabled && string.Equals(LineKeyOf(x).Trim(), normalizedKey, StringComparison.OrdinalIgnoreCase));
         if (lineRule is null && call.DeviceId >= 0) lineRule = settings.Lines.FirstOrDefault(x => x.Enabled && x.Source.Equals("TAPI", StringComparison.OrdinalIgnoreCase) && x.DeviceId == call.DeviceId);
         if (lineRule is null && !string.IsNullOrWhiteSpace(call.LineName)) lineRule = settings.Lines.FirstOrDefault(x => x.Enabled && x.Name.Equals(call.LineName, StringComparison.OrdinalIgnoreCase));
         if (lineRule is null) return false;
@@ -583,7 +583,7 @@ internal sealed class CtiHubServer : IDisposable
             }
             else effectiveCaller = displayCaller;
         }
-        var effective = call with { LineKey = EnsureKey(lineRule), DeviceId = lineRule.DeviceId, LineName = lineRule.Name, Caller = effectiveCaller };
+        var effective = call with { LineKey = LineKeyOf(lineRule), DeviceId = lineRule.DeviceId, LineName = lineRule.Name, Caller = effectiveCaller };
         if (!client.CanReceive(effective)) return false;
         client.Send(new { type = "call", call = effective }, ex => Log?.Invoke($"CTI-Ruf-Wiederholung an {client.Name} fehlgeschlagen: {ex.Message}"));
         Log?.Invoke($"CTI-Ruf nach Neuverbindung erneut zugestellt: {effective.LineKey} · {effective.State} · {effective.Caller} → {client.Name}");

@@ -202,7 +202,7 @@ sealed partial class MainForm : Form
             // The line is resolved before any command runs. A key that matches no enabled line, or
             // a line this workstation is not allowed on, fails here, so no later branch acts on a
             // line the client may not use.
-            var rule = edit.CtiServer.Lines.FirstOrDefault(x => x.Enabled && CtiHubServer.EnsureKey(x) == lineKey && x.Allows(client.Name))
+            var rule = edit.CtiServer.Lines.FirstOrDefault(x => x.Enabled && CtiHubServer.LineKeyOf(x) == lineKey && x.Allows(client.Name))
                 ?? throw new InvalidOperationException("Leitung ist für diesen Arbeitsplatz nicht freigegeben.");
             string callId = root.TryGetProperty("call", out var cc) ? cc.GetString() ?? "" : "";
             // The named call must be on that line too, so an allowed key cannot act on another line's call.
@@ -250,7 +250,7 @@ sealed partial class MainForm : Form
                 pendingTapiCommands[callId] = client;
                 // Owner intent is recorded before the redirect, so the hub can attribute the call
                 // to this workstation once the line reports it.
-                integratedCtiServer?.MarkCallOwnerIntent(callId, CtiHubServer.EnsureKey(rule), client.Name, ActiveCallerFor(callId));
+                integratedCtiServer?.MarkCallOwnerIntent(callId, CtiHubServer.LineKeyOf(rule), client.Name, ActiveCallerFor(callId));
                 integratedCtiTapi.Redirect(callId, client.Extension);
                 client.Send(new { type = "command_result", command = "take_pending", ok = true, message = "Übernahme an Anlagen-TAPI übergeben …" });
             }
@@ -264,7 +264,7 @@ sealed partial class MainForm : Form
             else if (command == "answer" && rule.AllowAnswer)
             {
                 pendingTapiCommands[callId] = client;
-                integratedCtiServer?.MarkCallOwnerIntent(callId, CtiHubServer.EnsureKey(rule), client.Name, ActiveCallerFor(callId));
+                integratedCtiServer?.MarkCallOwnerIntent(callId, CtiHubServer.LineKeyOf(rule), client.Name, ActiveCallerFor(callId));
                 integratedCtiTapi.Answer(callId);
                 client.Send(new { type = "command_result", command = "answer_pending", ok = true, message = "Annehmen an Anlagen-TAPI übergeben …" });
             }

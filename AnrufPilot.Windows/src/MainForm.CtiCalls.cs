@@ -42,7 +42,7 @@ internal sealed partial class MainForm: Form
 
             TrackActiveCtiCall(new CtiCallEvent(
                 callId,
-                CtiHubServer.EnsureKey(line),
+                CtiHubServer.LineKeyOf(line),
                 device,
                 line.Name,
                 stateName,
@@ -72,7 +72,7 @@ internal sealed partial class MainForm: Form
             }
 
             CtiLog($"TAPI-Ereignis · Device {device} · {line.Name} · {direction} · {stateName} · Anrufer '{caller}' · Ziel '{called}' · Call {callId}");
-            var e=new CtiCallEvent(callId,CtiHubServer.EnsureKey(line),device,line.Name,stateName,direction,caller,called,DateTimeOffset.Now);
+            var e=new CtiCallEvent(callId,CtiHubServer.LineKeyOf(line),device,line.Name,stateName,direction,caller,called,DateTimeOffset.Now);
             // The number of clients reached is 0 when the integrated server is not running.
             var sent=integratedCtiServer?.PublishCall(e)??0;
             CtiLog($"CTI-Verteilung · {line.Name} · {stateName} → {sent} Client(s)");
@@ -154,7 +154,7 @@ internal sealed partial class MainForm: Form
         }
         if(recipients.Count==0)
         {
-            throw new InvalidOperationException($"Kein verbundener Arbeitsplatz ist für '{rule.Name}' ({CtiHubServer.EnsureKey(rule)}) freigegeben. Bitte unter 'Arbeitsplätze / Clients' die Leitungen pro Arbeitsplatz auswählen.");
+            throw new InvalidOperationException($"Kein verbundener Arbeitsplatz ist für '{rule.Name}' ({CtiHubServer.LineKeyOf(rule)}) freigegeben. Bitte unter 'Arbeitsplätze / Clients' die Leitungen pro Arbeitsplatz auswählen.");
         }
 
         using var dialog=new Form{Text="Virtueller Testanruf · "+rule.Name,Size=new Size(560,250),StartPosition=FormStartPosition.CenterParent,Font=Font};
@@ -166,7 +166,7 @@ internal sealed partial class MainForm: Form
         var caller=new TextBox{Text=string.IsNullOrWhiteSpace(edit.CtiMaintenance.LastTestCallerNumber)?"01721234567":edit.CtiMaintenance.LastTestCallerNumber,Dock=DockStyle.Fill};
         root.Controls.Add(caller,1,0);
         root.Controls.Add(new Label{Text="Leitung",AutoSize=true,Padding=new Padding(0,7,8,0)},0,1);
-        root.Controls.Add(new Label{Text=$"{rule.Name}  ({CtiHubServer.EnsureKey(rule)})",AutoSize=true,Padding=new Padding(0,7,0,0)},1,1);
+        root.Controls.Add(new Label{Text=$"{rule.Name}  ({CtiHubServer.LineKeyOf(rule)})",AutoSize=true,Padding=new Padding(0,7,0,0)},1,1);
         var note=new Label{Text="Es wird keine echte Telefonleitung benutzt. Empfänger: "+string.Join(", ",recipients)+". Der Ruf nimmt exakt denselben CTI-Zentrale→Client→Windows-TAPI-Weg wie ein echter eingehender Ruf.",AutoSize=true,MaximumSize=new Size(500,0),ForeColor=muted};
         root.Controls.Add(note,0,2);root.SetColumnSpan(note,2);
         var buttons=new FlowLayoutPanel{Dock=DockStyle.Fill,AutoSize=true};
@@ -189,7 +189,7 @@ internal sealed partial class MainForm: Form
         // The "demo-" prefix and a fresh GUID keep test call ids from colliding with ids delivered
         // by the phone system.
         var callId="demo-"+Guid.NewGuid().ToString("N");
-        var evt=new CtiCallEvent(callId,CtiHubServer.EnsureKey(rule),rule.DeviceId,rule.Name,"Klingelt","Eingehend",number,"TEST",DateTimeOffset.Now);
+        var evt=new CtiCallEvent(callId,CtiHubServer.LineKeyOf(rule),rule.DeviceId,rule.Name,"Klingelt","Eingehend",number,"TEST",DateTimeOffset.Now);
         virtualCtiCalls[callId]=evt;
         var sent=integratedCtiServer.PublishCall(evt);
         phones.ObserveExternal(new CallSignal("CTI-Test","cti-test-"+rule.DeviceId,rule.Name,callId,"Eingehend","Klingelt",number,"TEST",evt.Time));
@@ -255,7 +255,7 @@ internal sealed partial class MainForm: Form
         var called=new TextBox{Text=rule.DeviceId==12?"34":rule.DeviceId==13?"35":"",Dock=DockStyle.Fill};
         root.Controls.Add(new Label{Text="Simulierter Anrufer",AutoSize=true,Padding=new Padding(0,7,8,0)},0,0);root.Controls.Add(caller,1,0);
         root.Controls.Add(new Label{Text="Angerufene Nummer / Amt",AutoSize=true,Padding=new Padding(0,7,8,0)},0,1);root.Controls.Add(called,1,1);
-        root.Controls.Add(new Label{Text="TAPI-Leitung",AutoSize=true,Padding=new Padding(0,7,8,0)},0,2);root.Controls.Add(new Label{Text=$"{rule.Name} · Device {rule.DeviceId} · {CtiHubServer.EnsureKey(rule)}",AutoSize=true,Padding=new Padding(0,7,0,0)},1,2);
+        root.Controls.Add(new Label{Text="TAPI-Leitung",AutoSize=true,Padding=new Padding(0,7,8,0)},0,2);root.Controls.Add(new Label{Text=$"{rule.Name} · Device {rule.DeviceId} · {CtiHubServer.LineKeyOf(rule)}",AutoSize=true,Padding=new Padding(0,7,0,0)},1,2);
         var note=new Label{Text="Dieser Test erzeugt im Server exakt das gleiche JSON-Rohereignis, das SelriRen.Tapi.exe bei LINE_CALLSTATE/OFFERING liefert. Dadurch werden Parser, Leitungszuordnung, Arbeitsplatzfilter, Client, FL Connector und Dispatch geprüft – ohne den Auerswald-Treiber zu verändern. Nur ein echter Ruf bzw. der Windows-Dialer kann zusätzlich den Hersteller-TSP selbst prüfen.",AutoSize=true,MaximumSize=new Size(560,0),ForeColor=muted};
         root.Controls.Add(note,0,3);root.SetColumnSpan(note,2);
         var buttons=new FlowLayoutPanel{Dock=DockStyle.Fill,AutoSize=true};
@@ -277,7 +277,7 @@ internal sealed partial class MainForm: Form
         edit.CtiMaintenance.LastTestCallerNumber=c;
         repo.SetSettings(edit);
         var call="emu-tapi-"+Guid.NewGuid().ToString("N");
-        var virtualEvent=new CtiCallEvent(call,CtiHubServer.EnsureKey(rule),rule.DeviceId,rule.Name,"Klingelt","Eingehend",c,leitung,DateTimeOffset.Now);
+        var virtualEvent=new CtiCallEvent(call,CtiHubServer.LineKeyOf(rule),rule.DeviceId,rule.Name,"Klingelt","Eingehend",c,leitung,DateTimeOffset.Now);
         // The emulated call is registered as virtual, so EndLastVirtualCtiCall can later publish
         // its "Beendet" state.
         virtualCtiCalls[call]=virtualEvent;
@@ -450,7 +450,7 @@ internal sealed partial class MainForm: Form
     private void PublishSipCti(CallSignal signal)
     {
         var key="sip:"+signal.ConnectionId;
-        var line=edit.CtiServer.Lines.FirstOrDefault(x=>x.Enabled&&CtiHubServer.EnsureKey(x)==key);
+        var line=edit.CtiServer.Lines.FirstOrDefault(x=>x.Enabled&&CtiHubServer.LineKeyOf(x)==key);
         if(line==null)
         {
             return;

@@ -137,7 +137,7 @@ internal sealed partial class MainForm
         var list = new CheckedListBox { Dock = DockStyle.Fill, CheckOnClick = true, IntegralHeight = false, Font = new System.Drawing.Font(Font.FontFamily, 10.5F) };
         foreach (var line in lines)
         {
-            var item = new ClientLineChoice(line, $"{line.Name}   |   {line.Source}   |   Device-ID {line.DeviceId}   |   {CtiHubServer.EnsureKey(line)}");
+            var item = new ClientLineChoice(line, $"{line.Name}   |   {line.Source}   |   Device-ID {line.DeviceId}   |   {CtiHubServer.LineKeyOf(line)}");
             var index = list.Items.Add(item);
             list.SetItemChecked(index, line.Allows(client.Name));
         }

@@ -227,7 +227,7 @@ internal partial class MainForm
             var list = new ListBox { Dock = DockStyle.Fill, Font = new Font(Font.FontFamily, 10.5f) };
             foreach (var l in lines)
             {
-                list.Items.Add(new ClientLineChoice(l, $"{l.Name}   |   {l.Source}   |   Device-ID {l.DeviceId}   |   {CtiHubServer.EnsureKey(l)}"));
+                list.Items.Add(new ClientLineChoice(l, $"{l.Name}   |   {l.Source}   |   Device-ID {l.DeviceId}   |   {CtiHubServer.LineKeyOf(l)}"));
             }
             list.SelectedIndex = 0;
             table.Controls.Add(list);
