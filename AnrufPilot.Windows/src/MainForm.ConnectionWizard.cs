@@ -11,7 +11,7 @@ internal sealed partial class MainForm
 {
     private sealed partial class CheckScope
     {
-        internal MainForm adr = null!;
+        internal MainForm owner = null!;
         internal TextBox result = null!;
     }
 
@@ -31,7 +31,7 @@ internal sealed partial class MainForm
             Button("Einrichtungsanleitung", () => ShowSetupGuide(grid)),
             Button("Weboberfläche öffnen", () => OpenDiscovered(grid))));
         var setup = Group("2 · Zugang, Ablauf und Leitungen");
-        var scope = new CheckScope { adr = this };
+        var scope = new CheckScope { owner = this };
         setup.Controls.Add(Actions(
             Button("Anleitung für das Profil", ShowProfileHelp),
             Button("Verbindung prüfen", ShowConnectionDiagnostics, true),

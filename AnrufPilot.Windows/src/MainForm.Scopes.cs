@@ -18,51 +18,51 @@ internal sealed partial class MainForm : Form
         internal async Task RunChecksAsync()
         {
             // Grid edits are committed first so the checks see values still being typed.
-            adr.CommitGrids();
+            owner.CommitGrids();
             result.Text = "Prüfung läuft …";
             List<string> lines = new List<string>();
-            foreach (string arg in Rules.Validate(adr.edit))
+            foreach (string arg in Rules.Validate(owner.edit))
             {
                 lines.Add("FEHLER · Ablauf: " + arg);
             }
             // Validation runs a second time here; OK is added only when it reports no errors.
-            if (Rules.Validate(adr.edit).Count == 0)
+            if (Rules.Validate(owner.edit).Count == 0)
             {
                 lines.Add("OK · Zeitregeln, Fragen/Befehle und Ablaufverknüpfungen gültig.");
             }
-            lines.Add(adr.edit.Assistant.Enabled ? "OK · KI-Gesprächssteuerung ist eingeschaltet." : "FEHLER · KI-Gesprächssteuerung ist ausgeschaltet.");
-            lines.Add((adr.edit.StartNode == "ki") ? "OK · Direkte SIP-Anrufe, die bereits am AnrufPilot ankommen, starten beim KI-Assistenten." : ("HINWEIS · Direkter SIP-Ablauf startet bei '" + adr.edit.StartNode + "'. CTI/TAPI-Leitungen werden unabhängig davon unter CTI-Zentrale gesteuert."));
-            lines.Add(adr.edit.Assistant.Questions.Any(IsRequiredQuestion) ? "OK · Mindestens ein Pflichtfeld ist für Gespräche definiert." : "HINWEIS · Keine aktive Pflichtfrage definiert; die KI kann trotzdem frei sprechen.");
-            if (adr.edit.Ai.ConversationEngine.Equals("OpenAI", StringComparison.OrdinalIgnoreCase))
+            lines.Add(owner.edit.Assistant.Enabled ? "OK · KI-Gesprächssteuerung ist eingeschaltet." : "FEHLER · KI-Gesprächssteuerung ist ausgeschaltet.");
+            lines.Add((owner.edit.StartNode == "ki") ? "OK · Direkte SIP-Anrufe, die bereits am AnrufPilot ankommen, starten beim KI-Assistenten." : ("HINWEIS · Direkter SIP-Ablauf startet bei '" + owner.edit.StartNode + "'. CTI/TAPI-Leitungen werden unabhängig davon unter CTI-Zentrale gesteuert."));
+            lines.Add(owner.edit.Assistant.Questions.Any(IsRequiredQuestion) ? "OK · Mindestens ein Pflichtfeld ist für Gespräche definiert." : "HINWEIS · Keine aktive Pflichtfrage definiert; die KI kann trotzdem frei sprechen.");
+            if (owner.edit.Ai.ConversationEngine.Equals("OpenAI", StringComparison.OrdinalIgnoreCase))
             {
                 // Only the key length is checked, so a key of 20 characters or fewer counts as
                 // missing; the key itself is never written to the result.
-                lines.Add((adr.edit.Ai.ApiKey.Length > 20) ? "OK · OpenAI-Realtime-Zugang ist hinterlegt (Schlüssel wird hier nicht angezeigt)." : "FEHLER · OpenAI ist als Gesprächsengine gewählt, aber kein API-Schlüssel ist hinterlegt.");
+                lines.Add((owner.edit.Ai.ApiKey.Length > 20) ? "OK · OpenAI-Realtime-Zugang ist hinterlegt (Schlüssel wird hier nicht angezeigt)." : "FEHLER · OpenAI ist als Gesprächsengine gewählt, aber kein API-Schlüssel ist hinterlegt.");
             }
             else
             {
-                lines.Add((adr.edit.Local.AccessToken.Length >= 32) ? "OK · Lokaler Sprachdienst ist konfiguriert; Dienst/Modelle zusätzlich unter Stimmen & Lokal testen." : "FEHLER · Lokaler Sprachdienst ist noch nicht vollständig eingerichtet.");
+                lines.Add((owner.edit.Local.AccessToken.Length >= 32) ? "OK · Lokaler Sprachdienst ist konfiguriert; Dienst/Modelle zusätzlich unter Stimmen & Lokal testen." : "FEHLER · Lokaler Sprachdienst ist noch nicht vollständig eingerichtet.");
             }
             lines.Add(File.Exists(Path.Combine(AppContext.BaseDirectory, "coreclr.dll")) ? "OK · .NET-Laufzeit mitgeliefert." : "HINWEIS · Laufzeit fehlt im Programmordner (Entwicklungsstart möglich).");
             // The last flag tells the diagnostics whether the edited SIP settings are unchanged
             // from the saved ones, by comparing their JSON.
-            IReadOnlyList<ConnectionCheck> checks = await new ConnectionDiagnostics().RunAsync(adr.edit.Sip, adr.phones.PrimaryConnectionState, JsonSerializer.Serialize(adr.edit.Sip, (JsonSerializerOptions)null) == JsonSerializer.Serialize(adr.repo.Settings.Sip, (JsonSerializerOptions)null), null, adr.shutdown.Token);
+            IReadOnlyList<ConnectionCheck> checks = await new ConnectionDiagnostics().RunAsync(owner.edit.Sip, owner.phones.PrimaryConnectionState, JsonSerializer.Serialize(owner.edit.Sip, (JsonSerializerOptions)null) == JsonSerializer.Serialize(owner.repo.Settings.Sip, (JsonSerializerOptions)null), null, owner.shutdown.Token);
             lines.AddRange(checks.Select(DescribeCheck));
-            foreach (PhoneConnectionSettings pc in adr.edit.AdditionalConnections.Where(IsEnabledConnection))
+            foreach (PhoneConnectionSettings pc in owner.edit.AdditionalConnections.Where(IsEnabledConnection))
             {
                 lines.Add(pc.SipEnabled && pc.Sip.Server.Length > 0 && pc.Sip.User.Length > 0 ? ("OK · " + pc.Name + ": eigene SIP-Nebenstelle vorgesehen, lokaler Port " + pc.Sip.LocalPort.ToString() + ".") : ("HINWEIS · " + pc.Name + ": SIP-Zugang noch nicht vollständig eingetragen."));
             }
-            if (adr.edit.Assistant.AutoEmailSummary && adr.edit.Mail.Host.Length == 0)
+            if (owner.edit.Assistant.AutoEmailSummary && owner.edit.Mail.Host.Length == 0)
             {
                 lines.Add("FEHLER · Automatische Gesprächs-E-Mail ist aktiv, aber SMTP ist noch nicht eingerichtet.");
             }
-            if (adr.edit.Mail.Host.Length > 0)
+            if (owner.edit.Mail.Host.Length > 0)
             {
                 // Any probe failure, cancellation included, becomes a single error line instead of
                 // ending the check run.
                 try
                 {
-                    string probeResult = await MailService.ProbeAsync(adr.edit.Mail, adr.shutdown.Token);
+                    string probeResult = await MailService.ProbeAsync(owner.edit.Mail, owner.shutdown.Token);
                     lines.Add("OK · " + probeResult);
                 }
                 catch
@@ -82,8 +82,8 @@ internal sealed partial class MainForm : Form
 
         internal async Task DetectLinesAsync()
         {
-            await adr.DetectCtiLinesAsync();
-            adr.Navigate("CTI Server");
+            await owner.DetectCtiLinesAsync();
+            owner.Navigate("CTI Server");
         }
     }
 
