@@ -134,8 +134,8 @@ internal sealed class CtiHubServer : IDisposable
             }
             if (type != "hello") throw new InvalidOperationException("Ungültige CTI-Anmeldung.");
 
-            var supplied = first.TryGetProperty("token", out var t1) ? t1.GetString() ?? "" : "";
-            var requestedName = (first.TryGetProperty("name", out var n1) ? n1.GetString() ?? "" : "").Trim();
+            var supplied = first.TryGetProperty("token", out var tokenValue) ? tokenValue.GetString() ?? "" : "";
+            var requestedName = (first.TryGetProperty("name", out var nameValue) ? nameValue.GetString() ?? "" : "").Trim();
             if (requestedName.Length is < 1 or > 80)
                 throw new InvalidOperationException("Arbeitsplatzname fehlt oder ist ungültig.");
 
@@ -149,7 +149,7 @@ internal sealed class CtiHubServer : IDisposable
             if (account is null)
                 throw new InvalidOperationException($"Arbeitsplatz '{requestedName}' oder Kopplungsschlüssel ist nicht gültig. Im AnrufPilot unter CTI-Zentrale den Arbeitsplatz auswählen, Kopplungscode neu kopieren und erneut einfügen.");
 
-            var requestedExtension = (first.TryGetProperty("extension", out var e1) ? e1.GetString() ?? "" : "").Trim();
+            var requestedExtension = (first.TryGetProperty("extension", out var extensionValue) ? extensionValue.GetString() ?? "" : "").Trim();
             var extension = requestedExtension;
             // A fixed extension on the account overrides whatever the client asks for.
             if (!string.IsNullOrWhiteSpace(account.FixedExtension)) extension = account.FixedExtension;
@@ -170,7 +170,7 @@ internal sealed class CtiHubServer : IDisposable
                 var doc = await CtiProtocol.ReadAsync(reader, serverCt);
                 if (doc is null) break;
                 session.MarkInbound();
-                var command = doc.Value.TryGetProperty("type", out var ct) ? ct.GetString() : "";
+                var command = doc.Value.TryGetProperty("type", out var commandType) ? commandType.GetString() : "";
                 if (command == "ping") await session.SendAsync(new { type = "pong" }, serverCt);
                 else if (command == "transport_ack")
                 {

@@ -61,13 +61,13 @@ internal sealed partial class MainForm : Form
             Button("Live-Monitor öffnen", () => Navigate("Live-Monitor"))));
         primary.Controls.Add(new Label { Text = "Nur verwenden, wenn die FRITZ!Box-Zusatzanzeige ausdrücklich gewünscht ist. Sie ist für KI-Annahme, SIP und die FL-CTI-Zentrale nicht erforderlich.", AutoSize = true, ForeColor = muted, MaximumSize = new Size(850, 0) });
 
-        var previous = Group("Weitere Telefonanlagen / FRITZ!Boxen");
-        previous.Controls.Add(new Label
+        var additional = Group("Weitere Telefonanlagen / FRITZ!Boxen");
+        additional.Controls.Add(new Label
         {
             Text = "Jede weitere Anlage arbeitet mit eigener SIP-Nebenstelle und eigenem lokalen SIP-Port. So können zwei FRITZ!Boxen oder zwei andere SIP-Anlagen parallel am selben PC laufen. Bei mehreren FRITZ!Boxen bitte die jeweilige feste IP-Adresse verwenden statt zweimal 'fritz.box'. Der PC muss beide IP-Netze erreichen können.",
             AutoSize = true, ForeColor = muted, MaximumSize = new Size(850, 0)
         });
-        previous.Controls.Add(Button("Weitere Anlage hinzufügen", () =>
+        additional.Controls.Add(Button("Weitere Anlage hinzufügen", () =>
         {
             // Connections may only be added or removed while telephony is stopped, since the
             // running set was built from the old list.
@@ -241,7 +241,7 @@ internal sealed partial class MainForm : Form
     /// keys come from a dialog, and transfer and AI only show a message box, so no number is ever
     /// dialled.
     /// </summary>
-    private sealed class Simulation(MainForm owner, AnnouncementService speech, Settings s) : ICall
+    private sealed class Simulation(MainForm owner, AnnouncementService speech, Settings settings) : ICall
     {
         /// <summary>
         /// A fixed id, so every local test run reports under the same call id.
@@ -250,7 +250,7 @@ internal sealed partial class MainForm : Form
         public string Caller => "Lokaler Test";
         public async Task PlayAsync(Announcement a, CancellationToken ct)
         {
-            var audio = await speech.GetPcmuAsync(a, s, ct);
+            var audio = await speech.GetPcmuAsync(a, settings, ct);
             using var player = new SoundPlayer(new MemoryStream(WaveAudio.ToWave(audio)));
             // Playback length is derived from the sample count at 8000 samples per second, one
             // byte per PCMU sample: 16000 bytes wait two seconds. Play is asynchronous, so without

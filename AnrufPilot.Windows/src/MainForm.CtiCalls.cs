@@ -267,25 +267,25 @@ internal sealed partial class MainForm: Form
             return;
         }
 
-        var c=caller.Text.Trim();
-        var leitung=called.Text.Trim();
-        if(!Rules.ValidPhone(c))
+        var callerNumber=caller.Text.Trim();
+        var calledNumber=called.Text.Trim();
+        if(!Rules.ValidPhone(callerNumber))
         {
             throw new InvalidOperationException("Bitte eine gültige Anrufernummer eingeben.");
         }
 
-        edit.CtiMaintenance.LastTestCallerNumber=c;
+        edit.CtiMaintenance.LastTestCallerNumber=callerNumber;
         repo.SetSettings(edit);
         var call="emu-tapi-"+Guid.NewGuid().ToString("N");
-        var virtualEvent=new CtiCallEvent(call,CtiHubServer.LineKeyOf(rule),rule.DeviceId,rule.Name,"Klingelt","Eingehend",c,leitung,DateTimeOffset.Now);
+        var virtualEvent=new CtiCallEvent(call,CtiHubServer.LineKeyOf(rule),rule.DeviceId,rule.Name,"Klingelt","Eingehend",callerNumber,calledNumber,DateTimeOffset.Now);
         // The emulated call is registered as virtual, so EndLastVirtualCtiCall can later publish
         // its "Beendet" state.
         virtualCtiCalls[call]=virtualEvent;
         // The anonymous object is serialized with the same property names HandleIntegratedTapiCall
         // reads (device, stateName, call, direction, caller, called), so the emulated event takes
         // the live parsing path rather than a shortcut.
-        var wire=JsonSerializer.SerializeToElement(new { type="call",device=rule.DeviceId,stateName="Klingelt",call,direction="Eingehend",caller=c,called=leitung });
-        CtiLog($"TAPI-EINGANG EMULIERT · Device {rule.DeviceId} · {rule.Name} · {c} → {leitung} · Call {call}");
+        var wire=JsonSerializer.SerializeToElement(new { type="call",device=rule.DeviceId,stateName="Klingelt",call,direction="Eingehend",caller=callerNumber,called=calledNumber });
+        CtiLog($"TAPI-EINGANG EMULIERT · Device {rule.DeviceId} · {rule.Name} · {callerNumber} → {calledNumber} · Call {call}");
         // The line's routing mode and time rules are swapped out in place and restored in the
         // finally block, so the emulated ring reaches HandleIntegratedTapiCall as a
         // "Signalisieren" line and never calls Redirect, even if handling throws.

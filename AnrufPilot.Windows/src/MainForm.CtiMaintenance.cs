@@ -139,8 +139,8 @@ internal sealed partial class MainForm
     private static bool IsCtiMaintenanceDay(DateTime local, string days)
     {
         var names = new[] { "So", "Mo", "Di", "Mi", "Do", "Fr", "Sa" };
-        var set = (days ?? "").Split(',').Select(x => x.Trim()).Where(x => x.Length > 0).ToArray();
-        return set.Length == 0 || set.Contains(names[(int)local.DayOfWeek], StringComparer.OrdinalIgnoreCase);
+        var listed = (days ?? "").Split(',').Select(x => x.Trim()).Where(x => x.Length > 0).ToArray();
+        return listed.Length == 0 || listed.Contains(names[(int)local.DayOfWeek], StringComparer.OrdinalIgnoreCase);
     }
 
     private async Task TryRecoverCtiTapiAsync(string reason)

@@ -108,10 +108,10 @@ private bool InTelephonySchedule(DateTime local)
     // Day abbreviations are indexed by DayOfWeek, which starts at Sunday = 0, so "So" must stay
     // first. The settings string must use these same two-letter German abbreviations, although
     // case does not matter.
-    var days = new[] { "So", "Mo", "Di", "Mi", "Do", "Fr", "Sa" }[(int)local.DayOfWeek];
+    var today = new[] { "So", "Mo", "Di", "Mi", "Do", "Fr", "Sa" }[(int)local.DayOfWeek];
     // Entries are trimmed and empty ones dropped, so "Mo, Di,,Fr" matches Mo, Di and Fr. If the
     // day list is empty or has no match, the time is outside the schedule.
-    if (!edit.TelephonyScheduleDays.Split(',').Select(x => x.Trim()).Where(x => x.Length > 0).Contains(days, StringComparer.OrdinalIgnoreCase)) return false;
+    if (!edit.TelephonyScheduleDays.Split(',').Select(x => x.Trim()).Where(x => x.Length > 0).Contains(today, StringComparer.OrdinalIgnoreCase)) return false;
     // An unparsable start or end counts as outside the schedule. In schedule mode this means
     // telephony is stopped rather than left running.
     if (!TimeOnly.TryParseExact(edit.TelephonyScheduleStart, "HH:mm", out var start) || !TimeOnly.TryParseExact(edit.TelephonyScheduleEnd, "HH:mm", out var end)) return false;

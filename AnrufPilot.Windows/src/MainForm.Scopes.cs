@@ -21,9 +21,9 @@ internal sealed partial class MainForm : Form
             owner.CommitGrids();
             result.Text = "Prüfung läuft …";
             List<string> lines = new List<string>();
-            foreach (string arg in Rules.Validate(owner.edit))
+            foreach (string problem in Rules.Validate(owner.edit))
             {
-                lines.Add("FEHLER · Ablauf: " + arg);
+                lines.Add("FEHLER · Ablauf: " + problem);
             }
             // Validation runs a second time here; OK is added only when it reports no errors.
             if (Rules.Validate(owner.edit).Count == 0)
@@ -186,7 +186,7 @@ internal sealed partial class MainForm : Form
 
     private sealed class GridLayoutScope
     {
-        internal void OnPersistTimerTick(object a, EventArgs b)
+        internal void OnPersistTimerTick(object sender, EventArgs e)
         {
             this.persistTimer.Stop();
             this.PersistLayout();
@@ -227,17 +227,17 @@ internal sealed partial class MainForm : Form
             this.persistTimer.Start();
         }
 
-        internal void OnColumnWidthChanged(object a, DataGridViewColumnEventArgs b)
+        internal void OnColumnWidthChanged(object sender, DataGridViewColumnEventArgs e)
         {
             this.SchedulePersist();
         }
 
-        internal void OnColumnDisplayIndexChanged(object a, DataGridViewColumnEventArgs b)
+        internal void OnColumnDisplayIndexChanged(object sender, DataGridViewColumnEventArgs e)
         {
             this.SchedulePersist();
         }
 
-        internal void OnColumnStateChanged(object a, DataGridViewColumnStateChangedEventArgs b)
+        internal void OnColumnStateChanged(object sender, DataGridViewColumnStateChangedEventArgs e)
         {
             this.SchedulePersist();
         }
@@ -246,7 +246,7 @@ internal sealed partial class MainForm : Form
         /// The timer is stopped and disposed with the grid so a pending tick cannot run against a
         /// disposed grid.
         /// </summary>
-        internal void OnGridDisposed(object a, EventArgs b)
+        internal void OnGridDisposed(object sender, EventArgs e)
         {
             try
             {
@@ -281,7 +281,7 @@ internal sealed partial class MainForm : Form
             });
         }
 
-        internal void AddRule(object a, EventArgs b)
+        internal void AddRule(object sender, EventArgs e)
         {
             // New rules default to weekday evenings from 18:00 to 06:00; the end is earlier than
             // the start, so the window crosses midnight.
@@ -296,7 +296,7 @@ internal sealed partial class MainForm : Form
             });
         }
 
-        internal void RemoveRule(object a, EventArgs b)
+        internal void RemoveRule(object sender, EventArgs e)
         {
             // Only a row bound to a rule is removed; with no current row, or on the new-row
             // placeholder, nothing happens.
@@ -319,8 +319,8 @@ internal sealed partial class MainForm : Form
         }
         // Only enabled TAPI lines with a non-negative DeviceId are restarted; with none, the
         // existing bridge is left running and nothing is torn down.
-        List<CtiLineRule> list = this.edit.CtiServer.Lines.Where(IsUsableTapiLine).ToList();
-        if (list.Count == 0)
+        List<CtiLineRule> tapiLines = this.edit.CtiServer.Lines.Where(IsUsableTapiLine).ToList();
+        if (tapiLines.Count == 0)
         {
             this.CtiLog("CTI/TAPI-Neustart übersprungen: keine aktive TAPI-Leitung.");
             return;
@@ -349,26 +349,26 @@ internal sealed partial class MainForm : Form
         // bridge, so the recorded mode and the running bridge always agree.
         this.edit.CtiServer.ResolvedDriverMode = (discovery.Item1 ? "32-Bit" : "64-Bit");
         await Task.Delay(500);
-        TapiBridge value = new TapiBridge(discovery.Item1);
+        TapiBridge bridge = new TapiBridge(discovery.Item1);
         // Handlers are attached before StartAsync so no call or operation event raised during
         // start-up is lost. The three Call handlers run in the order attached: recovery tracking
         // and answer-owner tracking see each call before it is handled.
-        value.Log += new Action<string>(this.CtiLog);
-        value.Call += new Action<JsonElement>(this.TrackIntegratedTapiCallForRecovery);
-        value.Call += new Action<JsonElement>(this.TrackPhysicalTapiAnswerOwner);
-        value.Call += new Action<JsonElement>(this.HandleIntegratedTapiCall);
-        value.Operation += new Action<JsonElement>(this.HandleIntegratedTapiOperation);
-        this.integratedCtiTapi = value;
+        bridge.Log += new Action<string>(this.CtiLog);
+        bridge.Call += new Action<JsonElement>(this.TrackIntegratedTapiCallForRecovery);
+        bridge.Call += new Action<JsonElement>(this.TrackPhysicalTapiAnswerOwner);
+        bridge.Call += new Action<JsonElement>(this.HandleIntegratedTapiCall);
+        bridge.Operation += new Action<JsonElement>(this.HandleIntegratedTapiOperation);
+        this.integratedCtiTapi = bridge;
         // The set removes duplicate device ids, e.g. two rules on device 3 and one on device 5
         // give two monitored devices, and the log reports 2.
-        HashSet<int> set = list.Select(LineDeviceId).ToHashSet();
-        foreach (int item2 in set)
+        HashSet<int> devices = tapiLines.Select(LineDeviceId).ToHashSet();
+        foreach (int device in devices)
         {
-            this.integratedCtiMonitoredDevices.Add(item2);
+            this.integratedCtiMonitoredDevices.Add(device);
         }
-        await value.StartAsync(set);
-        value.ConfigureWatchdog(this.edit.CtiMaintenance);
-        this.CtiLog("CTI/TAPI-Neuinitialisierung gestartet · " + set.Count + " Leitung(en) werden wieder überwacht. Call-Watchdog ist " + (this.edit.CtiMaintenance.AutoReleaseStaleTapiCalls ? "aktiv" : "aus") + ".");
+        await bridge.StartAsync(devices);
+        bridge.ConfigureWatchdog(this.edit.CtiMaintenance);
+        this.CtiLog("CTI/TAPI-Neuinitialisierung gestartet · " + devices.Count + " Leitung(en) werden wieder überwacht. Call-Watchdog ist " + (this.edit.CtiMaintenance.AutoReleaseStaleTapiCalls ? "aktiv" : "aus") + ".");
         // This may continue after an await off the UI thread, so the status label is updated
         // through Ui; the null check covers the case where that label was never created.
         this.Ui(() =>

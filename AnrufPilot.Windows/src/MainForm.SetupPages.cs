@@ -61,12 +61,12 @@ sealed partial class MainForm : Form
             Button("Direkte SIP-Anrufe mit KI starten", () => { edit.DirectSipFlowEnabled = true; edit.Assistant.Enabled = true; edit.StartNode = "ki"; status.Text = "Direkter SIP-Ablauf startet bei der KI. CTI/TAPI-Leitungen bleiben unverändert."; Navigate("Einrichtung"); }, true),
             AsyncButton("Ansage und Ablauf lokal testen", Simulate)));
 
-        var assistantScreen = Group("Weiterleitung");
-        assistantScreen.Controls.Add(Choice("Verbindungsart", edit.Sip.TransferMethod, new[] { "REFER", "Brücke" }, v => edit.Sip.TransferMethod = v));
+        var transfer = Group("Weiterleitung");
+        transfer.Controls.Add(Choice("Verbindungsart", edit.Sip.TransferMethod, new[] { "REFER", "Brücke" }, v => edit.Sip.TransferMethod = v));
         // The ring time is limited to 10–60 seconds by the input; the decimal is cast to int.
-        assistantScreen.Controls.Add(Number("Ziel klingeln lassen (Sek.)", edit.Sip.DialTimeoutSeconds, 10, 60, v => edit.Sip.DialTimeoutSeconds = (int)v));
-        assistantScreen.Controls.Add(Field("Optionale Amtskennziffer", edit.Sip.DialPrefix, v => edit.Sip.DialPrefix = v.Trim()));
-        assistantScreen.Controls.Add(new Label { Text = "Brücke: PC bleibt im Gespräch und benötigt zwei Verbindungen. Externe Weiterleitung kann Telefonkosten verursachen. REFER: Übergabe durch die Anlage, sofern unterstützt.", AutoSize = true, MaximumSize = new Size(800, 0), ForeColor = muted });
+        transfer.Controls.Add(Number("Ziel klingeln lassen (Sek.)", edit.Sip.DialTimeoutSeconds, 10, 60, v => edit.Sip.DialTimeoutSeconds = (int)v));
+        transfer.Controls.Add(Field("Optionale Amtskennziffer", edit.Sip.DialPrefix, v => edit.Sip.DialPrefix = v.Trim()));
+        transfer.Controls.Add(new Label { Text = "Brücke: PC bleibt im Gespräch und benötigt zwei Verbindungen. Externe Weiterleitung kann Telefonkosten verursachen. REFER: Übergabe durch die Anlage, sofern unterstützt.", AutoSize = true, MaximumSize = new Size(800, 0), ForeColor = muted });
 
         var dispatchScreen = Group("4 · MPC / TARIS Dispatch · Lizenzmodul");
         dispatchScreen.Controls.Add(Check("MPC-Anbindung verwenden", edit.Mpc.Enabled, v => edit.Mpc.Enabled = v));
