@@ -287,7 +287,7 @@ sealed partial class MainForm : Form
     void LegalPage()
     {
         Title("Rechtliches & Datenschutz", "Anbieterangaben, Copyright und die wichtigsten Datenschutzinformationen direkt in der Software. Fehlende Pflichtangaben werden sichtbar markiert.");
-        var provider = (Control)Group("Anbieter / Hersteller");
+        var provider = Group("Anbieter / Hersteller");
         provider.Controls.Add(Field("Anbieter / Marke", edit.Legal.ProviderName, v => edit.Legal.ProviderName=v.Trim()));
         provider.Controls.Add(Field("Inhaber / Verantwortlicher", edit.Legal.OwnerName, v => edit.Legal.OwnerName=v.Trim()));
         provider.Controls.Add(Field("Straße / Hausnummer", edit.Legal.Street, v => edit.Legal.Street=v.Trim()));
@@ -299,7 +299,7 @@ sealed partial class MainForm : Form
         provider.Controls.Add(Field("Register / Registernummer (falls vorhanden)", edit.Legal.RegisterInfo, v => edit.Legal.RegisterInfo=v.Trim()));
         // An empty privacy contact falls back to the business e-mail in PrivacySummary.
         provider.Controls.Add(Field("Datenschutz-Kontakt (leer = E-Mail oben)", edit.Legal.PrivacyContact, v => edit.Legal.PrivacyContact=v.Trim()));
-        var overview = (Control)Group("Prüfung der Angaben");
+        var overview = Group("Prüfung der Angaben");
         // Only the five basic contact fields are required. VAT, register, website, country and
         // privacy contact never count as missing.
         var missing = new List<string>();
@@ -310,10 +310,10 @@ sealed partial class MainForm : Form
         if(string.IsNullOrWhiteSpace(edit.Legal.Email))missing.Add("geschäftliche E-Mail");
         overview.Controls.Add(new Label{Text=missing.Count==0?"✓ Die grundlegenden Anbieter-Kontaktdaten sind eingetragen.":"Noch ergänzen: "+string.Join(", ",missing),AutoSize=true,MaximumSize=new(850,0),ForeColor=missing.Count==0?accent:System.Drawing.Color.DarkOrange});
         overview.Controls.Add(new Label{Text="USt-IdNr., Wirtschafts-ID und Registerangaben nur eintragen, wenn sie für dein Unternehmen tatsächlich vorhanden bzw. einschlägig sind. Die Software erfindet solche Angaben bewusst nicht.",AutoSize=true,MaximumSize=new(850,0),ForeColor=muted});
-        var copy = (Control)Group("Copyright / Software");
+        var copy = Group("Copyright / Software");
         copy.Controls.Add(new Label{Text=CopyrightText(),AutoSize=true,MaximumSize=new(850,0)});
         copy.Controls.Add(new Label{Text="FL AnrufPilot einschließlich CTI-Zentrale, FL CTI Client und FL Client TAPI-Connector wird als ein Produkt lizenziert. Drittanbieter-Komponenten und deren Lizenztexte bleiben von diesem Copyright unberührt.",AutoSize=true,MaximumSize=new(850,0),ForeColor=muted});
-        var privacy = (Control)Group("Datenschutz in dieser Installation");
+        var privacy = Group("Datenschutz in dieser Installation");
         privacy.Controls.Add(new Label{Text=PrivacySummary(),AutoSize=true,MaximumSize=new(850,0)});
         privacy.Controls.Add(new Label{Text="Gesprächsaufzeichnungen bleiben standardmäßig eine gesonderte Funktion. Vor einer Aufnahme muss die dafür vorgesehene Information/Zustimmung im tatsächlichen Einsatz rechtlich passend umgesetzt werden. Cloud-KI oder externe Dispatch-/E-Mail-Dienste können Daten an die jeweils konfigurierten Anbieter übertragen; dafür sind die Verträge und Datenschutzhinweise des Betreibers maßgeblich.",AutoSize=true,MaximumSize=new(850,0),ForeColor=muted});
         var doc = Group("Dokumentation");

@@ -146,9 +146,7 @@ internal partial class MainForm
         var restoring = true;
         try
         {
-            Dictionary<string, GridColumnLayout>? saved;
-            var layouts = CtiGridLayouts();
-            saved = layouts.TryGetValue(key, out var found) ? found : null;
+            var saved = CtiGridLayouts().TryGetValue(key, out var found) ? found : null;
             foreach (DataGridViewColumn column in grid.Columns)
             {
                 if (saved is not null && saved.TryGetValue(column.Name, out var layout))

@@ -65,7 +65,7 @@ internal sealed partial class MainForm : Form
         {
             // Calls from background threads are queued with BeginInvoke, so the caller does not
             // wait on the UI thread and cannot deadlock against it.
-            if (InvokeRequired) BeginInvoke(new Action(action));
+            if (InvokeRequired) BeginInvoke(action);
             else action();
         }
         catch (ObjectDisposedException)

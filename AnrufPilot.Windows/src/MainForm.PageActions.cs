@@ -97,7 +97,7 @@ sealed partial class MainForm : Form
         editor.Controls.Add(Field("Name", n.Name, v => { n.Name = v; grid.Refresh(); }, false, false));
         // The rebuild is posted with BeginInvoke so it runs after the choice control's change
         // handler returns, not while that control is being removed and disposed.
-        editor.Controls.Add(Choice("Aktion", n.Action.ToString(), Enum.GetNames<NodeAction>(), v => { n.Action = Enum.Parse<NodeAction>(v); BeginInvoke(new Action(() => RefreshNodeEditor(grid, editor))); }));
+        editor.Controls.Add(Choice("Aktion", n.Action.ToString(), Enum.GetNames<NodeAction>(), v => { n.Action = Enum.Parse<NodeAction>(v); BeginInvoke(() => RefreshNodeEditor(grid, editor)); }));
         if (n.Action is NodeAction.Ansage or NodeAction.Menü)
         {
             string[] names = edit.Announcements.Select(AnnouncementName).ToArray();

@@ -46,7 +46,7 @@ internal sealed partial class MainForm : Form
             lines.Add(File.Exists(Path.Combine(AppContext.BaseDirectory, "coreclr.dll")) ? "OK · .NET-Laufzeit mitgeliefert." : "HINWEIS · Laufzeit fehlt im Programmordner (Entwicklungsstart möglich).");
             // The last flag tells the diagnostics whether the edited SIP settings are unchanged
             // from the saved ones, by comparing their JSON.
-            IReadOnlyList<ConnectionCheck> checks = await new ConnectionDiagnostics().RunAsync(owner.edit.Sip, owner.phones.PrimaryConnectionState, JsonSerializer.Serialize(owner.edit.Sip, (JsonSerializerOptions)null) == JsonSerializer.Serialize(owner.repo.Settings.Sip, (JsonSerializerOptions)null), null, owner.shutdown.Token);
+            IReadOnlyList<ConnectionCheck> checks = await new ConnectionDiagnostics().RunAsync(owner.edit.Sip, owner.phones.PrimaryConnectionState, JsonSerializer.Serialize(owner.edit.Sip) == JsonSerializer.Serialize(owner.repo.Settings.Sip), null, owner.shutdown.Token);
             lines.AddRange(checks.Select(DescribeCheck));
             foreach (PhoneConnectionSettings pc in owner.edit.AdditionalConnections.Where(IsEnabledConnection))
             {
@@ -344,20 +344,20 @@ internal sealed partial class MainForm : Form
         // time to settle; removing them can make the new bridge start against a half-closed
         // driver.
         await Task.Delay(750);
-        (bool, List<TapiDevice>, string) discovery = await TapiAutoDiscovery.FindAsync(this.edit.CtiServer.DriverMode);
+        var discovery = await TapiAutoDiscovery.FindAsync(this.edit.CtiServer.DriverMode);
         // The first discovery value picks the 32-bit driver; the same flag is passed to the new
         // bridge, so the recorded mode and the running bridge always agree.
-        this.edit.CtiServer.ResolvedDriverMode = (discovery.Item1 ? "32-Bit" : "64-Bit");
+        this.edit.CtiServer.ResolvedDriverMode = (discovery.Bits32 ? "32-Bit" : "64-Bit");
         await Task.Delay(500);
-        TapiBridge bridge = new TapiBridge(discovery.Item1);
+        TapiBridge bridge = new TapiBridge(discovery.Bits32);
         // Handlers are attached before StartAsync so no call or operation event raised during
         // start-up is lost. The three Call handlers run in the order attached: recovery tracking
         // and answer-owner tracking see each call before it is handled.
-        bridge.Log += new Action<string>(this.CtiLog);
-        bridge.Call += new Action<JsonElement>(this.TrackIntegratedTapiCallForRecovery);
-        bridge.Call += new Action<JsonElement>(this.TrackPhysicalTapiAnswerOwner);
-        bridge.Call += new Action<JsonElement>(this.HandleIntegratedTapiCall);
-        bridge.Operation += new Action<JsonElement>(this.HandleIntegratedTapiOperation);
+        bridge.Log += this.CtiLog;
+        bridge.Call += this.TrackIntegratedTapiCallForRecovery;
+        bridge.Call += this.TrackPhysicalTapiAnswerOwner;
+        bridge.Call += this.HandleIntegratedTapiCall;
+        bridge.Operation += this.HandleIntegratedTapiOperation;
         this.integratedCtiTapi = bridge;
         // The set removes duplicate device ids, e.g. two rules on device 3 and one on device 5
         // give two monitored devices, and the log reports 2.
