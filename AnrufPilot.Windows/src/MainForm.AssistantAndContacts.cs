@@ -67,11 +67,11 @@ internal sealed partial class MainForm : Form
     private void ContactsAndConversationsPage()
     {
         Title("Haupttelefonbuch & Gespräche", "Das zentrale Haupttelefonbuch liegt auf diesem AnrufPilot-Server. Namen, die an einem CTI-Client direkt in der Anrufliste eingetragen werden, werden hier gespeichert und sofort an alle verbundenen Clients synchronisiert.");
-        var c=Group("Zentrales Haupttelefonbuch");
+        var phonebook=Group("Zentrales Haupttelefonbuch");
         var contactGrid=Grid<CallerContact>(repo.GetContacts(int.MaxValue),
             ("Name","Name"),("Phone","Rufnummer"),("Calls","Kontakte"),("LastSeen","Zuletzt"),("Notes","Notiz"));
-        contactGrid.ReadOnly=true; contactGrid.Height=260; c.Controls.Add(contactGrid);
-        c.Controls.Add(Actions(
+        contactGrid.ReadOnly=true; contactGrid.Height=260; phonebook.Controls.Add(contactGrid);
+        phonebook.Controls.Add(Actions(
             Button("Kontakt anlegen / ändern", () =>
             {
                 var selected=contactGrid.CurrentRow?.DataBoundItem as CallerContact;
@@ -119,7 +119,7 @@ internal sealed partial class MainForm : Form
                 Navigate("Kontakte & Gespräche");
             }),
             Button("Aktualisieren", () => Navigate("Kontakte & Gespräche"))));
-        c.Controls.Add(new Label { AutoSize=true, MaximumSize=new Size(920,0), ForeColor=muted,
+        phonebook.Controls.Add(new Label { AutoSize=true, MaximumSize=new Size(920,0), ForeColor=muted,
             Text="CTI-Synchronisierung: Client → Server → alle verbundenen Clients. Die Rufnummer ist der eindeutige Suchschlüssel; +49/0049 und nationale 0-Schreibweise werden beim Abgleich vereinheitlicht." });
         var convGroup = Group("Letzte KI-Gespräche");
         var rows = repo.GetConversations(300).Select(x => new ConversationView {

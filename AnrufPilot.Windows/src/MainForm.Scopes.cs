@@ -48,9 +48,9 @@ internal sealed partial class MainForm : Form
             // from the saved ones, by comparing their JSON.
             IReadOnlyList<ConnectionCheck> checks = await new ConnectionDiagnostics().RunAsync(owner.edit.Sip, owner.phones.PrimaryConnectionState, JsonSerializer.Serialize(owner.edit.Sip) == JsonSerializer.Serialize(owner.repo.Settings.Sip), null, owner.shutdown.Token);
             lines.AddRange(checks.Select(DescribeCheck));
-            foreach (PhoneConnectionSettings pc in owner.edit.AdditionalConnections.Where(IsEnabledConnection))
+            foreach (PhoneConnectionSettings connection in owner.edit.AdditionalConnections.Where(IsEnabledConnection))
             {
-                lines.Add(pc.SipEnabled && pc.Sip.Server.Length > 0 && pc.Sip.User.Length > 0 ? ("OK · " + pc.Name + ": eigene SIP-Nebenstelle vorgesehen, lokaler Port " + pc.Sip.LocalPort.ToString() + ".") : ("HINWEIS · " + pc.Name + ": SIP-Zugang noch nicht vollständig eingetragen."));
+                lines.Add(connection.SipEnabled && connection.Sip.Server.Length > 0 && connection.Sip.User.Length > 0 ? ("OK · " + connection.Name + ": eigene SIP-Nebenstelle vorgesehen, lokaler Port " + connection.Sip.LocalPort.ToString() + ".") : ("HINWEIS · " + connection.Name + ": SIP-Zugang noch nicht vollständig eingetragen."));
             }
             if (owner.edit.Assistant.AutoEmailSummary && owner.edit.Mail.Host.Length == 0)
             {

@@ -189,7 +189,7 @@ internal sealed partial class MainForm : Form
             using var api = new LocalApi(edit.Local);
             // The two-minute limit is far above the configured response timeout (15–120 s) because
             // the first request may still be loading the model.
-            var watch = Stopwatch.StartNew(); var result = await api.JsonAsync("chat", new
+            var watch = Stopwatch.StartNew(); var result = await api.JsonAsync(LocalApi.Chat, new
             {
                 model = edit.Local.ChatModel,
                 system = "Du bist ein deutscher Telefonassistent. Antworte kurz mit action=speak und say.",
