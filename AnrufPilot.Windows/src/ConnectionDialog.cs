@@ -139,8 +139,8 @@ internal sealed class ConnectionDialog : Form
         grid.EnableHeadersVisualStyles = false;
         grid.ColumnHeadersDefaultCellStyle = new DataGridViewCellStyle { Font = Font, BackColor = accent, ForeColor = Color.White, Padding = new Padding(5) };
         grid.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.AutoSize;
-        foreach (var column in new[] { ("Step", "Prüfung", 22), ("State", "Status", 12), ("Detail", "Ergebnis / nächster Schritt", 66) })
-            grid.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = column.Item1, Name = column.Item1, HeaderText = column.Item2, FillWeight = column.Item3, SortMode = DataGridViewColumnSortMode.NotSortable });
+        foreach (var (name, header, weight) in new[] { ("Step", "Prüfung", 22), ("State", "Status", 12), ("Detail", "Ergebnis / nächster Schritt", 66) })
+            grid.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = name, Name = name, HeaderText = header, FillWeight = weight, SortMode = DataGridViewColumnSortMode.NotSortable });
         grid.CellFormatting += (_, e) =>
         {
             // Column 1 is State. Only its cell is colored by outcome, and the enum name is written

@@ -29,9 +29,9 @@ internal sealed partial class MainForm: Form
             var device = r.GetProperty("device").GetInt32();
             var stateName = r.GetProperty("stateName").GetString() ?? "Unbekannt";
             var callId = r.GetProperty("call").GetString() ?? "";
-            var direction = r.TryGetProperty("direction",out var d) ? d.GetString() ?? "Unbekannt" : "Unbekannt";
-            var caller = r.TryGetProperty("caller",out var f) ? f.GetString() ?? "" : "";
-            var called = r.TryGetProperty("called",out var cld) ? cld.GetString() ?? "" : "";
+            var direction = r.TryGetProperty("direction",out var directionValue) ? directionValue.GetString() ?? "Unbekannt" : "Unbekannt";
+            var caller = r.TryGetProperty("caller",out var callerValue) ? callerValue.GetString() ?? "" : "";
+            var called = r.TryGetProperty("called",out var calledValue) ? calledValue.GetString() ?? "" : "";
             // Only an enabled TAPI line with a matching device id is tracked; the first match wins
             // if several share one device.
             var line = edit.CtiServer.Lines.FirstOrDefault(x=>x.Enabled && x.Source.Equals("TAPI",StringComparison.OrdinalIgnoreCase) && x.DeviceId==device);
@@ -63,7 +63,7 @@ internal sealed partial class MainForm: Form
             // "device", "stateName" and "call" are required and throw when absent; the outer catch
             // logs the message. The other fields fall back to defaults.
             var device=r.GetProperty("device").GetInt32(); var stateName=r.GetProperty("stateName").GetString()??"Unbekannt"; var callId=r.GetProperty("call").GetString()??"";
-            var direction=r.TryGetProperty("direction",out var d)?d.GetString()??"Unbekannt":"Unbekannt"; var caller=r.TryGetProperty("caller",out var f)?f.GetString()??"":""; var called=r.TryGetProperty("called",out var cld)?cld.GetString()??"":"";
+            var direction=r.TryGetProperty("direction",out var directionValue)?directionValue.GetString()??"Unbekannt":"Unbekannt"; var caller=r.TryGetProperty("caller",out var callerValue)?callerValue.GetString()??"":""; var called=r.TryGetProperty("called",out var calledValue)?calledValue.GetString()??"":"";
             var line=edit.CtiServer.Lines.FirstOrDefault(x=>x.Enabled&&x.Source.Equals("TAPI",StringComparison.OrdinalIgnoreCase)&&x.DeviceId==device);
             if(line==null)
             {
