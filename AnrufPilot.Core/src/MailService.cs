@@ -188,9 +188,9 @@ public sealed class CallRecorder
     {
         // Duration is clamped to 10 to 600 seconds; 300 seconds gives 2,400,000 samples per
         // channel.
-        int ticks = Math.Clamp(maxSeconds, 10, 600) * 8000;
-        incoming = new short[ticks];
-        outgoing = new short[ticks];
+        int samples = Math.Clamp(maxSeconds, 10, 600) * 8000;
+        incoming = new short[samples];
+        outgoing = new short[samples];
     }
     public void Add(byte[] pcmu, bool fromCaller)
     {
