@@ -8,14 +8,14 @@ internal sealed partial class MainForm : Form
 {
         private void AssistantAutomationPage() {
         Title("Fragen & Befehle", "Hier legen Sie fest, was der KI-Assistent im Gespräch erfragen und welche Aktionen er ausführen darf. Es gibt keine feste Obergrenze für Fragen oder Befehle.");
-        Control questions = Group("KI-Gesprächssteuerung");
-        questions.Controls.Add(Check("KI-Assistent aktiv", edit.Assistant.Enabled, v => edit.Assistant.Enabled = v));
-        questions.Controls.Add(new Label { AutoSize = true, ForeColor = muted, MaximumSize = new Size(900,0), Text = "Diese Option schaltet nur die Gesprächs-KI frei. Sie leitet KEINE CTI/TAPI-Leitung automatisch um. Ob eine bestimmte Anlagenleitung nur signalisiert, zur KI geht oder zu einem Telefon/Fahrzeug umgeleitet wird, wird pro Leitung unter CTI-Zentrale → Verhalten & Zeiten festgelegt." });
-        questions.Controls.Add(Check("Bekannte Namen anhand der Rufnummer merken", edit.Assistant.LearnCallerNames, v => edit.Assistant.LearnCallerNames = v));
-        questions.Controls.Add(Check("Bekannte Anrufer mit gespeichertem Namen begrüßen", edit.Assistant.GreetKnownCallerByName, v => edit.Assistant.GreetKnownCallerByName = v));
-        questions.Controls.Add(Check("Nach abgeschlossenem KI-Gespräch automatisch Zusammenfassung per E-Mail senden", edit.Assistant.AutoEmailSummary, v => edit.Assistant.AutoEmailSummary = v));
-        questions.Controls.Add(Field("Betreff der E-Mail", edit.Assistant.EmailSubject, v => edit.Assistant.EmailSubject = v));
-        questions.Controls.Add(new Label { AutoSize = true, ForeColor = muted, Text = "{name} wird durch den erkannten bzw. genannten Namen ersetzt. Für automatischen Versand müssen SMTP-Absender und Empfänger unter E-Mail & Aufnahmen vollständig eingerichtet sein.", MaximumSize=new Size(850,0) });
+        Control assistant = Group("KI-Gesprächssteuerung");
+        assistant.Controls.Add(Check("KI-Assistent aktiv", edit.Assistant.Enabled, v => edit.Assistant.Enabled = v));
+        assistant.Controls.Add(new Label { AutoSize = true, ForeColor = muted, MaximumSize = new Size(900,0), Text = "Diese Option schaltet nur die Gesprächs-KI frei. Sie leitet KEINE CTI/TAPI-Leitung automatisch um. Ob eine bestimmte Anlagenleitung nur signalisiert, zur KI geht oder zu einem Telefon/Fahrzeug umgeleitet wird, wird pro Leitung unter CTI-Zentrale → Verhalten & Zeiten festgelegt." });
+        assistant.Controls.Add(Check("Bekannte Namen anhand der Rufnummer merken", edit.Assistant.LearnCallerNames, v => edit.Assistant.LearnCallerNames = v));
+        assistant.Controls.Add(Check("Bekannte Anrufer mit gespeichertem Namen begrüßen", edit.Assistant.GreetKnownCallerByName, v => edit.Assistant.GreetKnownCallerByName = v));
+        assistant.Controls.Add(Check("Nach abgeschlossenem KI-Gespräch automatisch Zusammenfassung per E-Mail senden", edit.Assistant.AutoEmailSummary, v => edit.Assistant.AutoEmailSummary = v));
+        assistant.Controls.Add(Field("Betreff der E-Mail", edit.Assistant.EmailSubject, v => edit.Assistant.EmailSubject = v));
+        assistant.Controls.Add(new Label { AutoSize = true, ForeColor = muted, Text = "{name} wird durch den erkannten bzw. genannten Namen ersetzt. Für automatischen Versand müssen SMTP-Absender und Empfänger unter E-Mail & Aufnahmen vollständig eingerichtet sein.", MaximumSize=new Size(850,0) });
 
         var qp = Group("Fragen · Reihenfolge und Pflichtfelder");
         qp.Controls.Add(new Label { AutoSize = true, ForeColor = muted, MaximumSize=new Size(900,0), Text = "Mode: Alle, Allgemein oder Taxi. Key ist der interne Feldname und muss eindeutig sein. Die KI formuliert natürlich, speichert die Antwort aber unter diesem Feld. Pflichtfelder werden vor einem normalen Gesprächsende möglichst nachgefragt." });
