@@ -149,8 +149,7 @@ internal sealed class CtiHubServer : IDisposable
             if (account is null)
                 throw new InvalidOperationException($"Arbeitsplatz '{requestedName}' oder Kopplungsschlüssel ist nicht gültig. Im AnrufPilot unter CTI-Zentrale den Arbeitsplatz auswählen, Kopplungscode neu kopieren und erneut einfügen.");
 
-            var requestedExtension = (first.TryGetProperty("extension", out var extensionValue) ? extensionValue.GetString() ?? "" : "").Trim();
-            var extension = requestedExtension;
+            var extension = (first.TryGetProperty("extension", out var extensionValue) ? extensionValue.GetString() ?? "" : "").Trim();
             // A fixed extension on the account overrides whatever the client asks for.
             if (!string.IsNullOrWhiteSpace(account.FixedExtension)) extension = account.FixedExtension;
             var name = account.Name;

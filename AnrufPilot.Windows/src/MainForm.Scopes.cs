@@ -62,8 +62,7 @@ internal sealed partial class MainForm : Form
                 // ending the check run.
                 try
                 {
-                    string probeResult = await MailService.ProbeAsync(owner.edit.Mail, owner.shutdown.Token);
-                    lines.Add("OK · " + probeResult);
+                    lines.Add("OK · " + await MailService.ProbeAsync(owner.edit.Mail, owner.shutdown.Token));
                 }
                 catch
                 {
